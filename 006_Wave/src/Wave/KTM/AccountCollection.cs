@@ -1,0 +1,62 @@
+using System.Collections;
+using System.Runtime.Serialization.Formatters.Soap;
+using System.Runtime.Serialization;
+using System;
+using System.IO;
+
+namespace Wave.KTM
+{
+	[Serializable]
+	public class AccountCollection : CollectionBase
+	{
+		private Account selected;
+
+		public AccountCollection()
+		{
+			// Construct an empty AccountCollection
+		}
+
+		public void Serialize()
+		{
+			IFormatter f = new SoapFormatter();
+			try
+			{
+                string myAppDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Wave Systems Corp\Key Transfer Manager";
+
+				string newfilepath = myAppDir + @"\accounts.xml";
+
+				Stream s = new FileStream(newfilepath, FileMode.Create, FileAccess.Write, FileShare.None);
+				
+                SoapFormatter x = f as SoapFormatter;
+                x.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+
+				f.Serialize(s,this);
+				s.Close();
+			}
+			catch (Exception e)
+			{
+				string exceptionMessage = e.Message;
+				Exception Inner = e.InnerException ;
+				string InnerMessage = Inner != null ? Inner.Message : null;
+				string message3 = e.Message;
+			}
+		}
+
+		public Account this[int index]
+		{
+			get { return (Account) List[index]; }
+			set { List[index] = value; }
+		}
+
+		public void Add(Account account)
+		{
+			List.Add(account);
+		}
+
+		public Account Default
+		{
+			set { this.selected = value; }
+			get { return this.selected; }
+		}
+	}
+}

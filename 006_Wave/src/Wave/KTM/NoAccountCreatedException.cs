@@ -1,0 +1,11 @@
+using System;
+
+namespace Wave.KTM
+{
+    public class NoAccountCreatedException : System.Exception
+    {
+        public NoAccountCreatedException()
+        {
+        }
+    }
+}
