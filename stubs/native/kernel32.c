@@ -1,0 +1,33 @@
+/* Stand-in for the kernel32 functions that the parts P/Invoke (Windows only): built into libsecuritystubs.so. */
+#define _GNU_SOURCE
+#include <stdint.h>
+#include <stdio.h>
+#include <string.h>
+#include <unistd.h>
+#include <sys/syscall.h>
+#include <sys/utsname.h>
+
+uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
+uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
+
+/* OSVERSIONINFO: the caller sets dwOSVersionInfoSize (the service-pack text that follows the
+   five numbers is 128 chars, ANSI or UTF-16); the record describes this kernel's version. */
+typedef struct {
+    uint32_t dwOSVersionInfoSize, dwMajorVersion, dwMinorVersion, dwBuildNumber, dwPlatformId;
+} OSVERSIONHEAD;
+
+int GetVersionEx(OSVERSIONHEAD *info)
+{
+    struct utsname u;
+    unsigned major = 0, minor = 0, build = 0;
+    if (!info || info->dwOSVersionInfoSize < sizeof(OSVERSIONHEAD) + 128) return 0;
+    if (uname(&u) == 0) sscanf(u.release, "%u.%u.%u", &major, &minor, &build);
+    info->dwMajorVersion = major;
+    info->dwMinorVersion = minor;
+    info->dwBuildNumber = build;
+    info->dwPlatformId = 2; /* VER_PLATFORM_WIN32_NT */
+    memset(info + 1, 0, info->dwOSVersionInfoSize - sizeof(OSVERSIONHEAD));
+    return 1;
+}
+int GetVersionExW(OSVERSIONHEAD *info) { return GetVersionEx(info); }
+int GetVersionExA(OSVERSIONHEAD *info) { return GetVersionEx(info); }
