@@ -39,7 +39,6 @@ namespace Wave.EmbassySecurityCenter
 
 		public void Dispose()
 		{
-			Finalize();
 			GC.SuppressFinalize(this);
 		}
 	}
