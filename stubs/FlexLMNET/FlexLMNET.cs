@@ -15,11 +15,11 @@ namespace FlexLMNET
     public class FlexLMNETWrapper
     {
         // Error codes as the licence manager reports them (0 would be success; nothing returns it).
-        public const long LM_NOCONFFILE = -1;
-        public const long LM_NOFEATURE = -5;
-        public const long LM_BADCODE = -8;
-        public const long LM_CANTCONNECT = -15;
-        public const long LM_NODEMO = -30;
+        private const long LM_NOCONFFILE = -1;
+        private const long LM_NOFEATURE = -5;
+        private const long LM_BADCODE = -8;
+        private const long LM_CANTCONNECT = -15;
+        private const long LM_NODEMO = -30;
 
         private string productName = "";
 
