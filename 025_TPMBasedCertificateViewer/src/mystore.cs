@@ -68,7 +68,8 @@ public class MyStore
     public static void GetMyStore()
     {
         X509Store store = new X509Store("My", StoreLocation.CurrentUser);
-        store.Open(OpenFlags.OpenExistingOnly);
+        // Mono makes a store only when a certificate is first added: an absent store lists nothing.
+        try { store.Open(OpenFlags.OpenExistingOnly); } catch (CryptographicException) { }
         X509Certificate2Collection collection = store.Certificates;
         // FindByTimeValid with validOnly false keeps certificates whose validity window includes
         // now, without checking the chain.
@@ -86,7 +87,7 @@ public class MyStore
         // Rebinding store after Close reads the machine store into the same CertList, so
         // current-user entries always come first.
         store = new X509Store("My", StoreLocation.LocalMachine);
-        store.Open(OpenFlags.OpenExistingOnly);
+        try { store.Open(OpenFlags.OpenExistingOnly); } catch (CryptographicException) { }
         collection = store.Certificates;
         collection1 = collection.Find(
                                       X509FindType.FindByTimeValid, DateTime.Now, false);
