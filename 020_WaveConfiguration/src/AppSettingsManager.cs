@@ -153,7 +153,7 @@ namespace Wave.Configuration
 				return null;
 		}
 
-		public object[] GetValue(string aKey, Type aType)
+		public object[] GetValue(string aKey, System.Type aType)
 		{
 			// Values are split on commas without decoding, and an empty value attribute yields one
 			// empty string, not an empty array.

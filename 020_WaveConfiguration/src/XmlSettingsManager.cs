@@ -250,7 +250,7 @@ namespace Wave.Configuration
 		/// <param name="aType"></param>
 		/// <returns>An array of values</returns>
 		/// 
-		public object[] GetValues(string aKey, Type aType)
+		public object[] GetValues(string aKey, System.Type aType)
 		{
 			string[] vals = _GetValues(aKey);
 
