@@ -147,7 +147,9 @@ namespace Wave.Configuration
                     if (user_coll != null)
                         foreach (Policy pol in user_coll)
                         {
-                            Policy p = collection[pol.Key];
+                            Policy p = null;
+                            foreach (Policy m in collection)
+                                if (m.Key == pol.Key) { p = m; break; }
                             // A user policy fills a key only if the machine has no policy for it
                             // or a null value. Machine X=null with user X=5 gives 5; machine X=3
                             // with user X=5 keeps 3.

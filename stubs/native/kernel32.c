@@ -31,3 +31,9 @@ int GetVersionEx(OSVERSIONHEAD *info)
 }
 int GetVersionExW(OSVERSIONHEAD *info) { return GetVersionEx(info); }
 int GetVersionExA(OSVERSIONHEAD *info) { return GetVersionEx(info); }
+
+/* Pseudo-handles of the calling thread and process, as on Windows; CloseHandle accepts any
+   handle the stand-ins give out and fails (ERROR_INVALID_HANDLE) for none. */
+intptr_t GetCurrentThread(void) { return -2; }
+intptr_t GetCurrentProcess(void) { return -1; }
+int CloseHandle(intptr_t handle) { return handle != 0; }
