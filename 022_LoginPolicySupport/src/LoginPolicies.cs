@@ -15,7 +15,7 @@ namespace LoginPolicySupport
 		string wssBinDir ;
 		const string sDisableCADPath = "SOFTWARE\\\\Microsoft\\\\Windows NT\\\\CurrentVersion\\\\WinLogon";
 		const string sCADCache = "SOFTWARE\\\\Wave Systems Corp.";
-		const string sSSO = "SOFTWARE\\\\Wave Systems Corp\\\\Common";
+		const string sSSO = "SOFTWARE\\\\Policies\\\\Wave Systems Corp\\\\Common";
 
 		#region Logging
 		[DllImport("Quarodor_ESC_Logging.dll")]
@@ -239,7 +239,7 @@ namespace LoginPolicySupport
 				try
 				{
 									
-					foreach ( Policy p in AppPolicies )
+					foreach ( Policy p in AppPolicies ?? new PolicyCollection() )
 					{
 						if ( p.Key == "SSO_Policy" )
 						{
@@ -255,8 +255,8 @@ namespace LoginPolicySupport
 					}
 					}				
 
-				// If AppPolicies was null the foreach has already thrown, so no policy is created
-				// in that case.
+				// A null AppPolicies (no policies key yet) counts as empty, so the policy is
+				// created.
 				if ( bPolicyFound == false )
 				{
 				
