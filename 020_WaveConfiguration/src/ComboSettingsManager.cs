@@ -103,12 +103,12 @@ namespace Wave.Configuration
             CloseHandle(procHandle);
             procHandle = IntPtr.Zero;
 
-            appDataConfigFilePath = Path.Combine(Path.Combine(folder, companyName, appName),
-                                              execName + ".exe.config");
+            appDataConfigFilePath = folder + @"\" + oldName +
+                                              @"\" + execName + ".exe.config";
 
-            appStartupConfigFilePath = Path.Combine(Path.Combine(Environment.GetFolderPath(
-                Environment.SpecialFolder.CommonApplicationData), companyName, appName),
-                                              execName + ".exe.config");
+            appStartupConfigFilePath = Environment.GetFolderPath(
+                Environment.SpecialFolder.CommonApplicationData) + @"\" + oldName +
+                                              @"\" + execName + ".exe.config";
 
             _scope = scope;
 

@@ -15,7 +15,7 @@ namespace LoginPolicySupport
 		string wssBinDir ;
 		const string sDisableCADPath = "SOFTWARE\\\\Microsoft\\\\Windows NT\\\\CurrentVersion\\\\WinLogon";
 		const string sCADCache = "SOFTWARE\\\\Wave Systems Corp.";
-		const string sSSO = "SOFTWARE\\\\Policies\\\\Wave Systems Corp\\\\Common";
+		const string sSSO = "SOFTWARE\\Policies\\Wave Systems Corp\\Common";
 
 		#region Logging
 		[DllImport("Quarodor_ESC_Logging.dll")]
