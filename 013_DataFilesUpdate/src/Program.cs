@@ -147,7 +147,7 @@ namespace DataFilesUpdate
 			// "DataFilesUpdate.txt".
 			logFileName = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + WAVE + logFileName;
 
-			DirectoryInfo d = new DirectoryInfo(sys_drive);
+			DirectoryInfo d = new DirectoryInfo(sys_drive.Length > 0 ? sys_drive : Path.GetPathRoot(Environment.CurrentDirectory));
 			DirectoryInfo root = d.Root;
 			// The root name is the drive with its separator, for example "C:\", taken from the
 			// System folder's path.
@@ -603,7 +603,7 @@ namespace DataFilesUpdate
 				// ignored.
 				if (index > 0)
 				{
-					int end = src.IndexOf('\\', index);
+					int end = src.IndexOf(Path.DirectorySeparatorChar, index);
 					string literal = src.Substring(index, (end - index));
 					src = src.Replace(literal, this.current_user);
 				}
@@ -629,7 +629,7 @@ namespace DataFilesUpdate
 				int index = dst.IndexOf(this.current_user, 0);
 				if (index > 0)
 				{
-					int end = dst.IndexOf('\\', index);
+					int end = dst.IndexOf(Path.DirectorySeparatorChar, index);
 					string literal = dst.Substring(index, (end - index));
 					dst = dst.Replace(literal, this.current_user);
 				}
