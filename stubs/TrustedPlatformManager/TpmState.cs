@@ -10,6 +10,19 @@ using System.Xml.Serialization;
 
 namespace SecurityStubs
 {
+    /// <summary>The stand-ins' state folder: $SECURITY_STUBS_HOME, default ~/.security-stubs (read at each use).</summary>
+    public static class StubsHome
+    {
+        public static string Path
+        {
+            get
+            {
+                string home = Environment.GetEnvironmentVariable("SECURITY_STUBS_HOME");
+                return string.IsNullOrEmpty(home) ? System.IO.Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", ".security-stubs") : home;
+            }
+        }
+    }
+
     public class TpmDelegation
     {
         public string Id, Delegatee, Delegator, StorageTime;
@@ -49,16 +62,7 @@ namespace SecurityStubs
         public bool DelegationStore;
         public List<TpmDelegation> Delegations = new List<TpmDelegation>();
 
-        public static string FilePath
-        {
-            get
-            {
-                string home = Environment.GetEnvironmentVariable("SECURITY_STUBS_HOME");
-                if (string.IsNullOrEmpty(home))
-                    home = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", ".security-stubs");
-                return Path.Combine(home, "tpm.xml");
-            }
-        }
+        public static string FilePath => Path.Combine(StubsHome.Path, "tpm.xml");
 
         public static TpmState Load()
         {
@@ -78,10 +82,10 @@ namespace SecurityStubs
         }
 
         /// <summary>Runs a change on the stored state and saves it, also when the change throws.</summary>
-        public static T Update<T>(Func<TpmState, T> change)
+        public static void Update(Action<TpmState> change)
         {
             TpmState state = Load();
-            try { return change(state); }
+            try { change(state); }
             finally { state.Save(); }
         }
 

@@ -30,7 +30,7 @@ namespace TrustedPlatformManager
     {
         public void TakeTpmOwnershipEx(string pwd)
         {
-            TpmState.Update(s => { s.TakeOwnership(TpmState.AuthOf(pwd)); return 0; });
+            TpmState.Update(s => s.TakeOwnership(TpmState.AuthOf(pwd)));
         }
 
         public void ChangeTpmOwnershipEx(string old_pwd, string new_pwd)
@@ -56,7 +56,6 @@ namespace TrustedPlatformManager
                 string auth = newIsAuth ? newPwd : TpmState.AuthOf(newPwd);
                 if (auth != s.OwnerAuth) s.OwnedByOs = false;
                 s.OwnerAuth = auth;
-                return 0;
             });
         }
     }

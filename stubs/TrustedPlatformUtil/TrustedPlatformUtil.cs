@@ -20,7 +20,7 @@ namespace TrustedPlatformUtil
         /// <summary>Clears the lock-out and the failure count; needs the owner password.</summary>
         public void ResetAuthLockOut(string ownerPassword)
         {
-            TpmState.Update(s => { s.CheckOwnerAuth(TpmState.AuthOf(ownerPassword), true); return 0; });
+            TpmState.Update(s => s.CheckOwnerAuth(TpmState.AuthOf(ownerPassword), true));
         }
     }
 }

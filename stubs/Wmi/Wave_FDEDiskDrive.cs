@@ -29,7 +29,7 @@ namespace Wmi
                 { "DeviceID", (string)d.Attribute("DeviceID") },
                 { "DriveLayout", (string)d.Attribute("DriveLayout") },
                 { "Initialized", (bool?)d.Attribute("Initialized") ?? false },
-            }).ToList();
+            });
         }
 
         protected override IDictionary<string, string[]> Methods => new Dictionary<string, string[]>

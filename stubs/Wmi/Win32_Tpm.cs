@@ -81,7 +81,6 @@ namespace Wmi
                             result["IsOwnerClearDisabled"] = s.OwnerClearDisabled;
                             break;
                     }
-                    return 0;
                 });
             }
             catch (COMException e)

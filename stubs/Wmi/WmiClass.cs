@@ -47,14 +47,7 @@ namespace Wmi
         }
 
         /// <summary>The stand-ins' state folder: $SECURITY_STUBS_HOME, default ~/.security-stubs.</summary>
-        protected static string Home
-        {
-            get
-            {
-                string home = Environment.GetEnvironmentVariable("SECURITY_STUBS_HOME");
-                return string.IsNullOrEmpty(home) ? Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", ".security-stubs") : home;
-            }
-        }
+        protected static string Home => SecurityStubs.StubsHome.Path;
 
         /// <summary>The root element's children of $SECURITY_STUBS_HOME/wmi/NAME, or null when the file is absent.</summary>
         protected static XElement[] DataFile(string name)
