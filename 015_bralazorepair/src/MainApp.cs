@@ -12,7 +12,7 @@ namespace bralazo_repair
         /// executable in TEMP.
         /// </summary>
         public static bool waveLog = true;
-        public static string logFilePath = wave_definitions.dataDirWave + @"\northwind_bralazo_repair.log";
+        public static string logFilePath = System.IO.Path.Combine(wave_definitions.dataDirWave, "northwind_bralazo_repair.log");
         public static bool silentRun = false;
         
 

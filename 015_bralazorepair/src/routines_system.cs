@@ -8,8 +8,8 @@ namespace bralazo_repair
 {
     static class routines_system
     {
-        public static string progDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        public static string sysDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
+        public static string progDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) is var p && p != "" ? p : Environment.GetEnvironmentVariable("ProgramFiles");
+        public static string sysDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) is var s && s != "" ? s : Path.Combine(Environment.GetEnvironmentVariable("windir"), "System32");
         public static string allUser = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
         /// <summary>
         /// Read from environment variables and typed object. String concatenation with these calls
@@ -34,10 +34,11 @@ namespace bralazo_repair
                 routines_system.LogIt("\r\n");
                 routines_system.LogIt("Command line: " + szCmd);
 
-                string pgPath = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                string pgPath = sysDir;
                 string startupPath = Environment.CurrentDirectory;
-                var startInfo = new ProcessStartInfo(pgPath + "\\cmd.exe");
-                startInfo.Arguments = "/c " + szCmd;
+                var startInfo = new ProcessStartInfo(Path.Combine(pgPath, "cmd.exe"));
+                // Mono parses the arguments as a Unix shell does, where a backslash escapes.
+                startInfo.Arguments = "/c " + (Environment.OSVersion.Platform == PlatformID.Unix ? szCmd.Replace("\\", "\\\\") : szCmd);
                 startInfo.WorkingDirectory = startupPath;
                 startInfo.RedirectStandardOutput = true;
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;

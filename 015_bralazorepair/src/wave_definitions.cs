@@ -5,7 +5,7 @@ namespace bralazo_repair
     /// </summary>
     static class wave_definitions
     {
-        public static string appDirWave = routines_system.progDir + @"\Northwind Security";
-        public static string dataDirWave = routines_system.allUser + @"\Northwind Security";
+        public static string appDirWave = System.IO.Path.Combine(routines_system.progDir, "Northwind Security");
+        public static string dataDirWave = System.IO.Path.Combine(routines_system.allUser, "Northwind Security");
     }
 }

@@ -28,7 +28,7 @@ namespace show_msg
         /// Evaluated once when MainApp is first used, so the log location stays fixed for the whole
         /// run.
         /// </summary>
-        public static string logFilePath = wave_definitions.dataDirWaveUser + "\\install_msg_upgrade.log";
+        public static string logFilePath = System.IO.Path.Combine(wave_definitions.dataDirWaveUser, "install_msg_upgrade.log");
         public static bool silentRun = false;
         /// <summary>
         /// Collects the matched option tokens. An action runs only when this equals exactly "-SHOW"
@@ -254,9 +254,9 @@ namespace show_msg
         {
             // convert a string SID into the localized Windows account name (e.g convert S-1-5-32-544 into Administrators)
             nint sidPtr = IntPtr.Zero;
-            var accountName = "";
+            var accountName = new System.Text.StringBuilder();
             int domainLen;
-            string domainName = "";
+            System.Text.StringBuilder domainName = new System.Text.StringBuilder();
             var domainsz = 0;
             domainLen = 0;
             win_apis.ConvertStringSidToSid(sid, ref sidPtr);
@@ -268,11 +268,11 @@ namespace show_msg
             bret = win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
 
             // adjust the string buffer size using the values returned from the first call to LookupACcountSid
-            domainName = Strings.StrDup(domainsz - 1, " ");
+            domainName = new System.Text.StringBuilder(Strings.StrDup(domainsz - 1, " "));
             // Each reported size counts the terminating null, hence one space less; the marshaler
             // appends the terminator. If the first call reports 0, StrDup gets -1 and throws
             // ArgumentException, which is outside the try and reaches the caller.
-            accountName = Strings.StrDup(domainLen - 1, " ");
+            accountName = new System.Text.StringBuilder(Strings.StrDup(domainLen - 1, " "));
             bret = false;
 
             try
@@ -289,7 +289,7 @@ namespace show_msg
 
             // The buffer passed third receives the account name, e.g. "Administrators" or its
             // localized form.
-            sidSDKName = domainName;
+            sidSDKName = domainName.ToString();
 
             return sidSDKName;
         }
