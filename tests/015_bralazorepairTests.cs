@@ -4,8 +4,9 @@ using Xunit;
 
 namespace Security.Tests
 {
-    public class BralazoRepairTests
+    public class BralazoRepairTests : IDisposable
     {
+        readonly string windir = Environment.GetEnvironmentVariable("windir"), programFiles = Environment.GetEnvironmentVariable("ProgramFiles");
         // routines_system reads windir and ProgramFiles once per process, so every test uses this one tree.
         static readonly string Root = Path.Combine(Path.GetTempPath(), "bralazo-" + Guid.NewGuid().ToString("N"));
         static string SystemDir => Path.Combine(Root, "Windows", "System32");
@@ -16,6 +17,12 @@ namespace Security.Tests
             // Set here, not in a method that names MainApp: Mono may run its initializers when it compiles that method.
             Environment.SetEnvironmentVariable("windir", Path.Combine(Root, "Windows"));
             Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(Root, "Program Files"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("windir", windir);
+            Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
         }
 
         /// <summary>A Windows folder with cmd.exe, the sensor software as the build lays it out, a fresh log.</summary>
