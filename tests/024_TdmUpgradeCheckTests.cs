@@ -22,7 +22,12 @@ namespace Security.Tests
             psi.EnvironmentVariables["SECURITY_STUBS_HOME"] = Environment.GetEnvironmentVariable("SECURITY_STUBS_HOME");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["SystemDrive"] = "C:";
-            if (home != null) psi.EnvironmentVariables["HOME"] = home;
+            if (home != null)
+            {
+                psi.EnvironmentVariables["HOME"] = home;
+                psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+                psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
+            }
             using (Process p = Process.Start(psi))
             {
                 output = p.StandardOutput.ReadToEnd();
