@@ -24,7 +24,7 @@ namespace Wave.KTM {
 
 	[ComVisible(true)]
 	[Guid("6F27C296-CCA1-49c2-8BF6-6CAE3A0374FD")]
-	public interface ISimpleArchiverEx {
+	public interface IArchiverEx {
 		int Archive2(string masterPassword, bool promptToUnlockVault, string fingerPrintData, out string resMessage);
 		string RestoreTPM(string Location, string TPMOwnerPassword, string MasterPassword, string ArchivePassword, bool PromptToUnlockVault);
 		string RestoreTPM2(string Location, string TPMOwnerPassword, string MasterPassword, string ArchivePassword, string FingerPrintData);
@@ -38,7 +38,7 @@ namespace Wave.KTM {
 	#region class ArchiverEx
 	[ClassInterface(ClassInterfaceType.None)]
 	[Guid("6F27C296-CCA1-49c2-8BF6-6CAE3A0374FD")]
-	public class ArchiverEx : ISimpleArchiverEx {
+	public class ArchiverEx : IArchiverEx {
 		/// <summary>
 		/// Signed so it compares directly with COMException.ErrorCode.
 		/// </summary>
@@ -774,7 +774,7 @@ namespace Wave.KTM {
 			try {
                 CTrustedKey parent;
                 parent = m_AllLocalKeys.Find(
-                    tk => (tk.UUID == parent_uuid)
+                    tk => String.Compare(tk.UUID, parent_uuid, true) == 0
                     );
 
                 if (object.Equals(parent, null))

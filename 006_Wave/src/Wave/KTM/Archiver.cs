@@ -15,16 +15,10 @@ using System.Security.Principal;
 using System.Security.AccessControl;
 using Microsoft.Win32.SafeHandles;
 using System.Windows.Forms;
-using Wave.CryptoProv;
 using MigrationManager;
-using Wave.Tasks;
-using Wave.KeyUsage;
 using KeyTransferManager;
-using InstallException;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Permissions;
-using Wave.TrustedPlatformUtil;
-using Wave.Policy;
 using Wave.Configuration;
 using TrustedPlatformManager;
 
@@ -535,6 +529,17 @@ namespace Wave.KTM
             }
             UpdateRemoteKeyList();
             return uploaded;
+        }
+
+        /// <summary>
+        /// Archives the local migratable key with this UUID under its label; false when there is
+        /// no such key.
+        /// </summary>
+        public bool ArchiveKey(String uuid)
+        {
+            UpdateLocalKeyList();
+            CTrustedKey key = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return x.UUID == uuid; });
+            return key != null && Archive(uuid, MakeLabel(key));
         }
 
         public void Archive(CTrustedKey key)
@@ -1246,7 +1251,7 @@ namespace Wave.KTM
 
             try
             {
-                CTrustedKey parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return ((ITrustedKey)tk).UUID == parent_uuid; });
+                CTrustedKey parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(((ITrustedKey)tk).UUID, parent_uuid, true) == 0; });
                 if (Object.Equals(parent, null))
                 {
                     parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(((ITrustedKey)tk).UUID, "00000000-0000-0000-0000-000000000001", true) == 0; });

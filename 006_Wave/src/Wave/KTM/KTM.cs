@@ -197,9 +197,9 @@ namespace Wave.KTM
         internal KEY_AUTH_POLICY keyMigrationAuth;
         internal KEY_AUTH_POLICY parentKeyUsageAuth;
         internal int ulPcrCount;
-        internal int pPcrSelection;
+        internal IntPtr pPcrSelection;
         internal int ulKeyParmsLen;
-        internal int rgbKeyParms;
+        internal IntPtr rgbKeyParms;
     };
 
     unsafe internal struct PCR_INFO

@@ -28,6 +28,38 @@ namespace Wave.KTM
 		[NonSerialized]
 		Hashtable description;
 
+		[NonSerialized]
+		string archivePassword;
+
+		/// <summary>
+		/// The archive password is kept for the archive service, which opens the archive's
+		/// restoration key with it. The local service needs no owner password.
+		/// </summary>
+		public LocalAccount(Uri archive, Uri key, string pub, string ownerPassword, string archivePassword) :
+			base(archive)
+		{
+			this.description = null;
+			this.keyfile = key;
+			this.name = "Localhost";
+			this.archivePassword = archivePassword;
+			this.PubKey = pub;
+		}
+
+		public LocalAccount(string archivePassword, Uri archive, Uri key) :
+			base(archive)
+		{
+			this.description = null;
+			this.keyfile = key;
+			this.name = "Localhost";
+			this.archivePassword = archivePassword;
+		}
+
+		internal string ArchivePassword {
+			get {
+				return archivePassword;
+			}
+		}
+
 		public LocalAccount(Uri archive, Uri key, string pub) :
 			base(archive)
 		{

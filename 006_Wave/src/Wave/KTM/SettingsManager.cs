@@ -172,7 +172,7 @@ namespace Wave.KTM
 
 		public static ServerType GetServerType()
 		{
-			Wave.Configuration.ISettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.LOCAL_MACHINE);
+			Wave.Configuration.ISettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.BOTH);
 
 			object val = amanager.GetValue("App.ServerType", System.TypeCode.String);
 			string s = val as string;
@@ -338,7 +338,7 @@ namespace Wave.KTM
 		public static object GetValue(TypeCode type, System.TypeCode code, out bool isOverridden)
 		{
 			Wave.Configuration.Type grouptype; // group policy determines SETTING type
-			Wave.Configuration.ComboSettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.LOCAL_MACHINE);
+			Wave.Configuration.ComboSettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.BOTH);
 			
 			string s = SettingsManager.LookupKey(type);
 
@@ -355,7 +355,7 @@ namespace Wave.KTM
 				}
 				else 
 				{
-					if (grouptype != Wave.Configuration.Type.USER) 
+					if (grouptype == Wave.Configuration.Type.SystemPolicyRegistry || grouptype == Wave.Configuration.Type.UserPolicyRegistry)
 						isOverridden = true;
 				}
 			}
@@ -421,7 +421,7 @@ namespace Wave.KTM
 
 		public static bool IsMutable(TypeCode type)
 		{
-			Wave.Configuration.ISettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.LOCAL_MACHINE);
+			Wave.Configuration.ISettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.BOTH);
 
 			string s = SettingsManager.LookupKey(type);
 			return amanager.IsMutable(s, System.TypeCode.String);
@@ -429,7 +429,7 @@ namespace Wave.KTM
 
 		public static void SetValue(TypeCode type, String n)
 		{
-			Wave.Configuration.ISettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.LOCAL_USER);
+			Wave.Configuration.ISettingsManager amanager = new Wave.Configuration.ComboSettingsManager("Wave Systems Corp", "Key Transfer Manager", "KeyTransferManager", Wave.Configuration.PolicyManager.Scope.USER);
 
 			string s = SettingsManager.LookupKey(type);
 			amanager.SetValue(s, System.TypeCode.String, n);

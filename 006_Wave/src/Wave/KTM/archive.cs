@@ -4,10 +4,8 @@ using System.Resources;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Xml.Serialization;
 using CryptoManagerLib;
-using KTManagerLib;
 using MigrationManager;
 using TrustedPlatformManager;
-using TrustedPlatformUtilLib;
 
 namespace Wave.KTM
 {
