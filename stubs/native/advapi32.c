@@ -20,3 +20,159 @@ int OpenProcessToken(intptr_t process, uint32_t access, intptr_t *token)
     *token = PROCESS_TOKEN;
     return 1;
 }
+
+/* advapi32 GetUserNameW: the current user's name, UTF-16, *size in characters with the NUL. */
+#include <pwd.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
+
+#define ERROR_INSUFFICIENT_BUFFER 122
+
+int GetUserNameW(uint16_t *buffer, uint32_t *size)
+{
+    struct passwd *pw = getpwuid(geteuid());
+    const char *name = pw ? pw->pw_name : getenv("USER");
+    size_t n = name ? strlen(name) : 0, i;
+    if (!size) return 0;
+    if (!buffer || *size < n + 1) { *size = (uint32_t)(n + 1); errno = ERROR_INSUFFICIENT_BUFFER; return 0; }
+    for (i = 0; i < n; i++) buffer[i] = (unsigned char)name[i];
+    buffer[n] = 0;
+    *size = (uint32_t)(n + 1);
+    return 1;
+}
+
+/* CryptoAPI of the TCG CSP "Wave TCG-Enabled Strong Authentication CSP" (type 1): a key container
+   holds the TPM keys of the key store $SECURITY_STUBS_HOME/tpmkeys.xml (stubs/MigrationManager)
+   whose Container attribute names it, machine keys (CRYPT_MACHINE_KEYSET) those of system
+   storage. PP_TCG_KEYPARAM (0x101) gives the TCG parameters of the exchange (1) or signature (2)
+   key. */
+#include <stdio.h>
+
+#define TCG_CSP_NAME "Wave TCG-Enabled Strong Authentication CSP"
+#define CRYPT_MACHINE_KEYSET 0x20
+#define PP_TCG_KEYPARAM 0x101
+#define ERROR_MORE_DATA 234
+#define NTE_BAD_TYPE ((int)0x8009000A)
+#define NTE_NO_KEY ((int)0x8009000D)
+#define NTE_BAD_KEYSET ((int)0x80090016)
+#define NTE_KEYSET_NOT_DEF ((int)0x80090019)
+
+typedef struct { int32_t secretMode, ulSecretLength; uint8_t rgbSecret[20]; } KEY_AUTH_POLICY;
+typedef struct {
+    int32_t ulVersion; void *pszParentKey;
+    int32_t keyUsage, keyFlags, encScheme, sigScheme, keyLength, storageType;
+    uint8_t rgbParentKeyUuid[16], rgbKeyUuid[16], rgbDigestAtCreation[20], rgbDigestAtRelease[20];
+    KEY_AUTH_POLICY keyUsageAuth, keyMigrationAuth, parentKeyUsageAuth;
+    int32_t ulPcrCount; void *pPcrSelection; int32_t ulKeyParmsLen; void *rgbKeyParms;
+} KEY_PARAMS;
+typedef struct { KEY_PARAMS keyParams; int32_t hKey; uint32_t hParentKey; } RSA_KEY_PARAMS;
+
+typedef struct { char container[256]; int machine; } CSP_CONTEXT;
+
+/* Value of attribute name="..." in one line of the key store, or "" */
+static void attribute(const char *line, const char *name, char *value, size_t max)
+{
+    char key[64];
+    const char *p, *e;
+    snprintf(key, sizeof key, " %s=\"", name);
+    value[0] = 0;
+    if (!(p = strstr(line, key))) return;
+    p += strlen(key);
+    if (!(e = strchr(p, '"')) || (size_t)(e - p) >= max) return;
+    memcpy(value, p, e - p);
+    value[e - p] = 0;
+}
+
+static FILE *open_store(void)
+{
+    char path[1024];
+    const char *home = getenv("SECURITY_STUBS_HOME");
+    if (home && *home) snprintf(path, sizeof path, "%s/tpmkeys.xml", home);
+    else snprintf(path, sizeof path, "%s/.security-stubs/tpmkeys.xml", getenv("HOME") ? getenv("HOME") : ".");
+    return fopen(path, "r");
+}
+
+/* Finds the key of the container (keySpec 0: any) and copies its store line. */
+static int find_key(const CSP_CONTEXT *c, int keySpec, char *line, size_t max)
+{
+    char value[256];
+    int found = 0;
+    FILE *f = open_store();
+    if (!f) return 0;
+    while (!found && fgets(line, (int)max, f)) {
+        if (!strstr(line, "<TpmKey ")) continue;
+        attribute(line, "Container", value, sizeof value);
+        if (strcmp(value, c->container)) continue;
+        attribute(line, "Storage", value, sizeof value);
+        if ((atoi(value) == 1) != (c->machine != 0)) continue;
+        attribute(line, "KeySpec", value, sizeof value);
+        found = keySpec == 0 || atoi(value) == keySpec;
+    }
+    fclose(f);
+    return found;
+}
+
+static void uuid_bytes(const char *text, uint8_t *out)
+{
+    int n = 0;
+    unsigned v;
+    memset(out, 0, 16);
+    for (; *text && n < 16; text++) {
+        if (*text == '-') continue;
+        if (sscanf(text, "%2x", &v) != 1) break;
+        out[n++] = (uint8_t)v;
+        text++;
+    }
+}
+
+int CryptAcquireContextW(intptr_t *prov, const uint16_t *container, const uint16_t *provider, uint32_t type, uint32_t flags)
+{
+    char name[256];
+    char line[65536];
+    CSP_CONTEXT c;
+    size_t i;
+    for (i = 0; provider && provider[i] && i < sizeof name - 1; i++) name[i] = (char)provider[i];
+    name[provider ? i : 0] = 0;
+    if (strcmp(name, TCG_CSP_NAME) || type != 1) { errno = NTE_KEYSET_NOT_DEF; return 0; }
+    for (i = 0; container && container[i] && i < sizeof c.container - 1; i++) c.container[i] = (char)container[i];
+    c.container[container ? i : 0] = 0;
+    c.machine = (flags & CRYPT_MACHINE_KEYSET) != 0;
+    if (!find_key(&c, 0, line, sizeof line)) { errno = NTE_BAD_KEYSET; return 0; }
+    *prov = (intptr_t)malloc(sizeof c);
+    memcpy((void *)*prov, &c, sizeof c);
+    return 1;
+}
+
+int CryptGetProvParam(intptr_t prov, uint32_t param, RSA_KEY_PARAMS *data, uint32_t *length, uint32_t flags)
+{
+    char line[65536], value[256];
+    RSA_KEY_PARAMS p;
+    if (param != PP_TCG_KEYPARAM) { errno = NTE_BAD_TYPE; return 0; }
+    if (!find_key((CSP_CONTEXT *)prov, (int)flags, line, sizeof line)) { errno = NTE_NO_KEY; return 0; }
+    if (!data) { *length = sizeof p; return 1; }
+    if (*length < sizeof p) { *length = sizeof p; errno = ERROR_MORE_DATA; return 0; }
+    memset(&p, 0, sizeof p);
+    attribute(line, "Usage", value, sizeof value);
+    p.keyParams.keyUsage = atoi(value);
+    attribute(line, "Migratable", value, sizeof value);
+    p.keyParams.keyFlags = strcmp(value, "true") ? 0 : 0x8; /* _KEY_FLAG_MIGRATABLE */
+    attribute(line, "Storage", value, sizeof value);
+    p.keyParams.storageType = atoi(value);
+    p.keyParams.keyLength = 1024;
+    p.keyParams.encScheme = 3; /* KEY_ES_RSA_OAEP */
+    p.keyParams.sigScheme = 2; /* KEY_SS_RSA_PKCS1V15_SHA */
+    attribute(line, "Uuid", value, sizeof value);
+    uuid_bytes(value, p.keyParams.rgbKeyUuid);
+    attribute(line, "Parent", value, sizeof value);
+    uuid_bytes(value, p.keyParams.rgbParentKeyUuid);
+    memcpy(data, &p, sizeof p);
+    *length = sizeof p;
+    return 1;
+}
+
+int CryptReleaseContext(intptr_t prov, uint32_t flags)
+{
+    free((void *)prov);
+    return 1;
+}
