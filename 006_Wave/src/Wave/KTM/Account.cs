@@ -60,7 +60,7 @@ namespace Wave.KTM
 			try
 			{
 
-				this.location = new Uri(info.GetString("location"));
+				this.location = info.GetString("location") == "" ? null : new Uri(info.GetString("location"));
 				this.ticket = info.GetString("ticket");
 				this.selected = info.GetBoolean("selected");
 				this.name = info.GetString("name");

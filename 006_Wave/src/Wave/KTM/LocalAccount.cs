@@ -85,7 +85,7 @@ namespace Wave.KTM
 		protected LocalAccount(SerializationInfo info, StreamingContext context) :
 			base(info, context)				
 		{
-			keyfile = new Uri(info.GetString("keyfile"));
+			keyfile = info.GetString("keyfile") == "" ? null : new Uri(info.GetString("keyfile"));
 		}
 
 		public LocalAccount(Uri archive, string pub) :

@@ -85,12 +85,9 @@ namespace Wave.KTM
 			}
 		}
 
-		/// <summary>
-		/// Writes nothing, but the base class runs its own GetObjectData when called through
-		/// ISerializable.
-		/// </summary>
 		public void GetObjectData(SerializationInfo info, StreamingContext context) {
 
+			base.GetObjectData(info, context);
 		}
 
 	}

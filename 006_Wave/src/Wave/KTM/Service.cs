@@ -66,7 +66,7 @@ namespace Wave.KTM
 		}
 
 		/// <summary>The first max packages of the archive; none when there is no archive file yet.</summary>
-		public int QueryMPList(int max, out MigrationPackageCollection packages)
+		public virtual int QueryMPList(int max, out MigrationPackageCollection packages)
 		{
 			packages = new MigrationPackageCollection();
 			if (account == null || !File.Exists(ArchivePath))
@@ -102,7 +102,7 @@ namespace Wave.KTM
 		}
 
 		/// <summary>Adds a package under a new id: 0, or E_INVALID_MP for a text that is no package.</summary>
-		public int UploadMP(string xml)
+		public virtual int UploadMP(string xml)
 		{
 			try
 			{
@@ -123,7 +123,7 @@ namespace Wave.KTM
 			return 0;
 		}
 
-		public int DeleteMP(string id)
+		public virtual int DeleteMP(string id)
 		{
 			XmlDocument doc = Load();
 			XmlElement entry = FindEntry(doc, id);
@@ -138,7 +138,7 @@ namespace Wave.KTM
 		/// The package, its xor key re-encrypted from the archive's restoration key to the parent's
 		/// public key (Base64 RSA public key blob). A wrong archive password throws 0x80040200.
 		/// </summary>
-		public int DownloadMP(string id, string parentPublicKey, out string xml)
+		public virtual int DownloadMP(string id, string parentPublicKey, out string xml)
 		{
 			xml = null;
 			XmlElement entry = FindEntry(Load(), id);
@@ -158,7 +158,7 @@ namespace Wave.KTM
 		}
 
 		/// <summary>The package for an identity key's request: the certificate must be one, then as above.</summary>
-		public int DownloadMP(string id, string b64Certificate, string request, string encryptedRequest, string parentPublicKey, string applicationData, out string xml)
+		public virtual int DownloadMP(string id, string b64Certificate, string request, string encryptedRequest, string parentPublicKey, string applicationData, out string xml)
 		{
 			new System.Security.Cryptography.X509Certificates.X509Certificate(Convert.FromBase64String(b64Certificate));
 			return DownloadMP(id, parentPublicKey, out xml);
@@ -183,8 +183,8 @@ namespace Wave.KTM
 	}
 
 	/// <summary>
-	/// Makes the archive service of an account. Only local accounts have one here: a remote
-	/// account's service is a web service of an archive server.
+	/// Makes the archive service of an account: a remote account's is the archive server's web
+	/// service (RemoteService).
 	/// </summary>
 	public class ServiceFactory
 	{
@@ -195,7 +195,7 @@ namespace Wave.KTM
 
 		public Service CreateService(RemoteAccount account)
 		{
-			throw new NotSupportedException("No archive server web service for " + account.Location);
+			return new RemoteService(account);
 		}
 
 		public Service CreateService(Account account)
