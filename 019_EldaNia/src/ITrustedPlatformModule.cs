@@ -12,7 +12,7 @@ namespace EldaNia
     /// the client UI.
     /// These classes internally call the managed wrapper classes.
     /// </summary>
-    [Guid("E38F8F1C-128A-4f61-9D0A-AC2AA0788B06")]
+    [Guid("2307D73E-8AE4-4bd1-BC41-CA8F7CAFD518")]
     public interface ITrustedPlatformModule
     {
         #region Constants

@@ -270,7 +270,7 @@ namespace ElviRio
             }
 
             // The COM object is released on every path, since neither catch rethrows.
-            if (tdm != null)
+            if (tdm != null && System.Runtime.InteropServices.Marshal.IsComObject(tdm))
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(tdm);
 
             return bHideTDMPlugin;

@@ -1894,12 +1894,12 @@ namespace ElviRio
 
             try
             {
-                PolicyManager polMgr = new PolicyManager();
-                PolicyCollection polcolAutoPasscode = polMgr.GetPolicyCollection("Installer", PolicyManager.PolicyType.All, PolicyManager.Scope.Default);
+                Wave.Configuration.PolicyManager polMgr = new Wave.Configuration.PolicyManager();
+                Wave.Configuration.PolicyCollection polcolAutoPasscode = polMgr.GetPolicyCollection("Installer", Wave.Configuration.PolicyManager.Scope.BOTH);
 
                 if (polcolAutoPasscode != null)
                 {
-                    Policy clientUIPolicy = polcolAutoPasscode["DisableClientUIForTPM"];
+                    Wave.Configuration.Policy clientUIPolicy = polcolAutoPasscode["DisableClientUIForTPM"];
                     if (clientUIPolicy != null)
                     {
                         if (Int32.Parse(clientUIPolicy.Value.ToString()) != 0)
