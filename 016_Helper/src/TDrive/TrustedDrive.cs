@@ -81,7 +81,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception);
             }
 
-            if (tdm != null) Marshal.ReleaseComObject(tdm);
+            if (tdm != null && Marshal.IsComObject(tdm)) Marshal.ReleaseComObject(tdm);
 
             returnedErrorCode = errorReport;
 
@@ -115,7 +115,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception);
             }
 
-            if (_trusteddrivemanager != null)
+            if (_trusteddrivemanager != null && Marshal.IsComObject(_trusteddrivemanager))
                 Marshal.ReleaseComObject(_trusteddrivemanager);
 
             returnedErrorCode = errorReport;
@@ -233,7 +233,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Common.LaunchSEDWizard(): Failure (Unhandled exception occurred): " + ex.Message + ex.StackTrace);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
 
             return !ret;
@@ -248,7 +248,7 @@ namespace TDrive
             bool Compliant = false;
             try
             {
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
                 trusteddrivemanager = new TrustedDriveManagerClass();
 
@@ -281,7 +281,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled exception occurred while checking password complexity): " + ex.Message + ex.StackTrace);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
 
             return Compliant;
@@ -322,7 +322,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled exception occurred): " + ex.Message + ex.StackTrace);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
 
             return Exists;
@@ -362,7 +362,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled exception occurred): " + ex.Message + ex.StackTrace);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
 
             return Admin;
@@ -407,7 +407,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception, "ChangeAdmin");
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
 
             return ret;
@@ -426,12 +426,11 @@ namespace TDrive
                 ITrustedDrive _TrustedDrive = trusteddrivemanager.TrustedDriveCollection[DriveDeviceId];
                 IDriveUserCredential newcredential = Helper.DriveHelper.CreateUserCredential(DriveDomainName, DriveUserName, newDriveAdminPwd);
                 _TrustedDrive.SetLastBackupTime(newcredential);
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
 
                 Trace.Write("TrustedDrive.RecordBackupTime() : Success");
                 ElviRio.WLogger.TDMLogInfo("Success");
-                Marshal.ReleaseComObject(trusteddrivemanager);
 
                 isasuccess = true;
             }
@@ -496,7 +495,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(trusteddrivemanager);
 
             return validate;
@@ -521,7 +520,7 @@ namespace TDrive
 
                     bIsCurrentDrive = false;
                 }
-                if (tdm != null)
+                if (tdm != null && Marshal.IsComObject(tdm))
                     Marshal.ReleaseComObject(tdm);
 
             }
@@ -567,7 +566,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception, "ChangePassword");
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
 
             return changed;
@@ -629,7 +628,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled Exception occurred while observing drive users): " + ex.Message + ex.StackTrace);
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
         }
 
@@ -684,7 +683,7 @@ namespace TDrive
                         DriveInfo.driveUserDomainList.Add(currentUser.DomainName);
                     }
                 }
-                if (tdm != null)
+                if (tdm != null && Marshal.IsComObject(tdm))
                     Marshal.ReleaseComObject(tdm);
             }
             catch (Exception) { }
@@ -734,7 +733,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled Exception occurred while observing drive users): " + ex.Message + ex.StackTrace);
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
 
             Trace.Write("TrustedDrive.IsSEDUserPresent() : ret:" + ret + "DriveUserList" + DriveUserList);
@@ -776,7 +775,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled Exception occurred while observing drive users): " + ex.Message + ex.StackTrace);
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
 
             Trace.Write("TrustedDrive.AddUser() : ret:" + ret);
@@ -831,7 +830,7 @@ namespace TDrive
 
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
 
             return ret;
@@ -872,7 +871,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception, "RemoveUser");
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
             return removedSuccess;
         }
@@ -915,7 +914,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception);
             }
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
             return ret;
         }
@@ -940,7 +939,7 @@ namespace TDrive
                 _TrustedDrive.Uninitialize(cred);
                 ret = true;
 
-                if (tdm != null)
+                if (tdm != null && Marshal.IsComObject(tdm))
                     Marshal.ReleaseComObject(tdm);
 
             }
@@ -1012,7 +1011,7 @@ namespace TDrive
 
             if (!initSuccess)
             {
-                if (tdm != null)
+                if (tdm != null && Marshal.IsComObject(tdm))
                     Marshal.ReleaseComObject(tdm);
                 return ret;
             }
@@ -1039,7 +1038,7 @@ namespace TDrive
 
             if (!errorReport.IsEmpty())
             {
-                if (tdm != null)
+                if (tdm != null && Marshal.IsComObject(tdm))
                     Marshal.ReleaseComObject(tdm);
                 return ret;
             }
@@ -1094,7 +1093,7 @@ namespace TDrive
 
                     if (!errorReport.IsEmpty())
                     {
-                        if (tdm != null)
+                        if (tdm != null && Marshal.IsComObject(tdm))
                             Marshal.ReleaseComObject(tdm);
                         return ret;
                     }
@@ -1116,14 +1115,14 @@ namespace TDrive
             {
                 if (!MakeBackup(backupPath, DriveAdminName, DriveDomainName, DrivePassword, out errorReport))
                 {
-                    if (tdm != null)
+                    if (tdm != null && Marshal.IsComObject(tdm))
                         Marshal.ReleaseComObject(tdm);
                     return ret;
                 }
 
                 if (!RecordBackupTime(DriveDomainName, DriveAdminName, DrivePassword, DriveDeviceId, out errorReport))
                 {
-                    if (tdm != null)
+                    if (tdm != null && Marshal.IsComObject(tdm))
                         Marshal.ReleaseComObject(tdm);
                     return ret;
                 }
@@ -1131,7 +1130,7 @@ namespace TDrive
 
             ret = true;
 
-            if (tdm != null)
+            if (tdm != null && Marshal.IsComObject(tdm))
                 Marshal.ReleaseComObject(tdm);
 
             return ret;
@@ -1229,7 +1228,7 @@ namespace TDrive
                 ElviRio.WLogger.TDMLogError("Failure (Unhandled Exception occurred): " + ex.Message + ex.StackTrace);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
 
             Trace.Write("TrustedDrive.FindDrive() : Devid " + deviceid + " serial " + SerialNumber + "found " + ret);
@@ -1252,7 +1251,7 @@ namespace TDrive
                 IDriveUserCredential ucred = Helper.DriveHelper.CreateUserCredential(domainname, username, ExistingPassword);
                 IAuthenticationFactorCollection authcol = Helper.DriveHelper.CreatePasswordAuthenticationFactor(NewPassword);
                 trusteddrive.ChangeCredentials(ucred, authcol);
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
             }
             catch (Exception ex)
@@ -1322,7 +1321,7 @@ namespace TDrive
                 errorReport.GenerateSEDError(Helper.SEDErrorCause.Exception);
             }
 
-            if (trusteddrivemanager != null)
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                 Marshal.ReleaseComObject(trusteddrivemanager);
             return ret;
         }
@@ -1368,7 +1367,7 @@ namespace TDrive
 
                 trusteddrive.EnableSecurity(cred);
 
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
             }
             catch (Exception)
@@ -1390,7 +1389,7 @@ namespace TDrive
 
                 trusteddrive.DisableSecurity(cred);
 
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
 
             }
@@ -1412,7 +1411,7 @@ namespace TDrive
 
                 trusteddrive.SetProperty(cred, "WPSEnabled", state);
 
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
             }
             catch (Exception)
@@ -1434,7 +1433,7 @@ namespace TDrive
 
                 trusteddrive.SetProperty(cred, "CacheLastUser", state);
 
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
             }
             catch (Exception)
@@ -1455,7 +1454,7 @@ namespace TDrive
                 IDriveUserCredential cred = Helper.DriveHelper.CreateUserCredential(winDomain, winUserName, driveAdminPwd);
 
                 trusteddrive.SetProperty(cred, "PrebootTabbing", state);
-                if (trusteddrivemanager != null)
+                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
                     Marshal.ReleaseComObject(trusteddrivemanager);
 
                 Trace.Write("TrustedDrive.SetIsUserTabbing() : done");
@@ -1874,7 +1873,7 @@ namespace TDrive
                     IDriveUserInfo currentDriveUser = driveUsers[i];
                     try
                     {
-                        if (userFound != null)
+                        if (userFound != null && Marshal.IsComObject(userFound))
                             Marshal.ReleaseComObject(userFound);
 
                         userFound = (IDriveUserInfo2)(currentDriveUser);
