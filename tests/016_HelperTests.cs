@@ -7,6 +7,7 @@ using Helper;
 using Microsoft.Win32;
 using TDrive;
 using Xunit;
+using DriveInfo = Helper.DriveInfo;
 
 namespace Security.Tests
 {
