@@ -1,5 +1,5 @@
 using System;
-using System.Net.NetworkInformation;
+using System.Management;
 using System.Runtime.InteropServices;
 
 namespace ElviRio
@@ -22,8 +22,17 @@ namespace ElviRio
         /// <summary>True when the machine belongs to a domain; DomainName is that domain, else empty.</summary>
         public static bool IsMachinePartOfDomain(out string DomainName)
         {
-            DomainName = IPGlobalProperties.GetIPGlobalProperties().DomainName ?? "";
-            return DomainName.Length > 0;
+            DomainName = "";
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
+            foreach (ManagementObject computer in searcher.Get())
+            {
+                if ((bool)computer["PartOfDomain"])
+                {
+                    DomainName = (string)computer["Domain"];
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>
