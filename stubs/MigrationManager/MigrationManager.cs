@@ -243,7 +243,6 @@ namespace MigrationManager
                 {
                     throw new COMException("Wrong TPM owner password", E_INVALID_PASSWORD);
                 }
-                return 0;
             });
         }
 
