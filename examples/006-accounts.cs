@@ -116,9 +116,19 @@ namespace Examples
             return 0;
         }
 
-        /// <summary>KtmClientCertificate — the client's SSL certificate from the user's store (Client.CertThumb, else Client.CertIssuer).</summary>
+        /// <summary>
+        /// KtmClientCertificate [ISSUER] — the client's SSL certificate from the user's store
+        /// (Client.CertThumb, else Client.CertIssuer, of the machine config that the installer lays
+        /// down; with ISSUER this command lays it down naming that issuer).
+        /// </summary>
         public static int KtmClientCertificate(string[] args)
         {
+            if (args.Length > 0)
+            {
+                string config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Wave Systems Corp", "Config", "Examples.exe.config");
+                Directory.CreateDirectory(Path.GetDirectoryName(config));
+                File.WriteAllText(config, "<configuration><appSettings><add key=\"Client.CertIssuer\" value=\"" + System.Security.SecurityElement.Escape(args[0]) + "\" /></appSettings></configuration>");
+            }
             try
             {
                 X509Certificate2 c = (X509Certificate2)SettingsManager.GetSSLCertificate();
