@@ -405,7 +405,8 @@ namespace Examples
         /// <summary>027 WLogger: ElviRioLog COMPONENT(DSM|AM|TDM|PBM) LEVEL(Error|Warning|Info|Enter|Exit|Junk) MESSAGE; prints the log file.</summary>
         public static int ElviRioLog(string[] args)
         {
-            typeof(WLogger).GetMethod(args[0] + "Log" + args[1]).Invoke(null, new object[] { args[2], new object[0] });
+            var log = (Action<string, object[]>)Delegate.CreateDelegate(typeof(Action<string, object[]>), typeof(WLogger).GetMethod(args[0] + "Log" + args[1]));
+            log(args[2], new object[0]);
             string file = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NordaRel"),
                 args[0] == "DSM" ? "DSM_trace.log" : "DSM_" + args[0] + ".log");
             Console.Write(File.Exists(file) ? file + ":\n" + File.ReadAllText(file) : file + ": (none)\n");
