@@ -259,7 +259,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void TpmKeysAreArchivedWithTheOwnerPassword()
+        public void TpmKeysAreArchivedAndRestoredWithTheirPasswords()
         {
             string home = Home();
             ITrustedPlatformModule t = new ComTrustedPlatformModule();
@@ -267,10 +267,17 @@ namespace Security.Tests
             Assert.True(TrustedPlatformModule.Instance.VerifyArchivePassword("owner"));
             Assert.False(TrustedPlatformModule.Instance.VerifyArchivePassword("other"));
             Assert.False(t.ArchiveTPM("owner", home, "archive"));
-            SecurityStubs.KeyStore.CreateKey("11111111-2222-3333-4444-555555555555", "00000000-0000-0000-0000-000000000001", "k", true, 0x14, 2, null, 0);
+            const string srk = "00000000-0000-0000-0000-000000000001", key = "11111111-2222-3333-4444-555555555555";
+            KeyStore.CreateKey(srk, null, "SRK", false, 0x11, 2, null, 0);
+            KeyStore.CreateKey(key, srk, "k", true, 0x14, 2, null, 0);
             Assert.True(t.TPMMigratableKeyExists());
             Assert.True(t.ArchiveTPM("owner", home, "archive"));
-            Assert.True(File.Exists(Path.Combine(home, Environment.UserName + "_keyarchive.xml")));
+            KeyStore store = KeyStore.Load();
+            store.Keys.RemoveAll(k => k.Uuid == key);
+            store.Save();
+            Assert.False(t.RestoreTPM("owner", home, "wrong"));
+            Assert.True(t.RestoreTPM("owner", home, "archive"));
+            Assert.True(t.TPMMigratableKeyExists());
         }
 
         [Fact]
