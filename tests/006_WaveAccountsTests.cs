@@ -13,7 +13,7 @@ namespace Security.Tests
 {
     /// <summary>
     /// 006's accounts file, settings and remote accounts. Each test has its own stand-in state and
-    /// user folders (accounts file, settings file, X509 store); remote accounts talk to the archive
+    /// local application data (accounts file, settings file); remote accounts talk to the archive
     /// server stand-in on 127.0.0.1.
     /// </summary>
     public class WaveAccountsTests : IDisposable
@@ -22,16 +22,21 @@ namespace Security.Tests
         readonly string home = TestSupport.FreshStubsHome();
         readonly ArchiveServer.Server server = ArchiveServer.Server.Start("127.0.0.1:0");
 
+        readonly string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
         public WaveAccountsTests()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+            // DPAPI keeps its keys in the user's Mono key pair folder, which Mono looks up once a
+            // process: it must still be there when another test has removed it
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "keypairs"));
             new TrustedPlatformManager.CPlatformManagerExClass().TakeTpmOwnershipEx("owner");
         }
 
         public void Dispose()
         {
             server.Stop();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         }
 
         X509Certificate ServerCertificate()
@@ -133,6 +138,9 @@ namespace Security.Tests
             string config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Wave Systems Corp", "Config", Path.GetFileName(Application.ExecutablePath) + ".config");
             Directory.CreateDirectory(Path.GetDirectoryName(config));
             File.WriteAllText(config, "<configuration><appSettings><add key=\"Client.CertIssuer\" value=\"Key Archive Server\" /></appSettings></configuration>");
+            // the machine settings are cache once a process; this test's file is cache afresh and forgotten after
+            System.Reflection.FieldInfo cache = typeof(Wave.Configuration.AppSettingsManager).GetField("asm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            cache.SetValue(null, null);
             try
             {
                 Assert.Equal(certificate.Thumbprint, new X509Certificate2(SettingsManager.GetSSLCertificate()).Thumbprint);
@@ -142,6 +150,10 @@ namespace Security.Tests
             finally
             {
                 File.Delete(config);
+                cache.SetValue(null, null);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(certificate);
+                store.Close();
             }
         }
 
