@@ -189,5 +189,32 @@ namespace Examples
         {
             return Engine(args[0], a => "needed " + a.IsNeeded() + ", empty " + a.IsEmpty() + ", locked " + a.IsLocked());
         }
+        /// <summary>KtmAccounts [FILE] — adds a local account for the archive FILE to the saved accounts, then loads and lists them.</summary>
+        public static int KtmAccounts(string[] args)
+        {
+            if (args.Length > 0)
+            {
+                AccountCollection accounts = AccountCollectionCreator.Create();
+                accounts.Add(new LocalAccount(new Uri(Path.GetFullPath(args[0]))));
+                accounts.Serialize();
+            }
+            foreach (Account a in AccountCollectionCreator.Create1())
+                Console.WriteLine(a.Type + " " + a.Name + " " + a.Location);
+            return 0;
+        }
+
+        /// <summary>KtmSettings [SETTING VALUE] — sets a user setting (e.g. APP_AUTOBACKUP False), then lists the configurable settings.</summary>
+        public static int KtmSettings(string[] args)
+        {
+            if (args.Length > 1)
+                SettingsManager.SetValue((SettingsManager.TypeCode)Enum.Parse(typeof(SettingsManager.TypeCode), args[0]), args[1]);
+            foreach (System.Collections.DictionaryEntry e in new SettingsManager().GetConfigurableSettings())
+            {
+                Setting setting = (Setting)e.Value;
+                Console.WriteLine(e.Key + " (" + setting + "): " + setting.setting + (setting.IsOverridden ? " (policy)" : ""));
+            }
+            Console.WriteLine("server type: " + SettingsManager.GetServerType());
+            return 0;
+        }
     }
 }
