@@ -110,9 +110,8 @@ namespace Wave.SecurityCenter
             if (m_AssemblyPath == null)
             {
                 m_AssemblyPath = Assembly.GetExecutingAssembly().Location;
-                // This strips the file name at the last backslash, so C:\App\esc.exe becomes
-                // C:\App.
-                m_AssemblyPath = m_AssemblyPath.Remove(m_AssemblyPath.LastIndexOf(@"\"));
+                // This strips the file name, so C:\App\esc.exe becomes C:\App.
+                m_AssemblyPath = Path.GetDirectoryName(m_AssemblyPath);
             }
             if (this.LocRM == null) { this.LocRM = new ResourceManager("Wave.SecurityCenter.Resource1", this.GetType().Assembly); }
             EmbassySecurityCenter._PrintExit("EmbassySecurityCenter", "x");
@@ -124,7 +123,7 @@ namespace Wave.SecurityCenter
 			if ( m_AssemblyPath == null )
 			{
 				m_AssemblyPath = Assembly.GetExecutingAssembly().Location;
-				m_AssemblyPath = m_AssemblyPath.Remove(m_AssemblyPath.LastIndexOf(@"\"));
+				m_AssemblyPath = Path.GetDirectoryName(m_AssemblyPath);
 			}
 			if ( this.LocRM == null ) { this.LocRM = new ResourceManager("Wave.SecurityCenter.Resource1", this.GetType().Assembly); }
 			if ( pluginid != null )
@@ -580,7 +579,7 @@ namespace Wave.SecurityCenter
                 if (m_AssemblyPath == null)
                 {
                     m_AssemblyPath = myAssem.Location;
-                    m_AssemblyPath = m_AssemblyPath.Remove(m_AssemblyPath.LastIndexOf(@"\"));
+                    m_AssemblyPath = Path.GetDirectoryName(m_AssemblyPath);
                 }
 
                 Control.CheckForIllegalCrossThreadCalls = false;  // Disabled to prevent exceptions being thrown and error message being displayed 
@@ -602,7 +601,6 @@ namespace Wave.SecurityCenter
                 }
                 EmbassySecurityCenter._Print("Main", "After Calling EmbassySecurityCenter");
                 SplashScreen.FormOwner = (Form) esc;
-                SplashScreen.SplashForm.Owner = (Form)esc;
                 Thread.Sleep(500);
                 esc.BringToFront();
                 // This blocks until the main form closes. Extracted plugins are removed only on
@@ -717,7 +715,7 @@ namespace Wave.SecurityCenter
                     // next line builds <input folder>\Tpm.scp.cab, which is the same file name
                     // FindPlugins listed.
                     string pluginPath = defaultPluginPage.Url.Substring(0, defaultPluginPage.Url.IndexOf(".scp") + 4);
-                    appstartcab = this.ESC_PLUGIN_INPUT_FOLDER + pluginPath.Substring(pluginPath.LastIndexOf(@"\")) + ".cab";
+                    appstartcab = Path.Combine(this.ESC_PLUGIN_INPUT_FOLDER, Path.GetFileName(pluginPath) + ".cab");
                     m_objECCDlls.AuthSupportUnZipPlugin(appstartcab, ESC_PLUGIN_OUTPUT_FOLDER);
                     defaultPluginPage.IsUnzipped = true; //Plugin is already unzipped
 
@@ -922,7 +920,7 @@ namespace Wave.SecurityCenter
 			{
 				if ( iplatMgr != null )
 				{
-					Marshal.ReleaseComObject(iplatMgr);
+					if (Marshal.IsComObject(iplatMgr)) Marshal.ReleaseComObject(iplatMgr);
 				}
 			}
             _PrintExit("IsTpmOwned", "x");

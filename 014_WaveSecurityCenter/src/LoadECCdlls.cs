@@ -45,10 +45,7 @@ namespace Wave.SecurityCenter
                 // example, a Location of "C:\P\ESC\App.exe" trims to "C:\P", which gives
                 // "C:\P\Embassy Client Core\AuthSptBridge.dll".
                 String EntryroPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                int nEscLoction = EntryroPath.LastIndexOf('\\');
-                nEscLoction = EntryroPath.Substring(0, nEscLoction).LastIndexOf('\\');
-
-                string strEscAssemblyPath = String.Format("{0}\\Embassy Client Core\\AuthSptBridge.dll", EntryroPath.Substring(0, nEscLoction));
+                string strEscAssemblyPath = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(EntryroPath)), "Embassy Client Core", "AuthSptBridge.dll");
 
                 // If the bridge file is absent, both delegates stay null and every wrapper returns
                 // 0 without calling native code.

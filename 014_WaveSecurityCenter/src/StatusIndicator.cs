@@ -386,7 +386,7 @@ namespace Wave.SecurityCenter
 			{
 				// Released at once rather than left to the finalizer.
 				if (cpm_handle != null)
-					Marshal.ReleaseComObject(cpm_handle);
+					if (Marshal.IsComObject(cpm_handle)) Marshal.ReleaseComObject(cpm_handle);
 			}
 
 			_PrintExit("GetTpmStatus".ToString(), "x".ToString());
@@ -545,7 +545,7 @@ namespace Wave.SecurityCenter
 			finally
 			{
 				if (tpm_util != null) 
-					Marshal.ReleaseComObject(tpm_util); 
+					if (Marshal.IsComObject(tpm_util)) Marshal.ReleaseComObject(tpm_util); 
 				_PrintExit("GetLockedState".ToString(), "x".ToString());
 			}
 		}

@@ -4,6 +4,7 @@ using Wave.UserInterface.Controls;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
+using System.IO;
 
 namespace Wave.SecurityCenter
 {
@@ -52,10 +53,8 @@ namespace Wave.SecurityCenter
                         // This keeps the Url up to and including ".scp" (four characters). For
                         // example, "C:\out\Foo.scp\page.htm" becomes "C:\out\Foo.scp".
                         String strInternalPath = objBrowserTabPage.Url.Substring(0, objBrowserTabPage.Url.IndexOf(".scp") + 4);                       
-                        // LastIndexOf keeps the leading backslash, so "C:\out\Foo.scp" gives
-                        // m_inputLocation + "\Foo.scp.cab". m_inputLocation should therefore not
-                        // end in a backslash.
-                        String strExernalPath = m_inputLocation + strInternalPath.Substring(strInternalPath.LastIndexOf("\\")) + ".cab";
+                        // "C:\out\Foo.scp" gives m_inputLocation + "\Foo.scp.cab".
+                        String strExernalPath = Path.Combine(m_inputLocation, Path.GetFileName(strInternalPath) + ".cab");
                         m_objECCDlls.AuthSupportUnZipPlugin(strExernalPath, m_outputLocation);
                         // The page is marked only after the unzip call returns. A later call to
                         // ExtractFiles then skips it.

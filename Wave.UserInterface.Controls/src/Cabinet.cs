@@ -15,7 +15,8 @@ namespace Wave.Utilities.IO
 		{
 			if (!File.Exists(cabPath))
 				return null;
-			ProcessStartInfo psi = new ProcessStartInfo("cabextract", "-q -p -F \"" + member + "\" \"" + cabPath + "\"");
+			// A Windows path (backslashes) is handed to the program with this system's separators.
+			ProcessStartInfo psi = new ProcessStartInfo("cabextract", "-q -p -F \"" + member + "\" \"" + cabPath.Replace('\\', Path.DirectorySeparatorChar) + "\"");
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 			psi.RedirectStandardError = true;

@@ -1,5 +1,6 @@
 /* Stand-in for the kernel32 functions that the parts P/Invoke (Windows only): built into libsecuritystubs.so. */
 #define _GNU_SOURCE
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
@@ -9,6 +10,12 @@
 
 uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
+
+/* Modules: LoadLibrary/GetProcAddress/FreeLibrary over dlopen/dlsym/dlclose (a module here is
+   a shared library, e.g. the AuthSptBridge.dll stand-in). */
+void *LoadLibrary(const char *path) { return path ? dlopen(path, RTLD_NOW | RTLD_LOCAL) : NULL; }
+void *GetProcAddress(void *module, const char *name) { return module && name ? dlsym(module, name) : NULL; }
+int FreeLibrary(void *module) { return module && dlclose(module) == 0; }
 
 /* OSVERSIONINFO: the caller sets dwOSVersionInfoSize (the service-pack text that follows the
    five numbers is 128 chars, ANSI or UTF-16); the record describes this kernel's version. */
