@@ -42,7 +42,7 @@ namespace Wave.ESC.TakeTPMOwnership
             try
             {
                 Trace.WriteLine("Wave.ESC.TPMTakeOwnershipApp - Enter");
-                bool bIsLocalAdmin = Policy.Instance.IsAdministrator(true);
+                bool bIsLocalAdmin = ElviRio.Policy.Instance.IsAdministrator(true);
                 bool bIsTPMEnabled = TrustedPlatformModule.Instance.IsTpmEnabled;
                 bool bIsTPMActivated = TrustedPlatformModule.Instance.IsTpmActivated;
                 bool bIsTPMOwnedEx = TrustedPlatformModule.Instance.IsTpmOwnedEx;
