@@ -100,7 +100,7 @@ namespace Security.Tests
             Assert.Equal(-13, ComError(() => new SimpleArchiverEx().ArchiveTPM(dir, "owner", "", "", false)));
             TpmState.Update(s => s.LockedOut = true);
             Assert.Equal(unchecked((int)0x80280803), ComError(() => new SimpleArchiverEx().RestoreTPM(dir, "owner", "", "arch", false)));
-            TpmState.Update(s => { s.Clear(); return 0; });
+            TpmState.Update(s => s.Clear());
             Assert.Equal(-9, ComError(() => new SimpleArchiverEx().ArchiveTPM(dir, "owner", "", "arch", false)));
         }
 
