@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using KeyTransferManager;
@@ -42,8 +41,8 @@ namespace Examples
             return 0;
         }
 
-        /// <summary>KtmAccounts — loads the accounts file (moving an old one from the roaming folder) and lists it.</summary>
-        public static int KtmAccounts(string[] args)
+        /// <summary>KtmAccountList — loads the accounts file (moving an old one from the roaming folder) and lists it.</summary>
+        public static int KtmAccountList(string[] args)
         {
             AccountCollection accounts = AccountCollectionCreator.Create1();
             Console.WriteLine(accounts.Count + " accounts");
@@ -86,19 +85,6 @@ namespace Examples
                 Console.WriteLine(e.GetType().Name + ": " + e.Message);
                 return 1;
             }
-        }
-
-        /// <summary>KtmSettings — the settings the GUI lets the user configure, and the server type.</summary>
-        public static int KtmSettings(string[] args)
-        {
-            Console.WriteLine("server type: " + SettingsManager.GetServerType());
-            foreach (DictionaryEntry e in new SettingsManager().GetConfigurableSettings())
-            {
-                Setting s = (Setting)e.Value;
-                BooleanSetting b = s as BooleanSetting;
-                Console.WriteLine(e.Key + " '" + s + "' = " + (b != null ? b.setting : s.setting) + (s.IsOverridden ? " (fixed by policy)" : ""));
-            }
-            return 0;
         }
 
         /// <summary>KtmSetting CODE [VALUE] — one setting (value, default, mutable, user setting); with VALUE writes it (yes/no through its BooleanSetting).</summary>
