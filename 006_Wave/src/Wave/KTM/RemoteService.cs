@@ -37,11 +37,6 @@ namespace Wave.KTM
 			this.address = address.AbsoluteUri.EndsWith("/") ? address : new Uri(address.AbsoluteUri + "/");
 		}
 
-		public Uri Address
-		{
-			get { return address; }
-		}
-
 		private int Call(string method, string path, string body, NameValueCollection form, out string reply)
 		{
 			reply = null;
