@@ -63,6 +63,7 @@ namespace Security.Tests
             Timer timer = new Timer { Interval = 400 };
             timer.Tick += delegate
             {
+                if (Application.OpenForms.Count > 1) return; // a dialog of the start is still open
                 timer.Stop();
                 try { check(esc, Field<BrowserTabControl>(esc, "browser")); }
                 catch (Exception e) { failure = e; }
@@ -279,6 +280,45 @@ namespace Security.Tests
                 });
             }
             finally { SingleApplication.Exit(); }
+        }
+        [Fact]
+        public void OwnershipIsTakenFromTheOsAtStart()
+        {
+            StandardPlugins();
+            TpmState.Update(s => { s.TakeOwnership(TpmState.AuthOf("os-generated")); s.OwnedByOs = true; });
+            string title = null;
+            Timer answer = new Timer { Interval = 100 };
+            answer.Tick += delegate
+            {
+                foreach (TPMPasswordDialog dialog in Application.OpenForms.OfType<TPMPasswordDialog>().ToList())
+                {
+                    title = dialog.Text;
+                    foreach (TextBox box in dialog.Controls.OfType<TextBox>()) box.Text = "Owner-Pass1";
+                    ((Button)dialog.AcceptButton).PerformClick();
+                }
+            };
+            answer.Start();
+            Show(new EmbassySecurityCenter(), (f, browser) => Assert.Equal("Security Chip: Enabled Owned", StatusText(f)));
+            answer.Dispose();
+
+            Assert.Equal("EMBASSY Security Center", title);
+            TpmState tpm = TpmState.Load();
+            Assert.False(tpm.OwnedByOs);
+            Assert.Equal(TpmState.AuthOf("Owner-Pass1"), tpm.OwnerAuth);
+        }
+
+        [Fact]
+        public void AgreementAcceptanceIsKeptPerUser()
+        {
+            Type settings = typeof(EmbassySecurityCenter).Assembly.GetType("Wave.SecurityCenter.SettingsManager");
+            object accepted = Enum.ToObject(settings.GetNestedType("TYPECODE"), 0);
+            MethodInfo get = settings.GetMethod("GetValue"), set = settings.GetMethod("SetValue");
+
+            Assert.Equal(false, get.Invoke(Activator.CreateInstance(settings, true), new[] { accepted }));
+            set.Invoke(Activator.CreateInstance(settings, true), new object[] { accepted, true, TypeCode.Boolean });
+
+            Assert.Equal(true, get.Invoke(Activator.CreateInstance(settings, true), new[] { accepted }));
+            Assert.True(File.Exists(Path.Combine(home, "config", "Northwind Labs", "Embassy Security Center", "EmbassySecurityCenter.exe.config")));
         }
     }
 }
