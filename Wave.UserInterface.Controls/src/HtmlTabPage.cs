@@ -80,7 +80,7 @@ namespace Wave.UserInterface.Controls
 				{
 					string text = Regex.Replace(WebUtility.HtmlDecode(m.Value), @"\s+", " ").Trim();
 					if (text.Length > 0)
-						added = Text(text, heading);
+						added = Words(text, heading);
 				}
 				else if (m.Groups["block"].Success)
 				{
@@ -97,7 +97,7 @@ namespace Wave.UserInterface.Controls
 			}
 		}
 
-		private Control Text(string text, bool heading)
+		private Control Words(string text, bool heading)
 		{
 			Label label = new Label();
 			label.AutoSize = true;
