@@ -27,9 +27,9 @@ namespace Security.Tests
         public WaveAccountsTests()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-            // DPAPI keeps its keys in the user's Mono key pair folder, which Mono looks up once a
-            // process: it must still be there when another test has removed it
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "keypairs"));
+            // DPAPI keeps its key in the user's Mono key pair folder, which Mono finds once a process
+            // and keeps using after another test has removed it: make it find (or make) it again
+            Type.GetType("Mono.Security.Cryptography.KeyPairPersistence").GetField("_userPathExists", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             new TrustedPlatformManager.CPlatformManagerExClass().TakeTpmOwnershipEx("owner");
         }
 
@@ -138,8 +138,9 @@ namespace Security.Tests
             string config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Wave Systems Corp", "Config", Path.GetFileName(Application.ExecutablePath) + ".config");
             Directory.CreateDirectory(Path.GetDirectoryName(config));
             File.WriteAllText(config, "<configuration><appSettings><add key=\"Client.CertIssuer\" value=\"Key Archive Server\" /></appSettings></configuration>");
-            // the machine settings are cache once a process; this test's file is cache afresh and forgotten after
+            // the machine settings are loaded once a process: this test's file is loaded afresh, the settings loaded before come back after
             System.Reflection.FieldInfo cache = typeof(Wave.Configuration.AppSettingsManager).GetField("asm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            object before = cache.GetValue(null);
             cache.SetValue(null, null);
             try
             {
@@ -150,7 +151,7 @@ namespace Security.Tests
             finally
             {
                 File.Delete(config);
-                cache.SetValue(null, null);
+                cache.SetValue(null, before);
                 store.Open(OpenFlags.ReadWrite);
                 store.Remove(certificate);
                 store.Close();
@@ -169,7 +170,7 @@ namespace Security.Tests
             new CryptoManagerLib.CryptoMgrClass().DeleteKey(Key);
             Assert.Null(KeyStore.Load().Find(Key));
 
-            new Archiver(account).Restore();
+            new Archiver(account).Synchronize();
             Assert.Equal("Mail signing key", KeyStore.Load().Find(Key).FriendlyName);
         }
 
