@@ -1,6 +1,6 @@
 // Stand-in for the TPM's key store behind the migration-manager COM server (the TSS persistent
 // storage): the trusted keys and the migration tickets, kept in $SECURITY_STUBS_HOME/tpmkeys.xml.
-// Each key is one line there (all attributes), which the CSP stand-in (stubs/native/advapi32_csp.c)
+// Each key is one line there (all attributes), which the CSP stand-in (stubs/native/advapi32.c)
 // reads to find a key container's keys.
 using System;
 using System.Collections.Generic;

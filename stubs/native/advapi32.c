@@ -251,9 +251,7 @@ static void attribute(const char *line, const char *name, char *value, size_t ma
 static FILE *open_store(void)
 {
     char path[1024];
-    const char *home = getenv("SECURITY_STUBS_HOME");
-    if (home && *home) snprintf(path, sizeof path, "%s/tpmkeys.xml", home);
-    else snprintf(path, sizeof path, "%s/.security-stubs/tpmkeys.xml", getenv("HOME") ? getenv("HOME") : ".");
+    stub_path(path, sizeof path, "tpmkeys.xml");
     return fopen(path, "r");
 }
 
