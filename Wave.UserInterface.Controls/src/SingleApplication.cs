@@ -10,8 +10,8 @@ using System.Windows.Forms;
 namespace Wave.UserInterface
 {
 	/// <summary>
-	/// One running instance of a program per user. The first instance holds a local socket named after
-	/// the user and the program (Mono has no named mutex shared between processes; an abstract
+	/// One running instance of a program per user and session (display). The first instance holds a
+	/// local socket named after the user, the display and the program (Mono has no named mutex shared between processes; an abstract
 	/// socket is released when the process ends); a later start hands over to it by sending the
 	/// title of the window to bring forward.
 	/// </summary>
@@ -26,7 +26,8 @@ namespace Wave.UserInterface
 			{
 				Assembly entry = Assembly.GetEntryAssembly();
 				string program = entry == null ? "program" : Path.GetFileNameWithoutExtension(entry.Location);
-				return new LocalEndPoint("Wave.SingleApplication." + Environment.UserName + "." + program);
+				return new LocalEndPoint("Wave.SingleApplication." + Environment.UserName + "." +
+					Environment.GetEnvironmentVariable("DISPLAY") + "." + program);
 			}
 		}
 
