@@ -96,7 +96,8 @@ namespace Security.Tests
 
             Assert.Empty(seen);
             Assert.Equal(TpmState.AuthOf("user-owner"), TpmState.Load().OwnerAuth);
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NordaRel", "DSM_trace.log");
+            // the log folder is fixed when the logger is first used
+            string log = ((ElviRio.ComponentLogger)typeof(ElviRio.WLogger).GetField("DSMLogger", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ElviRio.WLogger.Instance)).GetLogFile();
             Assert.Contains("bIsTPMOwnedEx returned = True - exiting application", File.ReadAllText(log));
         }
     }

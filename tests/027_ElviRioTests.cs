@@ -330,7 +330,8 @@ namespace Security.Tests
         {
             string marker = Guid.NewGuid().ToString();
             WLogger.DSMLogError("test " + marker);
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NordaRel", "DSM_trace.log");
+            // the log folder is fixed when the logger is first used
+            string log = ((ComponentLogger)typeof(WLogger).GetField("DSMLogger", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(WLogger.Instance)).GetLogFile();
             Assert.Contains("ERROR ElviRioTests::ErrorsAreAlwaysWrittenToTheLog | *** test " + marker, File.ReadAllText(log));
         }
     }
