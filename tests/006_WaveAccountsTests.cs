@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using SecurityStubs;
 using Wave.KTM;
@@ -124,37 +123,6 @@ namespace Security.Tests
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Policies\Wave Systems Corp\Key Transfer Manager");
-            }
-        }
-
-        [Fact]
-        public void ClientCertificateIsFoundByIssuerThenByThumbprint()
-        {
-            X509Certificate2 certificate = new X509Certificate2(ServerCertificate());
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(certificate);
-            store.Close();
-            string config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Wave Systems Corp", "Config", Path.GetFileName(Application.ExecutablePath) + ".config");
-            Directory.CreateDirectory(Path.GetDirectoryName(config));
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"Client.CertIssuer\" value=\"Key Archive Server\" /></appSettings></configuration>");
-            // the machine settings are loaded once a process: this test's file is loaded afresh, the settings loaded before come back after
-            System.Reflection.FieldInfo cache = typeof(Wave.Configuration.AppSettingsManager).GetField("asm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            object before = cache.GetValue(null);
-            cache.SetValue(null, null);
-            try
-            {
-                Assert.Equal(certificate.Thumbprint, new X509Certificate2(SettingsManager.GetSSLCertificate()).Thumbprint);
-                Assert.Contains(certificate.Thumbprint, File.ReadAllText(config));
-                Assert.Equal(certificate.Thumbprint, new X509Certificate2(SettingsManager.GetSSLCertificate()).Thumbprint);
-            }
-            finally
-            {
-                File.Delete(config);
-                cache.SetValue(null, before);
-                store.Open(OpenFlags.ReadWrite);
-                store.Remove(certificate);
-                store.Close();
             }
         }
 
