@@ -61,9 +61,11 @@ namespace Security.Tests
         {
             Exception failure = null;
             Timer timer = new Timer { Interval = 400 };
+            DateTime deadline = DateTime.Now.AddMinutes(1);
             timer.Tick += delegate
             {
-                if (Application.OpenForms.Count > 1) return; // a dialog of the start is still open
+                // a dialog of the start is still open (a minute at most)
+                if (Application.OpenForms.Cast<Form>().Any(f => f != esc && f.Visible) && DateTime.Now < deadline) return;
                 timer.Stop();
                 try { check(esc, Field<BrowserTabControl>(esc, "browser")); }
                 catch (Exception e) { failure = e; }
