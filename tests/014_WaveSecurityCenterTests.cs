@@ -19,12 +19,12 @@ namespace Security.Tests
     /// The main program: its start up to the licence gate, and the window behind the gate created
     /// directly, on plugin cabinets made here, the TPM stand-in and a fresh per-user folder.
     /// </summary>
-    public class EmbassySecurityCenterTests
+    public class EmbassySecurityCenterTests : IDisposable
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         const string TpmId = "EMBASSY Security Center", HomeId = "Home Pages Plugin";
 
-        readonly string home, folder;
+        readonly string home, folder, userFolders = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public EmbassySecurityCenterTests()
         {
@@ -34,6 +34,8 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
             typeof(EmbassySecurityCenter).GetField("m_AssemblyPath", Any).SetValue(null, folder);
         }
+
+        public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", userFolders);
 
         /// <summary>Packs a plugin cabinet plugins/NAME.cab with its description and page.</summary>
         void Plugin(string name, string id, string version, int order, string page = "<p>page of {0}</p>")
