@@ -12,7 +12,12 @@ echo "2.23.133.6.1.1 = ASN1:NULL" > "$work/tpm.ext"   # the TPM-certified extens
 
 # seed COMMON-NAME DAYS PROVIDER [EXTENSION-FILE]: no provider, no private key
 seed() {
-    openssl req -new -newkey rsa:2048 -nodes -keyout "$work/key" -out "$work/req" -subj "/CN=$1" 2>/dev/null
+    # Mono pads D, DP, DQ and InverseQ to full length, and its BoringSSL then refuses the key (no
+    # HasPrivateKey) where the padding makes a non-minimal INTEGER: draw keys until none does.
+    until openssl genrsa -out "$work/key" 2048 2>/dev/null && openssl rsa -in "$work/key" -traditional -outform der 2>/dev/null |
+        openssl asn1parse -inform der | awk '/INTEGER/ { sub(/.*l= */, ""); l = $1 + 0; if (l > 3 && l < 128 || l > 129 && l < 256) exit 1 }'
+    do :; done
+    openssl req -new -key "$work/key" -out "$work/req" -subj "/CN=$1" 2>/dev/null
     openssl x509 -req -in "$work/req" -signkey "$work/key" -days "$2" ${4:+-extfile "$4"} -out "$work/cert" 2>/dev/null
     openssl x509 -in "$work/cert" -outform der -out "$work/cert.cer"
     certmgr -add -c My "$work/cert.cer" >/dev/null
