@@ -73,6 +73,17 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ADllWithClassesWithoutGuidInstalls()
+        {
+            string path = Path.Combine(Environment.GetEnvironmentVariable("SECURITY_STUBS_HOME"), "022.xml");
+            File.WriteAllText(path, "<Catalog XMLVersion='1.0' Type='COM+'><Application Name='LoginPolicy'><Properties>" +
+                "<Property Name='Name' Value='LoginPolicy' /></Properties>" +
+                "<Roles /><DLLs><DLL Name='LoginPolicySupport.dll' /></DLLs><Components /></Application></Catalog>");
+
+            Assert.True(ComPlusSetupUtil.InstallFromXmlFile(path, "", Dir));
+        }
+
+        [Fact]
         public void RemovesAnApplication()
         {
             ComPlusSetupUtil.InstallFromXmlFile(CatalogXml, "", Dir);

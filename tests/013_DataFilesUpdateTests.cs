@@ -12,9 +12,13 @@ namespace Security.Tests
         /// Runs the program on its shipped list with two local users whose profiles sit side by side
         /// (as C:\Users\NAME), the current user's among them; returns the profiles folder.
         /// </summary>
-        static string Run(params string[] currentUserFiles)
+        static string Run(params string[] currentUserFiles) => RunOn(null, currentUserFiles);
+
+        static string RunOn(string windowsVersion, params string[] currentUserFiles)
         {
             string stubs = ProgramRun.NewStubsHome();
+            if (windowsVersion != null)
+                File.WriteAllText(Path.Combine(stubs, "winver.txt"), windowsVersion);
             string user = Environment.UserName;
             File.WriteAllText(Path.Combine(stubs, "passwd"), user + ":x:1000:1000::/:/bin/sh\nother:x:1001:1001::/:/bin/sh\n");
             string profiles = Path.Combine(stubs, "Users");
@@ -41,6 +45,15 @@ namespace Security.Tests
             Assert.True(Copied(profiles, Environment.UserName, "Passwords.xml"));
             string log = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam Labs", "DataFilesUpdate.txt"));
             Assert.Contains("OK! Passwords.xml copied to the target directory.", log);
+        }
+
+        [Fact]
+        public void OnVistaOnlyTheVistaEntriesRun()
+        {
+            string profiles = RunOn("6.0.6002", "Passwords.xml", "a.dat");
+            Assert.True(Copied(profiles, Environment.UserName, "Passwords.xml"));
+            Assert.False(Copied(profiles, Environment.UserName, "a.dat"));
+            Assert.False(Copied(profiles, "other", "o.dat"));
         }
 
         [Fact]

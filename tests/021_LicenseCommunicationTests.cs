@@ -56,7 +56,7 @@ namespace Security.Tests
 
             Assert.Equal(ErrorCode.SUCCESS, code);
             Assert.Equal("INCREMENT test 1.0", text);
-            Assert.StartsWith("<?xml", request);
+            Assert.StartsWith("?<?xml", request); // the UTF-8 byte-order mark, after the ASCII encoder
             Assert.Contains("<id xsi:type=\"xsd:string\">ENT-7</id>", request);
             Assert.Contains(">HOST-7</nodelock>", request);
         }

@@ -71,7 +71,7 @@ namespace Security.Tests
                 var rows = form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>()
                     .Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray())
                     .Where(r => seed.Thumbprints.ContainsValue(r[8])).ToDictionary(r => r[1]);
-                Assert.Equal(new[] { "025 Software Key", "025 TPM Key", "025 Virtual Smart Card Key" }, rows.Keys.OrderBy(k => k));
+                Assert.Equal(new[] { "025 Software Key", "025 TPM Key", "025 Unnamed Key", "025 Virtual Smart Card Key" }, rows.Keys.OrderBy(k => k));
                 Assert.Equal(new[] { "Current User", "025 TPM Key", "", "Wave TPM Cryptographic Provider", "Yes", "No", "Yes" },
                     rows["025 TPM Key"].Take(7));
                 Assert.Equal(new[] { "Microsoft Base Smart Card Crypto Provider", "No", "Yes", "No" },
@@ -81,6 +81,13 @@ namespace Security.Tests
                 Assert.StartsWith("until ", rows["025 TPM Key"][7]);
                 Assert.Equal(seed.Thumbprints["025 TPM Key"], rows["025 TPM Key"][8]);
             }
+        }
+
+        [Fact]
+        public void AKeyWithNoProviderNamedIsInItsTypesDefaultProvider()
+        {
+            CertShow cert = Scan().Single(c => c.sha1Print == seed.Thumbprints["025 Unnamed Key"]);
+            Assert.Equal("Microsoft Enhanced Cryptographic Provider v1.0", cert.cspName);
         }
 
         [Fact]

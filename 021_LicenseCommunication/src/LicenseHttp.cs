@@ -122,7 +122,7 @@ namespace LicenseCommunication
                 requestStr = xml.GetUTF8Xml();
                 requestStr = requestStr.Replace("\r\n", "");
                 requestStr = requestStr.Replace('\0', ' ');
-                requestStr = requestStr.Trim().TrimStart('\uFEFF');
+                requestStr = requestStr.Trim();
 
 
             }

@@ -10,6 +10,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Linq;
 
 namespace COMAdmin
@@ -84,7 +86,7 @@ namespace COMAdmin
                 throw new COMException("No COM classes in " + dll);
             foreach (Type t in classes)
             {
-                string clsid = t.GUID.ToString("B").ToUpperInvariant();
+                string clsid = ComGuid(t);
                 if (Store.AllObjects(doc, "Components").Any(c => Store.Property(c, "CLSID") == clsid))
                     throw new COMException("Component already installed: " + clsid);
                 XElement comp = Store.NewObject(doc, "Components", appKey, "CLSID", clsid,
@@ -92,12 +94,23 @@ namespace COMAdmin
                 foreach (Type iface in t.GetInterfaces().Where(i => i.IsPublic && IsComVisible(i)))
                 {
                     XElement itf = Store.NewObject(doc, "InterfacesForComponent", (string)comp.Attribute("Key"),
-                        "IID", iface.GUID.ToString("B").ToUpperInvariant(), "Name", iface.Name);
+                        "IID", ComGuid(iface), "Name", iface.Name);
                     foreach (MethodInfo m in iface.GetMethods())
                         Store.NewObject(doc, "MethodsForInterface", (string)itf.Attribute("Key"), "Name", m.Name);
                 }
             }
             Store.Save(doc);
+        }
+
+        // Under Mono a type without [Guid] has an empty GUID; Windows derives a stable one from its
+        // names, and so does this from the assembly's and the type's.
+        static string ComGuid(Type t)
+        {
+            Guid g = t.GUID;
+            if (g == Guid.Empty)
+                using (MD5 md5 = MD5.Create())
+                    g = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(t.Assembly.GetName().Name + "," + t.FullName)));
+            return g.ToString("B").ToUpperInvariant();
         }
 
         static bool IsComVisible(Type t)

@@ -94,7 +94,10 @@ namespace LicenseServer
             }
             else
             {
-                try { reply = Refuse(Encoding.UTF8.GetString(body)); }
+                // A leading byte-order mark is skipped, as U+FEFF or as the '?' that 021's ASCII
+                // encoder makes of it.
+                string request = Encoding.UTF8.GetString(body).TrimStart('\uFEFF');
+                try { reply = Refuse(request.StartsWith("?<") ? request.Substring(1) : request); }
                 catch (XmlException e)
                 {
                     status = 500;

@@ -3,7 +3,8 @@
    is read through the runtime's libmono-btls-shared. Its key-provider data (CERT_KEY_PROV_INFO_PROP_ID)
    comes from the key pair file that Mono's certificate store keeps for it: the file under
    ~/.config/.mono/keypairs (current user) or /usr/share/.mono/keypairs (machine) whose RSA modulus is
-   the certificate's. That file names the container, the provider (when one was given) and its type. */
+   the certificate's. That file names the container, the provider type and, when one was given, the
+   provider; without one (certmgr -importKey names none) the key is in its type's default provider. */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <dlfcn.h>
@@ -147,13 +148,16 @@ int CertGetCertificateContextProperty(void *cert, uint32_t propId, void *data, u
             found = machine = find_key("/usr/share/.mono/keypairs", modulus, container, provider, &hasprov, &type, &keyspec);
     }
     if (!found) { errno = (int)CRYPT_E_NOT_FOUND; return 0; }
-    need = sizeof *info + 2 * (utf16(NULL, container) + (hasprov ? utf16(NULL, provider) : 0));
+    /* the default RSA provider of the key's type: PROV_RSA_AES (24), else PROV_RSA_FULL (Mono's 1) */
+    if (!hasprov) strcpy(provider, type == 24 ? "Microsoft Enhanced RSA and AES Cryptographic Provider"
+                                              : "Microsoft Enhanced Cryptographic Provider v1.0");
+    need = sizeof *info + 2 * (utf16(NULL, container) + utf16(NULL, provider));
     if (!data) { *size = need; return 1; }
     if (*size < need) { *size = need; errno = ERROR_MORE_DATA; return 0; }
     memset(info, 0, sizeof *info);
     info->pwszContainerName = (uint16_t *)(info + 1);
-    info->pwszProvName = hasprov ? info->pwszContainerName + utf16(info->pwszContainerName, container) : NULL;
-    if (hasprov) utf16(info->pwszProvName, provider);
+    info->pwszProvName = info->pwszContainerName + utf16(info->pwszContainerName, container);
+    utf16(info->pwszProvName, provider);
     info->dwProvType = type;
     info->dwFlags = machine ? CRYPT_MACHINE_KEYSET : 0;
     info->dwKeySpec = keyspec;

@@ -7,6 +7,7 @@
 #include <unistd.h>
 #include <sys/syscall.h>
 #include <sys/utsname.h>
+#include "stubhome.h"
 
 uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
@@ -18,7 +19,8 @@ void *GetProcAddress(void *module, const char *name) { return module && name ? d
 int FreeLibrary(void *module) { return module && dlclose(module) == 0; }
 
 /* OSVERSIONINFO: the caller sets dwOSVersionInfoSize (the service-pack text that follows the
-   five numbers is 128 chars, ANSI or UTF-16); the record describes this kernel's version. */
+   five numbers is 128 chars, ANSI or UTF-16); the record gives the Windows version that
+   $SECURITY_STUBS_HOME/winver.txt names (major.minor.build, e.g. 6.0.6002), else this kernel's. */
 typedef struct {
     uint32_t dwOSVersionInfoSize, dwMajorVersion, dwMinorVersion, dwBuildNumber, dwPlatformId;
 } OSVERSIONHEAD;
@@ -27,8 +29,12 @@ int GetVersionEx(OSVERSIONHEAD *info)
 {
     struct utsname u;
     unsigned major = 0, minor = 0, build = 0;
+    char path[4096], *winver;
     if (!info || info->dwOSVersionInfoSize < sizeof(OSVERSIONHEAD) + 128) return 0;
-    if (uname(&u) == 0) sscanf(u.release, "%u.%u.%u", &major, &minor, &build);
+    stub_path(path, sizeof path, "winver.txt");
+    if ((winver = read_file(path))) sscanf(winver, "%u.%u.%u", &major, &minor, &build);
+    else if (uname(&u) == 0) sscanf(u.release, "%u.%u.%u", &major, &minor, &build);
+    free(winver);
     info->dwMajorVersion = major;
     info->dwMinorVersion = minor;
     info->dwBuildNumber = build;

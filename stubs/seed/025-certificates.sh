@@ -10,7 +10,8 @@ work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
 echo "2.23.133.6.1.1 = ASN1:NULL" > "$work/tpm.ext"   # the TPM-certified extension
 
-# seed COMMON-NAME DAYS PROVIDER [EXTENSION-FILE]: no provider, no private key
+# seed COMMON-NAME DAYS PROVIDER [EXTENSION-FILE]: no provider, no private key; "-", the key file as
+# certmgr -importKey writes it (no provider named)
 seed() {
     # Mono pads D, DP, DQ and InverseQ to full length, and its BoringSSL then refuses the key (no
     # HasPrivateKey) where the padding makes a non-minimal INTEGER: draw keys until none does.
@@ -28,7 +29,7 @@ seed() {
         ls "$keys" | LC_ALL=C sort > "$work/before"
         certmgr -importKey -c -p seed My "$work/cert.pfx" >/dev/null
         new=$(ls "$keys" | LC_ALL=C sort | LC_ALL=C comm -13 "$work/before" -)
-        sed -i "s|<Provider |<Provider Name=\"$3\" |" "$keys/$new"
+        [ "$3" = - ] || sed -i "s|<Provider |<Provider Name=\"$3\" |" "$keys/$new"
     fi
     echo "added: CN=$1${3:+ (key in $3)}"
 }
@@ -36,5 +37,6 @@ seed() {
 seed "025 TPM Key" 365 "Wave TPM Cryptographic Provider" "$work/tpm.ext"
 seed "025 Virtual Smart Card Key" 365 "Microsoft Base Smart Card Crypto Provider"
 seed "025 Software Key" 365 "Microsoft Enhanced Cryptographic Provider v1.0"
+seed "025 Unnamed Key" 365 -
 seed "025 Expired Key" -1 "Microsoft Enhanced Cryptographic Provider v1.0"
 seed "025 Without Key" 365 ""
