@@ -105,6 +105,17 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ArchiveTPM_with_a_wrong_owner_password_is_refused_with_minus_8_and_archives_nothing()
+        {
+            string dir = OwnedTpmWithKey();
+            Assert.Equal(-8, ComError(() => new SimpleArchiverEx().ArchiveTPM(dir, "wrong", "", "arch", false)));
+            Assert.Empty(Directory.GetFiles(dir));
+            Assert.Equal(1, TpmState.Load().FailedAuthCount);
+            // The owner's password then archives (and is the one the shared migration manager keeps).
+            Assert.Contains("Archived 1 keys", new SimpleArchiverEx().ArchiveTPM(dir, "owner", "", "arch", false));
+        }
+
+        [Fact]
         public void TPMMigrationTicketExists_once_the_archive_was_made()
         {
             string dir = OwnedTpmWithKey();
@@ -123,6 +134,8 @@ namespace Security.Tests
 
             Assert.Equal(1, new SimpleArchiverEx().ArchiveTPMKeys("box", 0, dir, "owner", "arch"));
             Assert.Contains("11111111-2222-3333-4444-555555555555", File.ReadAllText(Directory.GetFiles(dir)[0]), StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(1, new SimpleArchiverEx().ArchiveTPMKeysEx(Mail.ToLower(), dir, "owner", "arch"));
+            Assert.Contains(Mail, File.ReadAllText(Directory.GetFiles(dir)[0]), StringComparison.OrdinalIgnoreCase);
             Assert.Equal(TcgErrorCodes.E_KEY_NOT_FOUND, ComError(() => new SimpleArchiverEx().ArchiveTPMKeys("nobox", 0, dir, "owner", "arch")));
         }
 

@@ -221,6 +221,9 @@ namespace MigrationManager
         /// <summary>Null: the owner would be asked when a command needs the owner (no prompt here).</summary>
         public string OwnerPassword { get; set; }
 
+        /// <summary>The password given by SetOwnerPassword1, kept apart from OwnerPassword, which callers clear.</summary>
+        string ownerPassword1;
+
         /// <summary>The key file is read at every call, so there is nothing to watch.</summary>
         public void StartKeyFileMonitorThread() { }
 
@@ -235,10 +238,11 @@ namespace MigrationManager
         /// <summary>A given owner password must be the owner's; a wrong one counts toward the lock-out.</summary>
         void CheckOwner()
         {
-            if (OwnerPassword == null) return;
+            string password = OwnerPassword ?? ownerPassword1;
+            if (password == null) return;
             TpmState.Update(s =>
             {
-                try { s.CheckOwnerAuth(TpmState.AuthOf(OwnerPassword)); }
+                try { s.CheckOwnerAuth(TpmState.AuthOf(password)); }
                 catch (COMException e) when (e.ErrorCode == TpmState.TPM_E_AUTHFAIL)
                 {
                     throw new COMException("Wrong TPM owner password", E_INVALID_PASSWORD);
@@ -316,7 +320,7 @@ namespace MigrationManager
             ImportMigrationPackage2(parent, package, null, false, null, out message);
         }
 
-        public void SetOwnerPassword1(string ownerPassword) { OwnerPassword = ownerPassword; }
+        public void SetOwnerPassword1(string ownerPassword) { ownerPassword1 = ownerPassword; }
 
         public void ImportMigrationPackage2(ITrustedKey parent, CMigrationPackage package, string masterPassword, bool promptToUnlockVault, string fingerPrintData, out string message)
         {

@@ -538,8 +538,8 @@ namespace Wave.KTM
         public bool ArchiveKey(String uuid)
         {
             UpdateLocalKeyList();
-            CTrustedKey key = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return x.UUID == uuid; });
-            return key != null && Archive(uuid, MakeLabel(key));
+            CTrustedKey key = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(x.UUID, uuid, true) == 0; });
+            return key != null && Archive(key.UUID, MakeLabel(key));
         }
 
         public void Archive(CTrustedKey key)

@@ -33,7 +33,8 @@ namespace Wave.KTM
 
 		/// <summary>
 		/// The archive password is kept for the archive service, which opens the archive's
-		/// restoration key with it. The local service needs no owner password.
+		/// restoration key with it. The owner password, when one is supplied, is handed to the
+		/// migration manager, which checks it when PubKey sets the migration key.
 		/// </summary>
 		public LocalAccount(Uri archive, Uri key, string pub, string ownerPassword, string archivePassword) :
 			base(archive)
@@ -42,6 +43,8 @@ namespace Wave.KTM
 			this.keyfile = key;
 			this.name = "Localhost";
 			this.archivePassword = archivePassword;
+			if (!string.IsNullOrEmpty(ownerPassword))
+				((MigrationManager.IManager3)MigrationManagerFactory.GetManager()).SetOwnerPassword1(ownerPassword);
 			this.PubKey = pub;
 		}
 
