@@ -402,7 +402,7 @@ namespace Examples
             return 0;
         }
 
-        /// <summary>027 WLogger: ElviRioLog COMPONENT(DSM|AM|TDM|PBM) LEVEL(Error|Warning|Info|Enter|Exit|Junk) MESSAGE; prints the log file.</summary>
+        /// <summary>027 WLogger: ElviRioLog DSM Error|Warning|Info|Debug|Enter|Exit, AM|PBM Error|Warning|Info|Junk|Enter|Exit or TDM Error|Warning|Info|Junk, then MESSAGE; prints the log file.</summary>
         public static int ElviRioLog(string[] args)
         {
             var log = (Action<string, object[]>)Delegate.CreateDelegate(typeof(Action<string, object[]>), typeof(WLogger).GetMethod(args[0] + "Log" + args[1]));

@@ -33,6 +33,19 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void TdmIsInitialisedOnceTheSystemDriveIsSetUp()
+        {
+            string home = Home();
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "examples", "data", "016_tdm.xml"), Path.Combine(home, "tdm.xml"));
+            Assert.False(Common.Instance.IsTDMInitialized());
+            Assert.False(TDMHelper.Instance.TdmInitialized());
+            Helper.ErrorHandler err;
+            Assert.True(new TDrive.TrustedDrive().SetupEncryption("0", "WS1", "admin", "Drive-Pass1", false, false, false, "", false, 0, 0, out err), err.ToString());
+            Assert.True(Common.Instance.IsTDMInitialized());
+            Assert.True(TDMHelper.Instance.TdmInitialized());
+        }
+
+        [Fact]
         public void FingerprintCountsComeFromTheFirstPresentSensorWithFingers()
         {
             string home = Home();
@@ -219,6 +232,25 @@ namespace Security.Tests
             Assert.False(t.VerifyOwnerPassword("owner2"));
             t.UnlockTPM("owner2");
             Assert.True(t.VerifyOwnerPassword("owner2"));
+        }
+
+        [Fact]
+        public void MachinePolicyHidesTheTpmFromTheClientUI()
+        {
+            Home();
+            const string key = @"Software\Policies\Wave Systems Corp\Installer";
+            ITrustedPlatformModule t = new ComTrustedPlatformModule();
+            Assert.True(t.IsTPMEnabledForClientUI());
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+                k.SetValue("DisableClientUIForTPM", 1);
+            try
+            {
+                Assert.False(t.IsTPMEnabledForClientUI());
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            }
         }
 
         [Fact]

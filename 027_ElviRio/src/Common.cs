@@ -1226,7 +1226,7 @@ namespace ElviRio
             bool isTdmInitialized = false;
             try
             {
-                Type type = Type.GetTypeFromProgID("TdmUserInterface.CPluginInfo");
+                Type type = Type.GetType("TdmUserInterface.CPluginInfo, TdmUserInterface") ?? Type.GetTypeFromProgID("TdmUserInterface.CPluginInfo");
                 object wrapper = Activator.CreateInstance(type);
 
                 // The interface is looked up by name through reflection, and the method is called

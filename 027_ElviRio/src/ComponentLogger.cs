@@ -93,7 +93,7 @@ namespace ElviRio
                 switch (comp)
                 {
                     case Component.DSM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\Wave Systems Corp.");
+                        licKey = licKey.OpenSubKey("SOFTWARE\\NordaRel.");
                         object logLevel_DSM = licKey.GetValue("logginglevel");
                         if (logLevel_DSM != null)
                         {
@@ -105,7 +105,7 @@ namespace ElviRio
                         }
                         break;
                     case Component.PBM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\Policies\\Wave Systems Corp\\Authentication Manager");
+                        licKey = licKey.OpenSubKey("SOFTWARE\\Policies\\NordaRel\\Authentication Manager");
                         object logLevel_PBM = licKey.GetValue("MainLogLevel");
                         if (logLevel_PBM != null)
                         {
@@ -113,7 +113,7 @@ namespace ElviRio
                         }
                         break;
                     case Component.AM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\Policies\\Wave Systems Corp\\Authentication Manager");
+                        licKey = licKey.OpenSubKey("SOFTWARE\\Policies\\NordaRel\\Authentication Manager");
                         object logLevel_AM = licKey.GetValue("MainLogLevel");
                         if (logLevel_AM != null)
                         {
@@ -121,7 +121,7 @@ namespace ElviRio
                         }
                         break;
                     case Component.TDM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\Wave Systems Corp.\\Trusted Drive Manager");
+                        licKey = licKey.OpenSubKey("SOFTWARE\\NordaRel\\Trusted Drive Manager");
                         object logLevel_TDM = licKey.GetValue("logLevel");
                         if (logLevel_TDM != null)
                         {

@@ -54,7 +54,7 @@ namespace ElviRio
         private object COMCreateObject(string sProgID)
         {
             object oRet = null;
-            System.Type type0 = System.Type.GetTypeFromProgID(sProgID);
+            System.Type type0 = System.Type.GetType(sProgID + ", TdmUserInterface") ?? System.Type.GetTypeFromProgID(sProgID);
             if (type0 != null)
                 oRet = System.Activator.CreateInstance(type0);
             return oRet;
