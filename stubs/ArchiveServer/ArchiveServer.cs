@@ -14,8 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,17 +23,9 @@ using SecurityStubs;
 
 namespace ArchiveServer
 {
-    public class Server
+    public class Server : HttpStub
     {
-        private readonly TcpListener listener;
-        public string Url { get; }
-
-        private Server(TcpListener listener)
-        {
-            this.listener = listener;
-            IPEndPoint ep = (IPEndPoint)listener.LocalEndpoint;
-            Url = "http://" + ep.Address + ":" + ep.Port + "/";
-        }
+        private Server(string address) : base(address, "archive server", "text/plain") { }
 
         public static int Main(string[] args)
         {
@@ -50,75 +40,22 @@ namespace ArchiveServer
             return 0;
         }
 
-        public static Server Start(string address)
-        {
-            int colon = address.LastIndexOf(':');
-            TcpListener listener = new TcpListener(IPAddress.Parse(address.Substring(0, colon)), int.Parse(address.Substring(colon + 1)));
-            listener.Start();
-            Server server = new Server(listener);
-            new Thread(server.Serve) { IsBackground = true }.Start();
-            return server;
-        }
-
-        public void Stop() => listener.Stop();
+        public static Server Start(string address) => new Server(address);
 
         static string Folder => Path.Combine(StubsHome.Path, "archive-server");
 
-        private void Serve()
+        protected override int Answer(string method, string target, byte[] body, out string reply)
         {
-            while (true)
-            {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch (Exception) { return; }
-                using (client)
-                {
-                    try { Answer(client.GetStream()); }
-                    catch (Exception e) { Console.Error.WriteLine("archive server: " + e.Message); }
-                }
-            }
-        }
-
-        private static void Answer(NetworkStream stream)
-        {
-            stream.ReadTimeout = 30000;
-            string head = "";
-            while (!head.EndsWith("\r\n\r\n"))
-            {
-                int b = stream.ReadByte();
-                if (b < 0) return;
-                head += (char)b;
-            }
-            string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            int length = 0;
-            foreach (string line in lines)
-            {
-                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                    length = int.Parse(line.Substring(15).Trim());
-                if (line.StartsWith("Expect:", StringComparison.OrdinalIgnoreCase))
-                    Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-            }
-            byte[] body = new byte[length];
-            for (int got = 0, n; got < length; got += n)
-                if ((n = stream.Read(body, got, length - got)) <= 0) return;
-
-            string[] request = lines[0].Split(' ');
             int status;
-            string reply;
-            try { status = Handle(request[0], new Uri(new Uri("http://server"), request[1]), Encoding.UTF8.GetString(body), out reply); }
+            try { status = Handle(method, new Uri(new Uri("http://server"), target), Encoding.UTF8.GetString(body), out reply); }
             catch (Exception e) when (e is XmlException || e is FormatException || e is CryptographicException)
             {
                 status = 400;
                 reply = e.Message;
             }
-            Console.WriteLine(request[0] + " " + request[1] + " -> " + status);
-            byte[] bytes = Encoding.UTF8.GetBytes(reply);
-            Write(stream, Encoding.ASCII.GetBytes("HTTP/1.0 " + status + (status == 200 ? " OK" : " Error") +
-                "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n"));
-            Write(stream, bytes);
+            Console.WriteLine(method + " " + target + " -> " + status);
+            return status;
         }
-
-        private static void Write(Stream s, byte[] b) => s.Write(b, 0, b.Length);
 
         private static int Handle(string method, Uri uri, string body, out string reply)
         {

@@ -3,27 +3,17 @@
 // and whose <error> names why. It holds no entitlements, so it never issues a licence.
 //   LicenseServer ADDRESS:PORT     (or $SECURITY_LICENSE_SERVER; port 0 takes a free port)
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using SecurityStubs;
 
 namespace LicenseServer
 {
-    public class Server
+    public class Server : HttpStub
     {
-        private readonly TcpListener listener;
-        public string Url { get; }
-
-        private Server(TcpListener listener)
-        {
-            this.listener = listener;
-            IPEndPoint ep = (IPEndPoint)listener.LocalEndpoint;
-            Url = "http://" + ep.Address + ":" + ep.Port + "/";
-        }
+        private Server(string address) : base(address, "licence server", "text/xml") { }
 
         public static int Main(string[] args)
         {
@@ -39,76 +29,25 @@ namespace LicenseServer
             return 0;
         }
 
-        public static Server Start(string address)
+        public static Server Start(string address) => new Server(address);
+
+        protected override int Answer(string method, string target, byte[] body, out string reply)
         {
-            int colon = address.LastIndexOf(':');
-            TcpListener listener = new TcpListener(IPAddress.Parse(address.Substring(0, colon)), int.Parse(address.Substring(colon + 1)));
-            listener.Start();
-            Server server = new Server(listener);
-            new Thread(server.Serve) { IsBackground = true }.Start();
-            return server;
-        }
-
-        public void Stop() => listener.Stop();
-
-        private void Serve()
-        {
-            while (true)
+            if (method != "POST")
             {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch (Exception) { return; }
-                using (client)
-                {
-                    try { Answer(client.GetStream()); }
-                    catch (Exception e) { Console.Error.WriteLine("licence server: " + e.Message); }
-                }
-            }
-        }
-
-        private static void Answer(NetworkStream stream)
-        {
-            stream.ReadTimeout = 30000;
-            string head = "";
-            while (!head.EndsWith("\r\n\r\n"))
-            {
-                int b = stream.ReadByte();
-                if (b < 0) return;
-                head += (char)b;
-            }
-            string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            int length = 0;
-            foreach (string line in lines)
-                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                    length = int.Parse(line.Substring(15).Trim());
-            byte[] body = new byte[length];
-            for (int got = 0, n; got < length; got += n)
-                if ((n = stream.Read(body, got, length - got)) <= 0) return;
-
-            int status = 200;
-            string reply;
-            if (!lines[0].StartsWith("POST "))
-            {
-                status = 405;
                 reply = Fault("Client", "only POST is served");
+                return 405;
             }
-            else
+            // A leading byte-order mark is skipped, as U+FEFF or as the '?' that 021's ASCII
+            // encoder makes of it.
+            string request = Encoding.UTF8.GetString(body).TrimStart('\uFEFF');
+            try { reply = Refuse(request.StartsWith("?<") ? request.Substring(1) : request); }
+            catch (XmlException e)
             {
-                // A leading byte-order mark is skipped, as U+FEFF or as the '?' that 021's ASCII
-                // encoder makes of it.
-                string request = Encoding.UTF8.GetString(body).TrimStart('\uFEFF');
-                try { reply = Refuse(request.StartsWith("?<") ? request.Substring(1) : request); }
-                catch (XmlException e)
-                {
-                    status = 500;
-                    reply = Fault("Client", "the request is not well-formed XML: " + e.Message);
-                }
+                reply = Fault("Client", "the request is not well-formed XML: " + e.Message);
+                return 500;
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(reply);
-            byte[] header = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + (status == 200 ? " OK" : " Error") +
-                "\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n");
-            stream.Write(header, 0, header.Length);
-            stream.Write(bytes, 0, bytes.Length);
+            return 200;
         }
 
         // The refusal for one fulfillRequest: no host id, no entitlement id, or an entitlement
