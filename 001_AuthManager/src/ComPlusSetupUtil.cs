@@ -440,10 +440,11 @@ namespace AuthManager
 				DbgTrace.Write( "{0} from {1}", dllName, dllPath );
 				try 
 				{
-					// Unlike ConfigureDll, dllPath is not normalised here and a backslash is
-					// always inserted. For example, "C:\\App\\" gives "C:\\App\\\\x.dll", and an
-					// empty path gives "\\x.dll", a path rooted at the drive root.
-					adminCat.InstallEventClass( appId, dllPath + "\\" + dllName, "", "" );
+					// As in ConfigureDll, an empty path becomes ".\\" and any other path gets
+					// exactly one trailing backslash.
+					string ecPath = dllPath.Length == 0 ? ".\\" :
+						(dllPath.EndsWith("\\") ? dllPath : dllPath + "\\");
+					adminCat.InstallEventClass( appId, ecPath + dllName, "", "" );
 				}
 				catch(Exception e)
 				{
