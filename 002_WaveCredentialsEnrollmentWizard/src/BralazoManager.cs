@@ -65,7 +65,7 @@ namespace Wave.CredentialsEnrollmentWizard
             
             bool bRet = false;
 
-			if (!this.Initialize())
+			if (bralazo == null && !this.Initialize())
             {
                 throw new SensorNotFoundException();
             }
