@@ -579,7 +579,7 @@ namespace Wave.SecurityCenter
 				if (system_plugins_zipped.Length > 0 ) {
 					Trace.WriteLine("FindPlugins - unzip - start");
 
-					UnzipPlugins(ESS_PLUGIN_INPUT_FOLDER.ToCharArray(), ESS_PLUGIN_OUTPUT_FOLDER.ToCharArray());
+					UnzipPlugins((ESS_PLUGIN_INPUT_FOLDER + "\0").ToCharArray(), (ESS_PLUGIN_OUTPUT_FOLDER + "\0").ToCharArray());
 
 					Trace.WriteLine("FindPlugins - unzip - exit");
 				}
