@@ -25,13 +25,26 @@ namespace Wave.KTM
 
 				string newfilepath = myAppDir + @"\accounts.xml";
 
-				Stream s = new FileStream(newfilepath, FileMode.Create, FileAccess.Write, FileShare.None);
+				string tmpfilepath = newfilepath + ".tmp";
+
+				Stream s = new FileStream(tmpfilepath, FileMode.Create, FileAccess.Write, FileShare.None);
 				
                 SoapFormatter x = f as SoapFormatter;
                 x.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
 
-				f.Serialize(s,this);
-				s.Close();
+				try
+				{
+					f.Serialize(s,this);
+				}
+				finally
+				{
+					s.Close();
+				}
+
+				if (File.Exists(newfilepath))
+					File.Replace(tmpfilepath, newfilepath, null);
+				else
+					File.Move(tmpfilepath, newfilepath);
 			}
 			catch (Exception e)
 			{
@@ -39,6 +52,7 @@ namespace Wave.KTM
 				Exception Inner = e.InnerException ;
 				string InnerMessage = Inner != null ? Inner.Message : null;
 				string message3 = e.Message;
+				throw;
 			}
 		}
 
