@@ -154,6 +154,7 @@ namespace Security.Tests
             Assert.True(archiver.IsNeeded());
             archiver.Archive();
             Assert.False(archiver.IsNeeded());
+            Assert.False(archiver.Archive(Root, "Storage Root"));
 
             archiver.Delete((MigrationPackageGenerator.MigrationPackage)archiver.Archives[0]);
             Assert.True(archiver.IsNeeded());

@@ -419,6 +419,7 @@ namespace Wave.KTM
             ServiceFactory sf = new ServiceFactory();
 
             service = sf.CreateService(act);
+            account = act;
             service_pubkey = act.PubKey;
             service_uri = act.Location.ToString();
             UpdateRemoteKeyList();
@@ -521,13 +522,16 @@ namespace Wave.KTM
         public bool Archive(String uuid, String label)
         {
             bool uploaded;
-            using (ProgressBarFormWrapper doneOperation = new ProgressBarFormWrapper(ProgressBarFormWrapper.OperationType.Archiving, getServiceURI(), 1))
+            lock (synchronizeVariable)
             {
-                doneOperation.Open();
-                UpdateLocalKeyList();
-                uploaded = UploadKey(uuid, label);
+                using (ProgressBarFormWrapper doneOperation = new ProgressBarFormWrapper(ProgressBarFormWrapper.OperationType.Archiving, getServiceURI(), 1))
+                {
+                    doneOperation.Open();
+                    UpdateLocalKeyList();
+                    uploaded = UploadKey(uuid, label);
+                }
+                UpdateRemoteKeyList();
             }
-            UpdateRemoteKeyList();
             return uploaded;
         }
 
@@ -537,9 +541,12 @@ namespace Wave.KTM
         /// </summary>
         public bool ArchiveKey(String uuid)
         {
-            UpdateLocalKeyList();
-            CTrustedKey key = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(x.UUID, uuid, true) == 0; });
-            return key != null && Archive(key.UUID, MakeLabel(key));
+            lock (synchronizeVariable)
+            {
+                UpdateLocalKeyList();
+                CTrustedKey key = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(x.UUID, uuid, true) == 0; });
+                return key != null && Archive(key.UUID, MakeLabel(key));
+            }
         }
 
         public void Archive(CTrustedKey key)
@@ -624,9 +631,12 @@ namespace Wave.KTM
 
         private bool UploadKey(String uuid, String label)
         {
-            // Find returns null when uuid is not among the filtered keys, and the property access
-            // that follows then throws.
-            CTrustedKey export = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return ((ITrustedKey)x).UUID == uuid; });
+            // Find returns null when uuid is not among the filtered keys, and nothing is uploaded.
+            CTrustedKey export = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(((ITrustedKey)x).UUID, uuid, true) == 0; });
+            if (export == null)
+            {
+                return false;
+            }
             if (export.IsMigratable && export.UUID.CompareTo(usrUUID) != 0 && export.ParentUuid.CompareTo(Archiver.usrUUID) != 0 && !(Archiver.IsOtherVaultKey(export.UUID)))
             {
                 IMigrationTicketCollection tc = (IMigrationTicketCollection)mm.GetMigrationTicketCollection();
@@ -659,9 +669,9 @@ namespace Wave.KTM
                     sHandler.SetStatus(msg);
 
                     // The export package is regenerated from the key in m_LocalMigratableKeys,
-                    // matched by exact (case-sensitive) UUID. If the uuid is not in that list,
+                    // matched by UUID ignoring case. If the uuid is not in that list,
                     // Find returns null.
-                    CTrustedKey temp = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return ((ITrustedKey)x).UUID == uuid; });
+                    CTrustedKey temp = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(((ITrustedKey)x).UUID, uuid, true) == 0; });
                     IMigrationPackage export_package = mm.ExportMigrationPackage2((ITrustedKey)temp, label, 0);
                     String blob = export_package.XmlBlob;
                     int blob_len = blob.Length;
@@ -874,9 +884,8 @@ namespace Wave.KTM
 
                         if (tk.FriendlyName == KeyDesc.FriendlyName && lbl == KeyDesc.Description)
                         {
-                            // This comparison is case-sensitive: the local UUID is compared with
-                            // the upper-cased archived UUID.
-                            if (tk.UUID != KeyDesc.UUID.ToString().ToUpper())
+                            // The local UUID is compared with the archived UUID ignoring case.
+                            if (String.Compare(tk.UUID, KeyDesc.UUID.ToString(), true) != 0)
                             {
                                 alreadyExists = true;
                                 break;
@@ -1034,7 +1043,7 @@ namespace Wave.KTM
                         lbl = MakeLabel(temp);
                         if (temp.FriendlyName == KeyDesc.FriendlyName && lbl == KeyDesc.Description)
                         {
-                            if (key != KeyDesc.UUID.ToString().ToUpper())
+                            if (String.Compare(key, KeyDesc.UUID.ToString(), true) != 0)
                             {
                                 alreadyExists = true;
                                 break;
