@@ -498,6 +498,7 @@ namespace Wave.KTM
 			X509Certificate rc; 
 			if (coll.Count >1)
 			{
+				coll = X509Certificate2UI.SelectFromCollection(coll, string.Empty, string.Empty, X509SelectionFlag.SingleSelection);
 				foreach(X509Certificate2 c in coll)
 				{
 					string newthumb = c.Thumbprint;
