@@ -72,6 +72,7 @@ namespace Security.Tests
         {
             Assert.StartsWith("Usage: ", TestSupport.RunMain(Program, "-sApp", "-mHello"));
             Assert.Equal("Invalid type: Fatal", TestSupport.RunMain(Program, "-sApp", "-mHello", "-tFatal", "-i1").Trim());
+            Assert.Equal("Invalid id: one", TestSupport.RunMain(Program, "-sApp", "-mHello", "-tError", "-ione").Trim());
         }
     }
 

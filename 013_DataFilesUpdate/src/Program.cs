@@ -191,6 +191,7 @@ namespace DataFilesUpdate
 
 				for (int i = 0; i < nodeList.Count; i++) 
 				{
+					cmd.Clear();
 					if (ParseNode(nodeList.Item(i), ref cmd))
 					{
 						// Entries whose OS value is neither matching "Vista" nor "XP" are parsed
@@ -508,10 +509,15 @@ namespace DataFilesUpdate
 			QueryS = "Select * from Win32_ComputerSystem";
 			
 			ManagementObjectSearcher mq2 = new ManagementObjectSearcher(new SelectQuery(QueryS));
+			current_user = String.Empty;
 
 			foreach (ManagementObject user in mq2.Get())
 			{
 				user.GetPropertyValue("Name").ToString();
+				if (user.GetPropertyValue("UserName") == null)
+				{
+					continue;
+				}
 				string uname = user.GetPropertyValue("UserName").ToString();
 				string[] elements = uname.Split("\\/".ToCharArray());
 				current_user = elements[1];
@@ -638,9 +644,9 @@ namespace DataFilesUpdate
 			{
 				this.AddLogMessage(string.Format("Failed to determine predefined destination folder {0}", cmd.Destination));
 				this.AddLogMessage(string.Format("  {0}", e.Message));
-				// On failure, the destination falls back to the raw Destination without FileName
-				// appended, unlike the source fallback.
-				dst = cmd.Destination;
+				// On failure, the destination falls back to the raw Destination with FileName
+				// appended, like the source fallback.
+				dst = cmd.Destination + cmd.FileName;
 			}
 		}
 		
@@ -672,8 +678,8 @@ namespace DataFilesUpdate
 
 				// The current user's name is swapped for the %username% placeholder, which is then
 				// replaced with each local user in turn.
-				new_src = from.Replace(this.current_user, FileList.USER);
-				new_dst = to.Replace(this.current_user, FileList.USER);
+				new_src = (this.current_user.Length != 0) ? from.Replace(this.current_user, FileList.USER) : from;
+				new_dst = (this.current_user.Length != 0) ? to.Replace(this.current_user, FileList.USER) : to;
 
 				for (int i = 0; i < local_users.Count; i++)
 				{
