@@ -38,6 +38,7 @@ namespace Wave.SecurityCenter
 
 		private static SplashScreen ms_frmSplash = null;
 		private static Thread ms_oThread = null;
+		private static ManualResetEvent ms_evtFormCreated = null;
 		private static string ms_sStatus;
 		private double m_dblOpacityIncrement = .05;
 		private double m_dblOpacityDecrement = .08;
@@ -203,10 +204,12 @@ namespace Wave.SecurityCenter
 			// The splash gets its own STA thread and message loop, so it keeps fading and
 			// animating while the calling thread is busy. As a background thread it does not keep
 			// the process alive.
+			ms_evtFormCreated = new ManualResetEvent(false);
 			ms_oThread = new Thread(new ThreadStart(SplashScreen.ShowForm));
 			ms_oThread.IsBackground = true;
 			ms_oThread.SetApartmentState(ApartmentState.STA);
 			ms_oThread.Start();
+			ms_evtFormCreated.WaitOne();
 		}
 
 		/// <summary>
@@ -245,9 +248,19 @@ namespace Wave.SecurityCenter
 		/// </summary>
 		private static void ShowForm()
 		{
-			ms_frmSplash = new SplashScreen();
-			if (m_FormOwner != null) ms_frmSplash.Owner = m_FormOwner;
-			Application.Run(ms_frmSplash);
+			SplashScreen frm = null;
+			try
+			{
+				frm = new SplashScreen();
+				if (m_FormOwner != null) frm.Owner = m_FormOwner;
+				IntPtr hWnd = frm.Handle;
+				ms_frmSplash = frm;
+			}
+			finally
+			{
+				ms_evtFormCreated.Set();
+			}
+			Application.Run(frm);
 		}
 
 		/// <summary>
@@ -301,6 +314,11 @@ namespace Wave.SecurityCenter
 
 		private void SetReferenceInternal()
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new MethodInvoker(SetReferenceInternal));
+				return;
+			}
 			// The first reference point starts the clock and loads the previous launch's data. All
 			// recorded times are relative to it.
 			if (!m_bDTSet)
