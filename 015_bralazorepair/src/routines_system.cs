@@ -47,6 +47,7 @@ namespace bralazo_repair
 
                 var P = Process.Start(startInfo);
                 StreamReader myNoti = P.StandardOutput;
+                var outTask = myNoti.ReadToEndAsync();
                 // 600000 ms is 10 minutes. If the process is still running after that, the output
                 // is never read, so the result is false.
                 P.WaitForExit(600000);
@@ -55,7 +56,7 @@ namespace bralazo_repair
                 {
                     // Only standard output is redirected, so standard error does not appear in the
                     // log or in the check.
-                    outStr = myNoti.ReadToEnd();
+                    outStr = outTask.Result;
 
                     if (outStr == "")
                     {
