@@ -373,7 +373,10 @@ namespace show_msg
             }
 
             // convert the binary SD to its string form
-            win_apis.ConvertSDtoStringSD((byte[])outParams["SD"], ref s, ref size);
+            if (outParams is not null)
+            {
+                win_apis.ConvertSDtoStringSD((byte[])outParams["SD"], ref s, ref size);
+            }
 
             // convert to string
             objstring = Marshal.PtrToStringAuto(s);
@@ -484,6 +487,7 @@ namespace show_msg
 
                 // We need to setup a Reader stream in order to redirect the output from the command window.
                 StreamReader cmdStreamReader = cmdProcess.StandardOutput;
+                var cmdOutputTask = cmdStreamReader.ReadToEndAsync();
 
                 // We wait for the process to exit by the specified time. The timeout is in miliseconds.
                 cmdProcess.WaitForExit(600000);
@@ -491,9 +495,9 @@ namespace show_msg
                 // If the process exited, we proceed to grab the output from the command.
                 if (cmdProcess.HasExited)
                 {
-                    // Output is read only after exit. After the 600000 ms (10 minute) wait, a
+                    // Output is collected while the process runs. After the 600000 ms (10 minute) wait, a
                     // still-running process is left running and its output unread.
-                    string cmdoutput = cmdStreamReader.ReadToEnd();
+                    string cmdoutput = cmdOutputTask.Result;
                     if (Operators.CompareString(cmdoutput, "", false) == 0)
                     {
                         routines_system.LogIt("Command output: No output on command window");
