@@ -390,16 +390,15 @@ namespace Wave.Configuration.Admin {
                 }
                 reader.ReadStartElement();
                 reader.MoveToContent();
-                // For any child element the loop only evaluates line-info conditions and never
-                // reads or skips that element. A CULTURE with an element child therefore calls
-                // MoveToContent on the same node again and does not move past it. Text or other
-                // non-element content throws.
+                // For any child element the loop evaluates line-info conditions and then skips
+                // that element. Text or other non-element content throws.
                 while (((reader.NodeType != System.Xml.XmlNodeType.EndElement) && (reader.NodeType != System.Xml.XmlNodeType.None))) {
                     if ((reader.NodeType == System.Xml.XmlNodeType.Element)) {
                         if (((reader is System.Xml.IXmlLineInfo ? ((System.Xml.IXmlLineInfo) reader).LineNumber : 0) > 0)) {
                         }
                         if (((reader is System.Xml.IXmlLineInfo ? ((System.Xml.IXmlLineInfo) reader).LinePosition : 0) > 0)) {
                         }
+                        reader.Skip();
                     }
                     else {
                         throw new Exception("Unknown node");
@@ -459,10 +458,8 @@ namespace Wave.Configuration.Admin {
                 }
                 reader.ReadStartElement();
                 reader.MoveToContent();
-                // Unlike the other readers, this loop has no else branch for non-element nodes.
-                // Those nodes only pass through MoveToContent, which skips whitespace, comments
-                // and processing instructions but stops on text, so text inside a PART repeats
-                // without moving forward.
+                // As in the other readers, non-element nodes that MoveToContent stops on, such as
+                // text inside a PART, throw.
                 while (((reader.NodeType != System.Xml.XmlNodeType.EndElement) && (reader.NodeType != System.Xml.XmlNodeType.None))) {
                     if ((reader.NodeType == System.Xml.XmlNodeType.Element)) {
                         if ((((object) (reader.LocalName) == (object)(id_CULTURE)) && ((object) (reader.NamespaceURI) == (object)(id_Item)))) {
@@ -540,6 +537,9 @@ namespace Wave.Configuration.Admin {
                         else {
                             throw new Exception("Unknown node");
                         }
+                    }
+                    else {
+                        throw new Exception("Unknown node");
                     }
                     reader.MoveToContent();
                 }
