@@ -155,7 +155,7 @@ namespace Wave.Configuration
 
 		public object[] GetValue(string aKey, System.Type aType)
 		{
-			// Values are split on commas without decoding, and an empty value attribute yields one
+			// Values are split on commas and each part decoded; an empty value attribute yields one
 			// empty string, not an empty array.
 			string[] vals = _GetValues(aKey);
 
@@ -168,7 +168,7 @@ namespace Wave.Configuration
 					int i = 0;
 					for ( i= 0; i < vals.Length; i++)
 					{
-						newVals[i] = Convert.ChangeType(vals[i], aType);
+						newVals[i] = Convert.ChangeType(_decodeCommas(vals[i]), aType);
 					}
 
 					return newVals;
@@ -208,7 +208,7 @@ namespace Wave.Configuration
 
 				// Matching is exact and case-sensitive against the split parts; only the value
 				// passed in is trimmed, not the stored parts.
-				if ( Array.IndexOf(values, val.Trim()) < 0)
+				if ( Array.IndexOf(values, _encodeCommas(val.Trim())) < 0)
 					return false;
 			}
 			catch (Exception ex)
@@ -247,7 +247,7 @@ namespace Wave.Configuration
 				vals = _GetValues(aKey);
 				// A value already present leaves the setting unchanged, so the list holds no
 				// duplicates added through this method.
-				int ndx = Array.IndexOf(vals, val.Trim());
+				int ndx = Array.IndexOf(vals, _encodeCommas(val.Trim()));
 				if (ndx >= 0)
 				{
 					// Do nothing if a similar value is found
@@ -257,7 +257,7 @@ namespace Wave.Configuration
 				{
 					// GetValue returns the stored text unchanged, so existing parts keep their
 					// escaping and only the new part is encoded.
-					setting.SetAttribute("value", GetValue(aKey) + "," + _encodeCommas((string)val.Trim()));
+					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas((string)val.Trim()));
 					dirty = true;
 				}
 			}
@@ -402,7 +402,7 @@ namespace Wave.Configuration
 		{
 			string appConfigValue = ConfigurationManager.AppSettings.Get(aKey);
 			if (appConfigValue != null)
-				return appConfigValue == GetValue(aKey);
+				return appConfigValue != GetValue(aKey);
 			else
 				return true;
 		}
@@ -420,9 +420,16 @@ namespace Wave.Configuration
 			{
 				throw ex;
 			}
-			// appSettingsElement still points into the old document, so lookups and edits after
-			// this call do not touch the reloaded document.
+			// appSettingsElement is taken from the reloaded document, so lookups and edits after
+			// this call apply to it.
+			XmlElement newAppSettings = (XmlElement)newXml.SelectSingleNode("//configuration/appSettings");
+			if (newAppSettings == null)
+			{
+				newAppSettings = newXml.CreateElement("appSettings");
+				newXml.DocumentElement.AppendChild(newAppSettings);
+			}
 			xml = newXml;
+			appSettingsElement = newAppSettings;
 			dirty = false;
 		}
 
@@ -524,6 +531,9 @@ namespace Wave.Configuration
 			try 
 			{
 				Save();
+			}
+			catch (Exception)
+			{
 			}
 			finally 
 			{
