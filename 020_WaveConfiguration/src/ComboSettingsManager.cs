@@ -116,6 +116,8 @@ namespace Wave.Configuration
             {
                 sysPolReg = new RegistrySettingsManager(
                     @"Software\Policies\" + oldName);
+                sysReg = new RegistrySettingsManager(
+                    @"Software\" + oldName);
                 try
                 {
                     appStartupConfigFile = new XmlSettingsManager(appStartupConfigFilePath, true);
@@ -129,6 +131,8 @@ namespace Wave.Configuration
             {
                 userPolReg = new RegistrySettingsManager(
                     @"Software\Policies\" + oldName, Microsoft.Win32.Registry.CurrentUser);
+                userReg = new RegistrySettingsManager(
+                    @"Software\" + oldName, Microsoft.Win32.Registry.CurrentUser);
                 try
                 {
                     appDataConfigFile = new XmlSettingsManager(appDataConfigFilePath, true);
