@@ -147,6 +147,7 @@ namespace Wave.Configuration
 			try
 			{
 				RegistryPermission rp = new RegistryPermission(RegistryPermissionAccess.AllAccess, str);
+				rp.Demand();
 				if (rp == null)
 				{
 					throw new Exception();
