@@ -208,7 +208,7 @@ namespace Wave.Configuration
 				{
 					for (int i = 0; i <= retVal.Length-1; i++)
 					{
-						retValues[i] = Convert.ChangeType(retVal[i], aType);
+						retValues[i] = Convert.ChangeType(_decodeCommas(retVal[i]), aType);
 					}
 					return retValues;
 				}
@@ -254,7 +254,7 @@ namespace Wave.Configuration
 
 			if (finalValues != null)
 			{
-				if(Array.IndexOf(finalValues, strValue.Trim()) >= 0)
+				if(Array.IndexOf(finalValues, _encodeCommas(strValue.Trim())) >= 0)
 				{
 					return true;
 				}
@@ -283,9 +283,9 @@ namespace Wave.Configuration
 				targetElement = _GetSettingsElement(aKey);
 				string[] finalValues = this._GetValues(aKey);
 
-				// Comparison is against the trimmed new value and exact, case-sensitive stored
+				// Comparison is against the trimmed, comma-encoded new value and exact, case-sensitive stored
 				// items; an existing duplicate makes this a no-op and leaves dirty unchanged.
-				int valueIndex = Array.IndexOf(finalValues, strNewValue.Trim());
+				int valueIndex = Array.IndexOf(finalValues, _encodeCommas(strNewValue.Trim()));
 
 				if(valueIndex >= 0)
 				{
@@ -294,7 +294,7 @@ namespace Wave.Configuration
 
 				// Appends to the raw attribute text, not the decoded string, so earlier items keep
 				// their encoded commas and only the new item needs encoding here.
-				targetElement.SetAttribute("value", GetValue(aKey) + "," + _encodeCommas(strNewValue.Trim()));
+				targetElement.SetAttribute("value", (GetValue(aKey).Length > 0 ? GetValue(aKey) + "," : "") + _encodeCommas(strNewValue.Trim()));
 				dirty = true;
 			}	
 			
@@ -441,9 +441,9 @@ namespace Wave.Configuration
 		{
 			string origValue = ConfigurationManager.AppSettings.Get(aKey);
 
-			// Non-short-circuit & is used, but the == comparison is evaluated safely even when
+			// Non-short-circuit & is used, but the comparison is evaluated safely even when
 			// origValue is null.
-			if ((origValue != null) & (origValue == this.GetValue(aKey)))
+			if ((origValue != null) & (origValue != this.GetValue(aKey)))
 			{
 				return true;
 			}
@@ -579,6 +579,9 @@ namespace Wave.Configuration
 			try
 			{
 				this.Save();
+			}
+			catch (Exception)
+			{
 			}
 			finally
 			{
