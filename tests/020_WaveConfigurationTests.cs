@@ -142,10 +142,15 @@ namespace Security.Tests
             m.RemoveValue("Hosts", "a");
             m.SetValue("Cache", "yes");
             m.SetValue("Odd", "maybe");
+            m.AddValue("Hosts", "d,e");
+            m.AddValue("Hosts", "d,e");
+            m.Save();
+            m.AbandonChanges();
+            m.SetValue("Cache", "no");
 
             m = new XmlSettingsManager(file, false);
-            Assert.Equal(new object[] { "B", "c" }, m.GetValues("Hosts", typeof(string)));
-            Assert.Equal(true, m.GetValue("Cache", TypeCode.Boolean));
+            Assert.Equal(new object[] { "B", "c", "d,e" }, m.GetValues("Hosts", typeof(string)));
+            Assert.Equal(false, m.GetValue("Cache", TypeCode.Boolean));
             Assert.Null(m.GetValue("Odd", TypeCode.Boolean));
             Assert.Throws<ApplicationException>(() => m.Replace("Hosts", "zzz", "y"));
         }

@@ -265,7 +265,7 @@ namespace Wave.Configuration
 					int i = 0;
 					for (i = 0; i <= vals.Length - 1; i++)
 					{
-						newVals[i] = Convert.ChangeType(vals[i], aType);
+						newVals[i] = Convert.ChangeType(_decodeCommas(vals[i]), aType);
 					}
 					return newVals;
 				}
@@ -319,7 +319,7 @@ namespace Wave.Configuration
 				if (values == null)
 					return false;
 
-				if (Array.IndexOf(values, val.Trim()) < 0)
+				if (Array.IndexOf(values, _encodeCommas(val.Trim())) < 0)
 					return false;
 			}
 			catch (Exception ex)
@@ -356,7 +356,7 @@ namespace Wave.Configuration
 
 				// Check for a similar value in the key set of values
 				vals = _GetValues(aKey);
-				int ndx = Array.IndexOf(vals, val.Trim());
+				int ndx = Array.IndexOf(vals, _encodeCommas(val.Trim()));
 				if (ndx >= 0)
 				{
 					// Do nothing if a similar value is found
@@ -364,7 +364,7 @@ namespace Wave.Configuration
 				}
 				else
 				{
-					setting.SetAttribute("value", GetValue(aKey) + "," + _encodeCommas((string)val.Trim()));
+					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas((string)val.Trim()));
 					dirty = true;
 				}
 			}
@@ -515,7 +515,7 @@ namespace Wave.Configuration
 		{
 			string appConfigValue = ConfigurationManager.AppSettings.Get(aKey);
 			if (appConfigValue != null)
-				return appConfigValue == GetValue(aKey);
+				return appConfigValue != GetValue(aKey);
 			else
 				return false;
 		}
@@ -533,9 +533,14 @@ namespace Wave.Configuration
 			{
 				throw ex;
 			}
-			// userSettingsElement still refers to the discarded document, so later edits do not
-			// reach the reloaded one.
+			// userSettingsElement is taken from the reloaded document so later edits reach it.
 			xml = newXml;
+			userSettingsElement = (XmlElement)xml.SelectSingleNode("//configuration/appSettings");
+			if (userSettingsElement == null)
+			{
+				userSettingsElement = xml.CreateElement("appSettings");
+				xml.DocumentElement.AppendChild(userSettingsElement);
+			}
 			dirty = false;
 		}
 
@@ -636,6 +641,9 @@ namespace Wave.Configuration
 			try 
 			{
 				Save();
+			}
+			catch (Exception)
+			{
 			}
 			finally 
 			{
