@@ -187,20 +187,25 @@ public class MyStore
                     pProvInfoBuf, // data null
                     ref sizeData);
                 // Allocate memory.
-                pProvInfoBuf = Marshal.AllocHGlobal((int)sizeData);
-                // Obtain the correct information structure.
-                CertGetCertificateContextProperty(
-                    cert.Handle,
-                    2, // CERT_KEY_PROV_INFO_PROP_ID
-                    pProvInfoBuf,
-                    ref sizeData);
-                // Marshal data and display.
-                CRYPT_KEY_PROV_INFO pInfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pProvInfoBuf, typeof(CRYPT_KEY_PROV_INFO));
-                // The strings in the struct point into pProvInfoBuf, so they must be read before
-                // the buffer is freed below.
-                Console.WriteLine(pInfo.pwszProvName);
-                strCspName = pInfo.pwszProvName;
-                Marshal.FreeHGlobal(pProvInfoBuf);
+                if (sizeData > 0)
+                {
+                    pProvInfoBuf = Marshal.AllocHGlobal((int)sizeData);
+                    // Obtain the correct information structure.
+                    if (CertGetCertificateContextProperty(
+                        cert.Handle,
+                        2, // CERT_KEY_PROV_INFO_PROP_ID
+                        pProvInfoBuf,
+                        ref sizeData))
+                    {
+                        // Marshal data and display.
+                        CRYPT_KEY_PROV_INFO pInfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pProvInfoBuf, typeof(CRYPT_KEY_PROV_INFO));
+                        // The strings in the struct point into pProvInfoBuf, so they must be read before
+                        // the buffer is freed below.
+                        Console.WriteLine(pInfo.pwszProvName);
+                        strCspName = pInfo.pwszProvName;
+                    }
+                    Marshal.FreeHGlobal(pProvInfoBuf);
+                }
 
                 
                 X509ExtensionEnumerator n = cert.Extensions.GetEnumerator();
