@@ -11,6 +11,7 @@ public class Log
     public static bool PrintTime;
     public static bool PrintThreadId;
     private static TextWriter writer;
+    private static readonly object writeLock = new object();
 
     // indentation
     private static string[] indentation;
@@ -182,10 +183,13 @@ public class Log
         }
         sb.Append(Indentation);
         sb.AppendFormat(format, args);
-        writer.WriteLine(sb.ToString());
-        // Flushing after each line keeps the file complete when the process ends without Uninit,
-        // at the cost of one flush per message.
-        writer.Flush();
+        lock (writeLock)
+        {
+            writer.WriteLine(sb.ToString());
+            // Flushing after each line keeps the file complete when the process ends without Uninit,
+            // at the cost of one flush per message.
+            writer.Flush();
+        }
     }
     
     public static void Write(TraceLevel level, string format, 
@@ -249,7 +253,7 @@ public class EnterBlock : IDisposable
     public EnterBlock(string format, params object[] args)
     {
         CallInfo = String.Format(format, args);
-        Log.Info(CallInfo + " -->");
+        Log.Info("{0} -->", CallInfo);
         Log.Indent();
     }
     
@@ -257,7 +261,7 @@ public class EnterBlock : IDisposable
     {
         // The unindent happens first, so the closing line lines up with the opening one.
         Log.Unindent();
-        Log.Info("<-- " + CallInfo);
+        Log.Info("<-- {0}", CallInfo);
     }
 }
 
