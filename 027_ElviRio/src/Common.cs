@@ -1155,7 +1155,9 @@ namespace ElviRio
             {
                 // This runs even after an exception. It uses the property getter, which creates
                 // the COM object again if building it had failed.
-                Credentials2Class.Close();
+                Ccredentials2Class credentials = Credentials2Class;
+                if (credentials != null)
+                    credentials.Close();
             }
 
             Trace.WriteLine("IsAnySmartCardEnrolled - exit");
@@ -1170,7 +1172,7 @@ namespace ElviRio
         public bool IsPreWindowsLoginEnabled(bool bRefreshCache)
         {
             // The cached flag is set first. If the BIOS checks return false without throwing, the
-            // stored value keeps its earlier state, which starts as false.
+            // stored value is set to false.
             if (bPreWindowsLoginEnabled_Cached == false || bRefreshCache == true)
             {
                 bPreWindowsLoginEnabled_Cached = true;
@@ -1185,6 +1187,10 @@ namespace ElviRio
                         {
                             bPreWindowsLoginEnabled = true;
                         }
+                    }
+                    else
+                    {
+                        bPreWindowsLoginEnabled = false;
                     }
                 }
                 catch (System.Exception e)
