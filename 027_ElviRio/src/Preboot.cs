@@ -375,12 +375,12 @@ namespace ElviRio
                     case SENSOR_TYPE.SENSOR_TYPE_AUTHENTEC_ABL:
                     {
                         nEnrolled = Credentials2Class.IsUserEnrolled(SystemPassword, Username, DomainName);
-                        // A negative enrollment state ends the method with 0, the same value as
-                        // success, so callers cannot tell it from a successful enrollment.
+                        // A negative enrollment state ends the method with -1, the same value as
+                        // other failures.
                         if (nEnrolled < 0)
                         {
                             System.Diagnostics.Trace.WriteLine("error obtaining the temp password = " + nEnrolled);
-                            return 0;
+                            return -1;
                         }
 
                         // A value of 3 is excluded here and enrolled with bEnroll false below; any
@@ -490,11 +490,11 @@ namespace ElviRio
                     isAuthTypeChanged = true;
                 }
                 // This check comes after the delete branch, but a negative value never enters it,
-                // so the method returns 0 without enrolling.
+                // so the method returns -1 without enrolling.
                 if (nEnrolled < 0)
                 {
                     System.Diagnostics.Trace.WriteLine("error obtaining the temp password = " + nEnrolled);
-                    return 0;
+                    return -1;
                 }
 
 
@@ -543,7 +543,9 @@ namespace ElviRio
             {
                 // Close runs on every path, including the early returns and exceptions, so the
                 // connection is never left open.
-                Credentials2Class.Close();
+                Ccredentials2Class credentials = Credentials2Class;
+                if (credentials != null)
+                    credentials.Close();
             }
 
             if (enrval == 0)
@@ -569,8 +571,8 @@ namespace ElviRio
             {
                 System.Diagnostics.Trace.WriteLine("Preboot::EnrollWindowsUserForCACPIV() - Enter");
 
-                // The hash must have at least two bytes; otherwise this trace throws, and since
-                // the catch does not change result, the method returns -1.
+                // The hash must have at least two bytes; otherwise this trace throws, and the
+                // catch sets result to -1, so the method returns -1.
                 System.Diagnostics.Trace.WriteLine(HashOfCHUIDorCert[0].ToString() + " " + HashOfCHUIDorCert[1].ToString() + " " + pubkeyexp);
 
                 int nEnrolled = Credentials2Class.IsUserEnrolled(SystemPassword, UserName, DomainName);
@@ -584,11 +586,11 @@ namespace ElviRio
 
                     isAuthTypeChanged = true;
                 }
-                // As with cards, a negative enrollment state returns 0 with nothing enrolled.
+                // As with cards, a negative enrollment state returns -1 with nothing enrolled.
                 if (nEnrolled < 0)
                 {
                     System.Diagnostics.Trace.WriteLine("error obtaining the temp password = " + nEnrolled);
-                    return 0;
+                    return -1;
                 }
 
 
@@ -599,11 +601,14 @@ namespace ElviRio
             }
             catch (Exception ex)
             {
+                result = -1;
                 System.Diagnostics.Trace.WriteLine(ex.Message + ex.StackTrace);
             }
             finally
             {
-                Credentials2Class.Close();
+                Ccredentials2Class credentials = Credentials2Class;
+                if (credentials != null)
+                    credentials.Close();
             }
 
             if (result == 0)
