@@ -195,9 +195,9 @@ namespace ElviRio
                         if (bRet)
                         // if this if passed then we have a valid number of special, alpha and numericals
                         {
-                            // MaxRepeatCount returns _maxRepeatCount, which SetProperties never
-                            // changes, so the limit stays at its default of 8. The decoded value
-                            // goes to max_repeat_count instead. A password no longer than the
+                            // MaxRepeatCount returns _maxRepeatCount, which SetProperties sets
+                            // from the decoded firmware value; otherwise it keeps its default
+                            // of 8. A password no longer than the
                             // limit cannot exceed it, so the scan is skipped.
                             if (this.MaxRepeatCount < _pwdString.Length)
                             {
@@ -261,6 +261,7 @@ namespace ElviRio
             // The mask is applied to int, so the result is taken as long; the cast brings it back
             // to 0 to 255 without going negative.
             max_repeat_count = (int)( ( nRes3 & 0xFF000000) >> 24);
+            _maxRepeatCount = max_repeat_count;
 
         }
 
