@@ -191,9 +191,8 @@ namespace ElviRio
                         if (bRet)
                         // if this if passed then we have a valid number of special, alpha and numericals
                         {
-                            // MaxRepeatCount reads _maxRepeatCount, which stays at its default of
-                            // 8; the decoded byte lands in max_repeat_count. Passwords no longer
-                            // than the limit skip the scan.
+                            // MaxRepeatCount reads _maxRepeatCount, which holds the decoded byte,
+                            // or 8 by default. Passwords no longer than the limit skip the scan.
                             if (this.MaxRepeatCount < _pwdString.Length)
                             {
                                 bRet = TestMaxRepeatChars(_pwdString, this.MaxRepeatCount);
@@ -251,6 +250,7 @@ namespace ElviRio
             min_numeric_chars =  (nRes3 & 0xFF00) >> 8;
             min_special_chars = (nRes3 & 0xFF0000) >> 16;
             max_repeat_count = (int)( ( nRes3 & 0xFF000000) >> 24);
+            _maxRepeatCount = max_repeat_count;
 
         }
 
