@@ -224,6 +224,7 @@ namespace Security.Tests
             Assert.True(t.TakeOwnership("owner"));
             Assert.True(TrustedPlatformModule.Instance.IsTpmOwnedEx);
             Assert.False(t.TakeOwnership("again"));
+            Assert.False(TrustedPlatformModule.Instance.TakeOwnershipEx("again"));
             Assert.True(t.ChangeOwnership("owner", "owner2"));
             bool locked = false;
             for (int i = 0; i < 5; i++) Assert.False(t.VerifyOwnerPassword("bad"));

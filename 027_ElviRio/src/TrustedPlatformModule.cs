@@ -954,21 +954,20 @@ namespace ElviRio
                 if (TPMManagedByOperatingSystem == true)
                 {
                     Trace.WriteLine("TakeOwnershipEx: OS owns, so need to change.");
-                    // The bool result is ignored. When the OS holds no owner auth or the change
-                    // fails, this method still returns true.
-                    ChangeOwnershipFromOperatingSystem(OwnerPassword);
+                    // When the OS holds no owner auth or the change fails, this method returns
+                    // false.
+                    bRetVal = ChangeOwnershipFromOperatingSystem(OwnerPassword);
                 }
                 else
                 {
                     Trace.WriteLine("TakeOwnershipEx: OS does not own, so need to take.");
-                    // The bool result is ignored, because TakeOwnership catches its own
-                    // exceptions. The outer catch only fires when the OS check or the blob delete
-                    // throws.
-                    TakeOwnership(OwnerPassword);
+                    // TakeOwnership catches its own exceptions and reports them as false. The
+                    // outer catch only fires when the OS check or the blob delete throws.
+                    bRetVal = TakeOwnership(OwnerPassword);
                 }
                 // This runs after either branch, even when the branch returned false, because the
-                // inner methods catch their own errors. The result of this method therefore does
-                // not show whether ownership changed.
+                // inner methods catch their own errors. The result of this method is the result of
+                // the branch that ran.
                 DeleteDelegationBlob();
 			}
 			catch (Exception e)
