@@ -87,7 +87,16 @@ namespace wtael
                     argsTable.Add("type", type);
                 }
                 else if (args[i].StartsWith("-i"))
-                    argsTable.Add("id", Convert.ToInt32(args[i].Replace("-i", "")));
+                {
+                    int id;
+                    string idString = args[i].Replace("-i", "");
+                    if (!Int32.TryParse(idString, out id))
+                    {
+                        Console.WriteLine("Invalid id: " + idString);
+                        return -3;
+                    }
+                    argsTable.Add("id", id);
+                }
                 else
                 {
                     Console.WriteLine("Invalid argument: " + args[i]);
