@@ -81,8 +81,8 @@ namespace MelteVio
 
 					bEnabled = true;
 					m = new Mutex(false, MUTEX_NAME);
-                    // The stream is opened once and held for the life of the process; Append
-                    // places each write at the end of the file.
+                    // The stream is opened once and held for the life of the process; each
+                    // write seeks to the current end of the file under the mutex.
                     fs = new FileStream(sFileName, FileMode.Append, FileAccess.Write,
                                          FileShare.ReadWrite);
 				}
@@ -144,6 +144,7 @@ namespace MelteVio
 
 				// Write the Unicode version of the log message out.
                 Byte[] WriteData = System.Text.Encoding.Unicode.GetBytes(TextLine);
+                fs.Seek(0, SeekOrigin.End);
                 fs.Write(WriteData, 0, WriteData.Length);
                 // Flushing after each entry keeps lines from different processes from interleaving
                 // in buffers.
