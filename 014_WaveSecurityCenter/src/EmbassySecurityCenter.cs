@@ -600,7 +600,7 @@ namespace Wave.SecurityCenter
                     esc = new EmbassySecurityCenter();
                 }
                 EmbassySecurityCenter._Print("Main", "After Calling EmbassySecurityCenter");
-                SplashScreen.FormOwner = (Form) esc;
+                SplashScreen.FormOwner = esc;
                 Thread.Sleep(500);
                 esc.BringToFront();
                 // This blocks until the main form closes. Extracted plugins are removed only on
@@ -619,11 +619,11 @@ namespace Wave.SecurityCenter
                 if (SplashScreen.SplashForm == null)
                 {
                     MessageBox.Show(ex.Source + "\n" + ex.Message + "\n" + ex.StackTrace, APPNAME);
-                    MessageBox.Show((string)LocRM.GetString("resstrAppLaunchError"), APPNAME, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(LocRM.GetString("resstrAppLaunchError"), APPNAME, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 else
                 {
-                    MessageBox.Show(SplashScreen.SplashForm, (string)LocRM.GetString("resstrAppLaunchError"), APPNAME, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(SplashScreen.SplashForm, LocRM.GetString("resstrAppLaunchError"), APPNAME, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
         }
@@ -752,7 +752,7 @@ namespace Wave.SecurityCenter
             DialogResult dr;
             if (ChangedWithoutSaving())
             {
-                dr = MessageBox.Show((string)LocRM.GetString("resstrPageDirtyWarning"), APPNAME, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+                dr = MessageBox.Show(LocRM.GetString("resstrPageDirtyWarning"), APPNAME, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
                 if (dr == DialogResult.No)
                 {
                     e.Cancel = true;
@@ -763,7 +763,7 @@ namespace Wave.SecurityCenter
             {
                 if (nPluginActiveCount > 0)
                 {
-                    dr = MessageBox.Show((string)LocRM.GetString("resstrPluginIsActive"), APPNAME, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+                    dr = MessageBox.Show(LocRM.GetString("resstrPluginIsActive"), APPNAME, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
                     if (dr == DialogResult.No)
                     {
                         e.Cancel = true;
@@ -995,7 +995,7 @@ namespace Wave.SecurityCenter
 
 					try
 					{
-						Form TopLevelControl = (Form)this.TopLevelControl.FindForm();
+						Form TopLevelControl = this.TopLevelControl.FindForm();
 						TopLevelControl.Cursor = Cursors.WaitCursor;
 						this.browser.Enabled = false;
 					}
@@ -1018,7 +1018,7 @@ namespace Wave.SecurityCenter
 					EmbassySecurityCenter.nPluginActiveCount--;
 					try
 					{
-						Form TopLevelControl = (Form)this.TopLevelControl.FindForm();
+						Form TopLevelControl = this.TopLevelControl.FindForm();
 						TopLevelControl.Cursor = Cursors.Default;
 						this.browser.Enabled = true;
 						this.browser.Cursor = Cursors.Default;

@@ -174,7 +174,7 @@ namespace Wave.SecurityCenter
 			}
 			else
 			{
-				this.BackgroundImage = (System.Drawing.Image) _mySplash;
+				this.BackgroundImage = _mySplash;
 			}
 			this.ClientSize = new System.Drawing.Size(469, 155);
 			this.Controls.Add(this.lblTimeRemaining);
@@ -450,7 +450,7 @@ namespace Wave.SecurityCenter
 		{
 			if (!m_bFirstLaunch)
 			{
-				if (((Rectangle) e.ClipRectangle).Width > 0 && m_iActualTicks > 1)
+				if (e.ClipRectangle.Width > 0 && m_iActualTicks > 1)
 				{
 					System.Drawing.Drawing2D.LinearGradientBrush linGrBrush = new System.Drawing.Drawing2D.LinearGradientBrush(							m_rProgress, Color.FromArgb(58, 96, 151), Color.FromArgb(181, 237, 254), System.Drawing.Drawing2D.LinearGradientMode.Horizontal );
 					e.Graphics.FillRectangle( linGrBrush, m_rProgress);
