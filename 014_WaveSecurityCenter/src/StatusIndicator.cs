@@ -334,7 +334,7 @@ namespace Wave.SecurityCenter
 			if (cpm.HideTpmTabs())
 				return;
 
-			_PrintEnter("GetTpmStatus".ToString(), "x".ToString());
+			_PrintEnter("GetTpmStatus", "x");
 			
 			// Reset status variables
 			this.m_nEnabled = -1;
@@ -345,7 +345,7 @@ namespace Wave.SecurityCenter
 			// A locked TPM ends the query here, and enabled and owned stay at -1.
 			if (m_nLocked == 1)
 			{
-				_PrintExit("GetTpmStatus".ToString(), "x".ToString());
+				_PrintExit("GetTpmStatus", "x");
 				return;
 			}
 				
@@ -362,7 +362,7 @@ namespace Wave.SecurityCenter
 				}
 				else
 				{
-					_Print("GetTpmStatus".ToString(), "TPM is not enabled".ToString());
+					_Print("GetTpmStatus", "TPM is not enabled");
 					m_nEnabled = 0;
 				}
 
@@ -372,13 +372,13 @@ namespace Wave.SecurityCenter
 				}
 				else
 				{
-					_Print("GetTpmStatus".ToString(), "TPM is not owned".ToString());
+					_Print("GetTpmStatus", "TPM is not owned");
 					m_nOwned = 0;
 				}
 			}
 			catch
 			{
-				_Print("GetTpmStatus".ToString(), "Exception while getting TPM status".ToString());
+				_Print("GetTpmStatus", "Exception while getting TPM status");
 				m_nEnabled = -1;
 				m_nOwned = -1;
 			}
@@ -389,7 +389,7 @@ namespace Wave.SecurityCenter
 					if (Marshal.IsComObject(cpm_handle)) Marshal.ReleaseComObject(cpm_handle);
 			}
 
-			_PrintExit("GetTpmStatus".ToString(), "x".ToString());
+			_PrintExit("GetTpmStatus", "x");
 		}
 
 		/// <summary>
@@ -507,7 +507,7 @@ namespace Wave.SecurityCenter
 		/// </summary>
 		private void GetLockedState()
 		{
-			_PrintEnter("GetLockedState".ToString(), "x".ToString());
+			_PrintEnter("GetLockedState", "x");
 
 			this.m_nLocked = -1;
 
@@ -517,8 +517,8 @@ namespace Wave.SecurityCenter
 				tpm_util = new TpmUtilClass();
 				if (tpm_util == null)
 				{
-					_Print("GetLockedState".ToString(), "Cannot create TpmUtilClass object".ToString());
-					_PrintExit("GetLockedState".ToString(), "x".ToString());
+					_Print("GetLockedState", "Cannot create TpmUtilClass object");
+					_PrintExit("GetLockedState", "x");
 					return;
 				}
 
@@ -527,7 +527,7 @@ namespace Wave.SecurityCenter
 				tpm_util.IsAuthLockOut(ref bLockedOut);
 				if (bLockedOut == true)
 				{
-					_Print("GetLockedState".ToString(), "TPM is locked".ToString());
+					_Print("GetLockedState", "TPM is locked");
 					this.m_nLocked = 1;
 				}
 				else
@@ -539,14 +539,14 @@ namespace Wave.SecurityCenter
 			{
 				// A failure leaves the state unknown, not locked, so the enabled and owned query
 				// still runs.
-				_Print("GetLockedState".ToString(), "Exception caught".ToString());
+				_Print("GetLockedState", "Exception caught");
 				this.m_nLocked = -1;
 			}
 			finally
 			{
 				if (tpm_util != null) 
 					if (Marshal.IsComObject(tpm_util)) Marshal.ReleaseComObject(tpm_util); 
-				_PrintExit("GetLockedState".ToString(), "x".ToString());
+				_PrintExit("GetLockedState", "x");
 			}
 		}
 
