@@ -19,8 +19,8 @@ namespace Wave.SecurityCenter
 		#region -- Constants --
 
 		/// <summary>
-		/// Tick length in milliseconds. The time-remaining estimate in timer1_Tick also uses 50, so
-		/// change both values together.
+		/// Tick length in milliseconds. The time-remaining estimate in timer1_Tick also uses this
+		/// value.
 		/// </summary>
 		const int TIMER_INTERVAL			= 50;	// time-interval of System.Timer, in milliseconds
 
@@ -439,7 +439,7 @@ namespace Wave.SecurityCenter
 
 					// Uses integer arithmetic. With fraction 0.4 and increment 0.01: 60 ticks × 50
 					// ms = 3000 ms, divided by 1000 gives 3, plus 1 gives 4 seconds.
-					int seconds = 1 + (int) (50 * ((1 - m_dblLastCompletionFraction) / m_dblPBIncrementPerTimerInterval))/1000;
+					int seconds = 1 + (int) (TIMER_INTERVAL * ((1 - m_dblLastCompletionFraction) / m_dblPBIncrementPerTimerInterval))/1000;
 					if (seconds == 1) lblTimeRemaining.Text = String.Format("1 second remaining");
 					else lblTimeRemaining.Text   = String.Format("{0} seconds remaining", seconds);
 				}
