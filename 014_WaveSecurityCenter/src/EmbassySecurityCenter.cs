@@ -855,18 +855,18 @@ namespace Wave.SecurityCenter
 			// Find Original In Application folder
             if (this.system_plugins_zipped != null)
             {
-                foreach (FileInfo del in this.system_plugins_zipped)
+                foreach (FileInfo cabFile in this.system_plugins_zipped)
                 {
                     try
                     {
                         // Only cabs named <id>.scp.cab become plugins. For example, Tpm.scp.cab
                         // gives identifier "Tpm.scp" and path <folder>\Tpm.scp. Any other cab is
                         // listed but not turned into a plugin.
-                        string pluginIdentifierX = del.Name.Remove(del.Name.LastIndexOf(".cab"));
+                        string pluginIdentifierX = cabFile.Name.Remove(cabFile.Name.LastIndexOf(".cab"));
 
                         if (pluginIdentifierX.EndsWith(".scp"))
                         {
-                            string relativePath = del.FullName.Remove(del.FullName.LastIndexOf(".cab"));
+                            string relativePath = cabFile.FullName.Remove(cabFile.FullName.LastIndexOf(".cab"));
                             Plugin pluginX = new Plugin(relativePath, pluginIdentifierX);
                             m_plugins.Add(pluginX);
                         }

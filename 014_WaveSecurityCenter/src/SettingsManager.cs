@@ -26,10 +26,10 @@ namespace Wave.SecurityCenter
 		{
 			// Create config settings for this application. This config file will be created if it does not
 			// already exist.
-			string mainend_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Northwind Labs\Embassy Security Center";
+			string user_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Northwind Labs\Embassy Security Center";
 			// The per-user file is opened with true and the program-folder file with false. The
 			// first may be created if absent, as the comment above says.
-			this.manager = new Wave.Configuration.XmlSettingsManager(mainend_path + @"\EmbassySecurityCenter.exe.config", mainend_path, true);
+			this.manager = new Wave.Configuration.XmlSettingsManager(user_path + @"\EmbassySecurityCenter.exe.config", user_path, true);
             System.Reflection.Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
             string application_path = System.IO.Directory.GetParent(executingAssembly.Location).FullName;
 			this.app_manager = new Wave.Configuration.XmlSettingsManager(application_path + @"\EmbassySecurityCenter.exe.config", application_path, false);

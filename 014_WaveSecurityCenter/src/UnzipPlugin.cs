@@ -54,8 +54,8 @@ namespace Wave.SecurityCenter
                         // example, "C:\out\Foo.scp\page.htm" becomes "C:\out\Foo.scp".
                         String strInternalPath = objBrowserTabPage.Url.Substring(0, objBrowserTabPage.Url.IndexOf(".scp") + 4);                       
                         // "C:\out\Foo.scp" gives m_inputLocation + "\Foo.scp.cab".
-                        String strExernalPath = Path.Combine(m_inputLocation, Path.GetFileName(strInternalPath) + ".cab");
-                        m_objECCDlls.AuthSupportUnZipPlugin(strExernalPath, m_outputLocation);
+                        String strExternalPath = Path.Combine(m_inputLocation, Path.GetFileName(strInternalPath) + ".cab");
+                        m_objECCDlls.AuthSupportUnZipPlugin(strExternalPath, m_outputLocation);
                         // The page is marked only after the unzip call returns. A later call to
                         // ExtractFiles then skips it.
                         objBrowserTabPage.IsUnzipped = true;
