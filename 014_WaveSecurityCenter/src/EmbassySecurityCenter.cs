@@ -1034,8 +1034,7 @@ namespace Wave.SecurityCenter
 			}
 			else if ( message.Contains("pluginId=") )
 			{
-                string sep = "=";
-				char[] delimiter = sep.ToCharArray();
+				char[] delimiter = "=".ToCharArray();
 				// Only a message that splits into exactly two parts is acted on. An id that itself
 				// contains '=' is ignored, and so is an id with no matching page.
 				string[] parsedMessage = message.Split( delimiter);

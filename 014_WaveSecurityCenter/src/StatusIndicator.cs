@@ -94,8 +94,7 @@ namespace Wave.SecurityCenter
 			this.SizingGrip = false;
 
 			// Set the StandardClick style so that the OnClick handler is picked up
-			System.Windows.Forms.ControlStyles cs = System.Windows.Forms.ControlStyles.StandardClick;
-			this.SetStyle(cs, true);
+			this.SetStyle(System.Windows.Forms.ControlStyles.StandardClick, true);
 			this.UpdateStyles();
 			
 			// Create the status bar panels
