@@ -24,7 +24,7 @@ namespace Wave.EmbassySecurityCenter
 			// are received.
 			Guid IID__IPluginManagerEvents = new Guid(new byte[] { 186, 15, 11, 118, 172, 210, 240, 75, 129, 147, 213, 104, 250, 227, 149, 40 });
 			m_ConnectionPointContainer.FindConnectionPoint(ref IID__IPluginManagerEvents, out tmp);
-			m_ConnectionPoint = (IConnectionPoint)tmp;
+			m_ConnectionPoint = tmp;
 			m_aEventSinkHelpers = new ArrayList();
 		}
 
