@@ -6,7 +6,7 @@ using Wave.UserInterface.Controls;
 
 namespace Wave.ESC.Common
 {
-	/// <summary>The TPM as the main window sees it, over 027's <see cref="TrustedPlatformModule"/>.</summary>
+	/// <summary>The TPM as the main window sees it, over ElviRio's <see cref="TrustedPlatformModule"/>.</summary>
 	public class TPM
 	{
 		/// <summary>Whether the operating system manages the TPM (its owner auth is the OS's).</summary>
