@@ -18,7 +18,7 @@ namespace Wave.UserInterface.Controls
 		private Button _ok = new Button();
 		private Button _cancel = new Button();
 
-		/// <summary>Both callers (023, Wave.ESC.Common) pass false; the code shows no other use of the flag.</summary>
+		/// <summary>Both callers (the take-ownership program and Wave.ESC.Common) pass false; the code shows no other use of the flag.</summary>
 		public TPMPasswordDialog(bool flag)
 		{
 			FormBorderStyle = FormBorderStyle.FixedDialog;
