@@ -134,7 +134,7 @@ namespace Wave.SecurityCenter
 
 			if (m_bmpMyTitleBar != null)
 			{
-				pictureBox1.BackgroundImage = (Image)m_bmpMyTitleBar;
+				pictureBox1.BackgroundImage = m_bmpMyTitleBar;
 			}
 			// The form stays hidden while plugins are unpacked and registered, and is shown only
 			// once its tabs exist.
