@@ -19,8 +19,8 @@ namespace Wave.SecurityCenter
 		#region -- Constants --
 
 		/// <summary>
-		/// Tick length in milliseconds. The time-remaining estimate in timer1_Tick also uses 50, so
-		/// change both values together.
+		/// Tick length in milliseconds. The time-remaining estimate in timer1_Tick also uses this
+		/// value.
 		/// </summary>
 		const int TIMER_INTERVAL			= 50;	// time-interval of System.Timer, in milliseconds
 
@@ -174,7 +174,7 @@ namespace Wave.SecurityCenter
 			}
 			else
 			{
-				this.BackgroundImage = (System.Drawing.Image) _mySplash;
+				this.BackgroundImage = _mySplash;
 			}
 			this.ClientSize = new System.Drawing.Size(469, 155);
 			this.Controls.Add(this.lblTimeRemaining);
@@ -439,7 +439,7 @@ namespace Wave.SecurityCenter
 
 					// Uses integer arithmetic. With fraction 0.4 and increment 0.01: 60 ticks × 50
 					// ms = 3000 ms, divided by 1000 gives 3, plus 1 gives 4 seconds.
-					int seconds = 1 + (int) (50 * ((1 - m_dblLastCompletionFraction) / m_dblPBIncrementPerTimerInterval))/1000;
+					int seconds = 1 + (int) (TIMER_INTERVAL * ((1 - m_dblLastCompletionFraction) / m_dblPBIncrementPerTimerInterval))/1000;
 					if (seconds == 1) lblTimeRemaining.Text = String.Format("1 second remaining");
 					else lblTimeRemaining.Text   = String.Format("{0} seconds remaining", seconds);
 				}
@@ -450,7 +450,7 @@ namespace Wave.SecurityCenter
 		{
 			if (!m_bFirstLaunch)
 			{
-				if (((Rectangle) e.ClipRectangle).Width > 0 && m_iActualTicks > 1)
+				if (e.ClipRectangle.Width > 0 && m_iActualTicks > 1)
 				{
 					System.Drawing.Drawing2D.LinearGradientBrush linGrBrush = new System.Drawing.Drawing2D.LinearGradientBrush(							m_rProgress, Color.FromArgb(58, 96, 151), Color.FromArgb(181, 237, 254), System.Drawing.Drawing2D.LinearGradientMode.Horizontal );
 					e.Graphics.FillRectangle( linGrBrush, m_rProgress);
