@@ -257,7 +257,7 @@ namespace Wave.Configuration
 				{
 					// GetValue returns the stored text unchanged, so existing parts keep their
 					// escaping and only the new part is encoded.
-					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas((string)val.Trim()));
+					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas(val.Trim()));
 					dirty = true;
 				}
 			}
@@ -491,14 +491,14 @@ namespace Wave.Configuration
 		{
 			// The replacement text contains no comma, so encoded values survive the comma split
 			// used by _GetValues.
-			return (string)aValue.Replace(",", "&amp;comma;");
+			return aValue.Replace(",", "&amp;comma;");
 		}
 		private string[] _encodeCommas(string[] values)
 		{
 			for (int i = 0; i <= values.Length - 1; i++)
 			{
 				// Add all values in the array to the key
-				values[i] = _encodeCommas((string)values[i]);
+				values[i] = _encodeCommas(values[i]);
 			}
 
 			return values;
@@ -506,14 +506,14 @@ namespace Wave.Configuration
 
 		private string _decodeCommas(string aValue)
 		{
-			return (string)aValue.Replace("&amp;comma;", ",");
+			return aValue.Replace("&amp;comma;", ",");
 		}
 		private string[] _decodeCommas(string[] values)
 		{
 			for (int i = 0; i <= values.Length - 1; i++)
 			{
 				// Add all values in the array to the key
-				values[i] = _decodeCommas((string)values[i]);
+				values[i] = _decodeCommas(values[i]);
 			}
 
 			return values;

@@ -364,7 +364,7 @@ namespace Wave.Configuration
 				}
 				else
 				{
-					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas((string)val.Trim()));
+					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas(val.Trim()));
 					dirty = true;
 				}
 			}
@@ -601,18 +601,18 @@ namespace Wave.Configuration
 		{
 			// The replacement text contains no comma, so an encoded value stays one part when
 			// split on commas.
-			return (string)aValue.Replace(",", "&amp;comma;");
+			return aValue.Replace(",", "&amp;comma;");
 		}
 		private string _decodeCommas(string aValue)
 		{
-			return (string)aValue.Replace("&amp;comma;", ",");
+			return aValue.Replace("&amp;comma;", ",");
 		}
 		private string[] _encodeCommas(string[] values)
 		{
 			for (int i = 0; i <= values.Length - 1; i++)
 			{
 				// Add all values in the array to the key
-				values[i] = _encodeCommas((string)values[i]);
+				values[i] = _encodeCommas(values[i]);
 			}
 
 			return values;
@@ -623,7 +623,7 @@ namespace Wave.Configuration
 			for (int i = 0; i <= values.Length - 1; i++)
 			{
 				// Add all values in the array to the key
-				values[i] = _decodeCommas((string)values[i]);
+				values[i] = _decodeCommas(values[i]);
 			}
 
 			return values;
