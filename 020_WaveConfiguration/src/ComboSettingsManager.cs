@@ -322,9 +322,8 @@ namespace Wave.Configuration
         /// are fetched is mutable or not</returns>
         public bool IsMutable(string v, TypeCode type)
         {
-            Type dummy;
-            this.GetValue(v, type, out dummy);
-            Type wct = dummy;
+            Type wct;
+            this.GetValue(v, type, out wct);
             switch (wct)
             {
                 case Type.SystemPolicyRegistry:
