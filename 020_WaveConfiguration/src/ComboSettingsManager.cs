@@ -76,8 +76,8 @@ namespace Wave.Configuration
         public ComboSettingsManager(string companyName, string appName, string execName, PolicyManager.Scope scope)
         {
             /* composite company/application/executable name for registry */
-            string oldName;
-            oldName = companyName + @"\" + appName;
+            string companyAppName;
+            companyAppName = companyName + @"\" + appName;
 
             IntPtr tokenHandle = IntPtr.Zero;
             IntPtr procHandle = IntPtr.Zero;
@@ -103,11 +103,11 @@ namespace Wave.Configuration
             CloseHandle(procHandle);
             procHandle = IntPtr.Zero;
 
-            appDataConfigFilePath = folder + @"\" + oldName +
+            appDataConfigFilePath = folder + @"\" + companyAppName +
                                               @"\" + execName + ".exe.config";
 
             appStartupConfigFilePath = Environment.GetFolderPath(
-                Environment.SpecialFolder.CommonApplicationData) + @"\" + oldName +
+                Environment.SpecialFolder.CommonApplicationData) + @"\" + companyAppName +
                                               @"\" + execName + ".exe.config";
 
             _scope = scope;
@@ -115,9 +115,9 @@ namespace Wave.Configuration
             if ((scope == PolicyManager.Scope.MACHINE) || (scope == PolicyManager.Scope.BOTH))
             {
                 sysPolReg = new RegistrySettingsManager(
-                    @"Software\Policies\" + oldName);
+                    @"Software\Policies\" + companyAppName);
                 sysReg = new RegistrySettingsManager(
-                    @"Software\" + oldName);
+                    @"Software\" + companyAppName);
                 try
                 {
                     appStartupConfigFile = new XmlSettingsManager(appStartupConfigFilePath, true);
@@ -130,9 +130,9 @@ namespace Wave.Configuration
             if ((scope == PolicyManager.Scope.USER) || (scope == PolicyManager.Scope.BOTH))
             {
                 userPolReg = new RegistrySettingsManager(
-                    @"Software\Policies\" + oldName, Microsoft.Win32.Registry.CurrentUser);
+                    @"Software\Policies\" + companyAppName, Microsoft.Win32.Registry.CurrentUser);
                 userReg = new RegistrySettingsManager(
-                    @"Software\" + oldName, Microsoft.Win32.Registry.CurrentUser);
+                    @"Software\" + companyAppName, Microsoft.Win32.Registry.CurrentUser);
                 try
                 {
                     appDataConfigFile = new XmlSettingsManager(appDataConfigFilePath, true);

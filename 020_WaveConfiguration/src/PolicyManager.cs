@@ -60,9 +60,9 @@ namespace Wave.Configuration
             foreach (PolicyDefinition definition in def)
             {
                 // One definition can yield several policies: its own value plus one per PART.
-                Policy[] p1 = CreatePoliciesFromPolicyDefinition(definition, manager);
-                for (int i = 0; i < p1.Length; i++)
-                    collection.Add(p1[i]);
+                Policy[] policies = CreatePoliciesFromPolicyDefinition(definition, manager);
+                for (int i = 0; i < policies.Length; i++)
+                    collection.Add(policies[i]);
             }
             return collection;
         }
@@ -74,9 +74,9 @@ namespace Wave.Configuration
             PolicyCollection collection = new PolicyCollection();
             foreach (PolicyDefinition definition in def)
             {
-                Policy[] p1 = CreatePoliciesFromPolicyDefinition(definition, manager);
-                for (int i = 0; i < p1.Length; i++)
-                    collection.Add(p1[i]);
+                Policy[] policies = CreatePoliciesFromPolicyDefinition(definition, manager);
+                for (int i = 0; i < policies.Length; i++)
+                    collection.Add(policies[i]);
             }
             return collection;
         }

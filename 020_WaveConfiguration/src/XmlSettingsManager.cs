@@ -14,7 +14,7 @@ namespace Wave.Configuration
 	/// </summary>
 	public class XmlSettingsManager
 	{
-		private static XmlSettingsManager usm;
+		private static XmlSettingsManager xsm;
 
 		#region Private Members
 
@@ -33,13 +33,13 @@ namespace Wave.Configuration
 		/// </summary>
 		public static XmlSettingsManager GetManager()
 		{
-			if(usm==null)
+			if(xsm==null)
 			{
-				usm=new XmlSettingsManager();
-				return usm;
+				xsm=new XmlSettingsManager();
+				return xsm;
 			}
 			else
-				return usm;
+				return xsm;
 		}
 
 
