@@ -29,7 +29,7 @@ namespace LoginPolicySupport
 			{
 				RegistryKey rk;
 				bool isModifiable;
-				if ( (int)scope == (int)Scope.USER )
+				if ( scope == Scope.USER )
 				{
 					try
 					{
@@ -123,7 +123,7 @@ namespace LoginPolicySupport
 			Policy p = null;
 			try
 			{
-				if ( (int)scope == (int)Scope.USER )
+				if ( scope == Scope.USER )
 				{
           // CreateSubKey creates both levels if missing and needs write access, so MACHINE scope
           // usually requires elevation.
