@@ -182,14 +182,12 @@ namespace Wave.Configuration
 				// cannot tell absent from empty or false for those types; other types get null.
 				if (aType == TypeCode.String)
 				{
-					string retValStr = "";
-					return retValStr;
+					return "";
 				}
 
 				if (aType == TypeCode.Boolean)
 				{
-					bool retValBool = false;
-					return retValBool;
+					return false;
 				}
 
 				return null;

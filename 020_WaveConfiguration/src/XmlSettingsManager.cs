@@ -184,8 +184,7 @@ namespace Wave.Configuration
 			{
 				// Reads the attribute node directly; an add element with no value attribute makes
 				// GetNamedItem return null and this line throws.
-				string strValue = setting.Attributes.GetNamedItem("value").InnerText;
-				return strValue;
+				return setting.Attributes.GetNamedItem("value").InnerText;
 			}
 			else
 				return null;
