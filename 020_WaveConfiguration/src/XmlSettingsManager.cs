@@ -14,7 +14,7 @@ namespace Wave.Configuration
 	/// </summary>
 	public class XmlSettingsManager
 	{
-		private static XmlSettingsManager usm;
+		private static XmlSettingsManager xsm;
 
 		#region Private Members
 
@@ -33,13 +33,13 @@ namespace Wave.Configuration
 		/// </summary>
 		public static XmlSettingsManager GetManager()
 		{
-			if(usm==null)
+			if(xsm==null)
 			{
-				usm=new XmlSettingsManager();
-				return usm;
+				xsm=new XmlSettingsManager();
+				return xsm;
 			}
 			else
-				return usm;
+				return xsm;
 		}
 
 
@@ -184,8 +184,7 @@ namespace Wave.Configuration
 			{
 				// Reads the attribute node directly; an add element with no value attribute makes
 				// GetNamedItem return null and this line throws.
-				string strValue = setting.Attributes.GetNamedItem("value").InnerText;
-				return strValue;
+				return setting.Attributes.GetNamedItem("value").InnerText;
 			}
 			else
 				return null;
@@ -364,7 +363,7 @@ namespace Wave.Configuration
 				}
 				else
 				{
-					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas((string)val.Trim()));
+					setting.SetAttribute("value", (GetValue(aKey).Length == 0 ? "" : GetValue(aKey) + ",") + _encodeCommas(val.Trim()));
 					dirty = true;
 				}
 			}
@@ -601,18 +600,18 @@ namespace Wave.Configuration
 		{
 			// The replacement text contains no comma, so an encoded value stays one part when
 			// split on commas.
-			return (string)aValue.Replace(",", "&amp;comma;");
+			return aValue.Replace(",", "&amp;comma;");
 		}
 		private string _decodeCommas(string aValue)
 		{
-			return (string)aValue.Replace("&amp;comma;", ",");
+			return aValue.Replace("&amp;comma;", ",");
 		}
 		private string[] _encodeCommas(string[] values)
 		{
 			for (int i = 0; i <= values.Length - 1; i++)
 			{
 				// Add all values in the array to the key
-				values[i] = _encodeCommas((string)values[i]);
+				values[i] = _encodeCommas(values[i]);
 			}
 
 			return values;
@@ -623,7 +622,7 @@ namespace Wave.Configuration
 			for (int i = 0; i <= values.Length - 1; i++)
 			{
 				// Add all values in the array to the key
-				values[i] = _decodeCommas((string)values[i]);
+				values[i] = _decodeCommas(values[i]);
 			}
 
 			return values;
