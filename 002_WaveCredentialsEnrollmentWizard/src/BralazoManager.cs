@@ -196,9 +196,7 @@ namespace Wave.CredentialsEnrollmentWizard
 
             byte[] newHash = Utils.CreateKeyByte_16(newPassphrase);
 			
-			bool bRet = bralazo.ReplacePassphrase(0, username, domain, newHash);
-
-            return bRet;
+			return bralazo.ReplacePassphrase(0, username, domain, newHash);
 		}
 
         /// <summary>

@@ -40,8 +40,7 @@ namespace Wave.CredentialsEnrollmentWizard {
         /// <returns></returns>
         public static bool CheckNoNullVals(string passphrase)
         {
-            byte[] keyByte = new byte[16];
-            keyByte = CreateKeyByte_16(passphrase);
+            byte[] keyByte = CreateKeyByte_16(passphrase);
 
             foreach (byte keyVal in keyByte)
             {
