@@ -243,22 +243,22 @@ namespace Wave.CredentialsEnrollmentWizard
         {
             int numberOfTries = 0;
             bool bRet = true;
-            IVTApiWrapper tmp = null; 
+            IVTApiWrapper wrapper = null; 
             do
             {
                 try
                 {
                     bRet = true;
                     numberOfTries++;
-                    tmp = new CVTApiWrapperClass();
+                    wrapper = new CVTApiWrapperClass();
                 }
                 catch (COMException)
                 {
                     bRet = false;
-                    tmp = null;
+                    wrapper = null;
                 }
             } while (!bRet && numberOfTries <= 4); 
-            return (tmp != null);
+            return (wrapper != null);
         }
 
         #endregion
