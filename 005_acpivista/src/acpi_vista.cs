@@ -52,7 +52,7 @@ namespace acpi_vista
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return false;
@@ -95,7 +95,7 @@ namespace acpi_vista
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return returnCode;
@@ -135,7 +135,7 @@ namespace acpi_vista
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return returnCode;
