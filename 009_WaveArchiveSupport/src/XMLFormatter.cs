@@ -214,8 +214,7 @@ namespace Wave.ArchiveSupport
             int len = bytes.Length;
             // The returned block is owned by the caller and must be released with
             // Marshal.FreeCoTaskMem.
-            IntPtr ptr = new IntPtr();
-            ptr = Marshal.AllocCoTaskMem(len);
+            IntPtr ptr = Marshal.AllocCoTaskMem(len);
             Marshal.Copy(bytes, 0, ptr, len);
             return ptr;
         }
