@@ -28,15 +28,15 @@ namespace ToolkitCustomAction {
         public static int Install() {
             using (EnterBlock x = new EnterBlock("PolicyConsoleInstaller.Install()")) {
                 try {
-                    var A = System.Reflection.Assembly.LoadFrom(AssemblyFileName);
-                    if (A != null) {
+                    var assembly = System.Reflection.Assembly.LoadFrom(AssemblyFileName);
+                    if (assembly != null) {
                         Log.Info("assembly found");
                     }
 
-                    RegistrationServices r = new RegistrationServices();
+                    RegistrationServices registrationServices = new RegistrationServices();
                     // SetCodeBase writes the file path into the registry, so COM clients can load
                     // the library from LibPath without it being in the global assembly cache.
-                    if (!r.RegisterAssembly(A, AssemblyRegistrationFlags.SetCodeBase)) {
+                    if (!registrationServices.RegisterAssembly(assembly, AssemblyRegistrationFlags.SetCodeBase)) {
                         throw new Exception("cannot register component");
                     }
                     Log.Info("PolicyConsole has been registered");
@@ -59,17 +59,17 @@ namespace ToolkitCustomAction {
 
         public static int Rollback() {
             using (EnterBlock x = new EnterBlock("PolicyConsoleInstaller.Rollback()")) {
-                return Uninstall2();
+                return Unregister();
             }
         }
 
         public static int Uninstall() {
             using (EnterBlock x = new EnterBlock("PolicyConsoleInstaller.Uninstall()")) {
-                return Uninstall2();
+                return Unregister();
             }
         }
 
-        private static int Uninstall2() {
+        private static int Unregister() {
             // When uninstall is turned off, the registration is left in place and both rollback
             // and uninstall report success.
             if (Global.NoUninstall) return 0;
@@ -77,13 +77,13 @@ namespace ToolkitCustomAction {
             try {
                 // The library must still be on disk here; if it cannot be loaded the step logs the
                 // error and returns -1.
-                var A = System.Reflection.Assembly.LoadFrom(AssemblyFileName);
-                if (A != null) {
+                var assembly = System.Reflection.Assembly.LoadFrom(AssemblyFileName);
+                if (assembly != null) {
                     Log.Info("assembly found");
                 }
 
-                RegistrationServices r = new RegistrationServices();
-                if (!r.UnregisterAssembly(A)) {
+                RegistrationServices registrationServices = new RegistrationServices();
+                if (!registrationServices.UnregisterAssembly(assembly)) {
                     throw new Exception("cannot unregister component");
                 }
                 Log.Info("PolicyConsole has been unregistered");
