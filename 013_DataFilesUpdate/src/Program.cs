@@ -417,12 +417,9 @@ namespace DataFilesUpdate
 				{
 					this.AddLogMessage("Possible domain users found in backup \"WINDOWS$.~Q\" directory :");
 					
-					ICollection keys;
-					keys = domain_users.Keys;
-
 					int j = 1;
 
-					foreach (string acc_name in keys)
+					foreach (string acc_name in domain_users.Keys)
 					{
 						this.AddLogMessage(string.Format(" {0}. user = {1}", j++, domain_users[acc_name]));
 					}
@@ -487,8 +484,6 @@ namespace DataFilesUpdate
 		
 		private void GetLocalAccounts(ref ArrayList users, ref string current_user, ref string DomainName)
 		{
-			ManagementClass userAccount = new ManagementClass("root\\cimv2", "Win32_UserAccount", null);
-			
 			string QueryS = "Select * from Win32_UserAccount Where LocalAccount = True";
 			
 			ManagementObjectSearcher mq1 = new ManagementObjectSearcher(new SelectQuery(QueryS));
