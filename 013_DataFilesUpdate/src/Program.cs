@@ -758,28 +758,28 @@ namespace DataFilesUpdate
 				{ 
 					FileList.Item item = (FileList.Item)items[i];
 
-					FileInfo   fserc = new FileInfo(item.Source);
+					FileInfo   fsrc = new FileInfo(item.Source);
 					FileInfo   fdest = new FileInfo(item.Destination);
 
-					this.AddLogMessage(string.Format("Moving file : {0}", fserc.Name));
-					this.AddLogMessage(string.Format("   from {0}", fserc.DirectoryName));
+					this.AddLogMessage(string.Format("Moving file : {0}", fsrc.Name));
+					this.AddLogMessage(string.Format("   from {0}", fsrc.DirectoryName));
 					this.AddLogMessage(string.Format("   to   {0}.", fdest.DirectoryName));
 
 					// If the source and destination are the same path, the delete below would
 					// remove the source before it could be copied.
-					if (fdest.FullName.CompareTo(fserc.FullName) == 0) //  if source and destination are the same file then skip!
+					if (fdest.FullName.CompareTo(fsrc.FullName) == 0) //  if source and destination are the same file then skip!
 					{
-						this.AddLogMessage(string.Format("   Skipped the operation as {0} and {1} reference the same file.", fserc.Name, fdest.Name));
-						this.AddLogMessage(string.Format("\t\tsource      : {0}", fserc.FullName));
+						this.AddLogMessage(string.Format("   Skipped the operation as {0} and {1} reference the same file.", fsrc.Name, fdest.Name));
+						this.AddLogMessage(string.Format("\t\tsource      : {0}", fsrc.FullName));
 						this.AddLogMessage(string.Format("\t\tdestination : {0}", fdest.FullName));
 						continue; 
 					}
 
 					// A missing source only logs and skips this item. The remaining items still
 					// run.
-					if (!fserc.Exists) // if source file does not exist then skip.
+					if (!fsrc.Exists) // if source file does not exist then skip.
 					{
-						this.AddLogMessage(string.Format("   {0} not found.", fserc.Name));
+						this.AddLogMessage(string.Format("   {0} not found.", fsrc.Name));
 						continue; 
 					}
 						
@@ -827,9 +827,9 @@ namespace DataFilesUpdate
 						
 					// finally copy from source to destination
 
-					fserc.CopyTo(fdest.FullName, true);
+					fsrc.CopyTo(fdest.FullName, true);
 
-					this.AddLogMessage(string.Format("   OK! {0} copied to the target directory.", fserc.Name));
+					this.AddLogMessage(string.Format("   OK! {0} copied to the target directory.", fsrc.Name));
 				}
 				catch (Exception e) 
 				{
