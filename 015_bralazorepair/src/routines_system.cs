@@ -98,7 +98,6 @@ namespace bralazo_repair
         /// </summary>
         public static void CopyFile(string srcFilePath, string destFilePath)
         {
-            bool boolTemp = false;
             if ((File.Exists(srcFilePath)))
             {
                 try
@@ -118,7 +117,6 @@ namespace bralazo_repair
         /// </summary>
         public static void RenameFile(string srcFilePath, string destFilePath)
         {
-            bool boolTemp = false;
             if ((File.Exists(srcFilePath)))
             {
                 try
@@ -137,7 +135,6 @@ namespace bralazo_repair
         /// </summary>
         public static object DeleteFile(string filePath)
         {
-            object functionReturnValue = null;
             bool boolTemp = false;
 
             if ((File.Exists(filePath)))
@@ -153,9 +150,7 @@ namespace bralazo_repair
                 boolTemp = true;
             }
 
-            functionReturnValue = boolTemp;
-
-            return functionReturnValue;
+            return boolTemp;
         }
 
         /// <summary>
@@ -163,7 +158,6 @@ namespace bralazo_repair
         /// </summary>
         public static object DeleteDir(string dirPath)
         {
-            object functionReturnValue = null;
             bool boolTemp = false;
 
             if ((Directory.Exists(dirPath)))
@@ -172,9 +166,7 @@ namespace bralazo_repair
                 boolTemp = true;
             }
 
-            functionReturnValue = boolTemp;
-
-            return functionReturnValue;
+            return boolTemp;
         }
 
 
