@@ -45,14 +45,14 @@ namespace bralazo_repair
                 startInfo.UseShellExecute = false;
                 startInfo.CreateNoWindow = true;
 
-                var P = Process.Start(startInfo);
-                StreamReader myNoti = P.StandardOutput;
-                var outTask = myNoti.ReadToEndAsync();
+                var process = Process.Start(startInfo);
+                StreamReader outReader = process.StandardOutput;
+                var outTask = outReader.ReadToEndAsync();
                 // 600000 ms is 10 minutes. If the process is still running after that, the output
                 // is never read, so the result is false.
-                P.WaitForExit(600000);
+                process.WaitForExit(600000);
 
-                if (P.HasExited)
+                if (process.HasExited)
                 {
                     // Only standard output is redirected, so standard error does not appear in the
                     // log or in the check.
@@ -67,9 +67,9 @@ namespace bralazo_repair
                         routines_system.LogIt("Command output: " + outStr);
                     }
 
-                    ExitCode = P.ExitCode;
+                    ExitCode = process.ExitCode;
                     routines_system.LogIt("Process exit code: " + ExitCode.ToString());
-                    routines_system.LogIt("Process exit time: " + Convert.ToString(P.ExitTime));
+                    routines_system.LogIt("Process exit time: " + Convert.ToString(process.ExitTime));
                 }
             }
             catch (System.Exception excep)
@@ -135,7 +135,7 @@ namespace bralazo_repair
         /// </summary>
         public static object DeleteFile(string filePath)
         {
-            bool boolTemp = false;
+            bool existed = false;
 
             if ((File.Exists(filePath)))
             {
@@ -147,10 +147,10 @@ namespace bralazo_repair
                 {
                     routines_system.LogIt(excep.ToString());
                 }
-                boolTemp = true;
+                existed = true;
             }
 
-            return boolTemp;
+            return existed;
         }
 
         /// <summary>
@@ -158,15 +158,15 @@ namespace bralazo_repair
         /// </summary>
         public static object DeleteDir(string dirPath)
         {
-            bool boolTemp = false;
+            bool existed = false;
 
             if ((Directory.Exists(dirPath)))
             {
                 System.IO.Directory.Delete(dirPath, true);
-                boolTemp = true;
+                existed = true;
             }
 
-            return boolTemp;
+            return existed;
         }
 
 
