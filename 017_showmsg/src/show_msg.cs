@@ -662,7 +662,7 @@ namespace show_msg
             {
                 logFileName = System.IO.Path.GetFileNameWithoutExtension(System.Windows.Forms.Application.ExecutablePath).ToString();
                 logBaseDir = System.Environment.GetEnvironmentVariable("TEMP");
-                logFullName = Operators.AddObject(Operators.AddObject(Operators.AddObject((object)logBaseDir, (object)"\\\\"), (object)logFileName), (object)".log");
+                logFullName = Operators.AddObject(Operators.AddObject(Operators.AddObject(logBaseDir, "\\\\"), logFileName), ".log");
             }
             else
             {
@@ -673,7 +673,7 @@ namespace show_msg
                 {
                     System.IO.Directory.CreateDirectory(Conversions.ToString(logBaseDir));
                 }
-                logFullName = Operators.AddObject(Operators.AddObject((object)logBaseDir, (object)"\\\\"), (object)logFileName);
+                logFullName = Operators.AddObject(Operators.AddObject(logBaseDir, "\\\\"), logFileName);
             }
             var s = new StreamWriter(Conversions.ToString(logFullName), true);
             s.WriteLine(Operators.AddObject(DateTime.Now.ToString("HH:mm:ss: "), str));
