@@ -116,8 +116,7 @@ namespace show_msg
                 // The exception is logged, not rethrown, so Main still returns normally and the
                 // end marker below is written.
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -282,8 +281,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -314,9 +312,8 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
                 bHasError = true;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -355,8 +352,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt("Exception message: " + ex.ToString());
+                routines_system.LogIt("Exception message: " + exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -515,11 +511,10 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
                 // -1 marks a failure to start or run the command.
                 ret = -1;
                 routines_system.LogIt("Fixed exit Code (-1) due to exception: " + ret.ToString());
-                routines_system.LogIt("Catched exception: " + ex.ToString());
+                routines_system.LogIt("Catched exception: " + exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -620,8 +615,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -644,8 +638,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
         }
