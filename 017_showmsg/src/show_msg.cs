@@ -259,12 +259,10 @@ namespace show_msg
             var domainsz = 0;
             domainLen = 0;
             win_apis.ConvertStringSidToSid(sid, ref sidPtr);
-            bool bret;
-            object sidSDKName;
             int peUse = default;
 
             // call LookupAccountSid the first time to get the needed buffer sizes
-            bret = win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
+            win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
 
             // adjust the string buffer size using the values returned from the first call to LookupACcountSid
             domainName = new System.Text.StringBuilder(Strings.StrDup(domainsz - 1, " "));
@@ -272,11 +270,10 @@ namespace show_msg
             // appends the terminator. If the first call reports 0, StrDup gets -1 and throws
             // ArgumentException, which is outside the try and reaches the caller.
             accountName = new System.Text.StringBuilder(Strings.StrDup(domainLen - 1, " "));
-            bret = false;
 
             try
             {
-                bret = win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
+                win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
             }
             catch (Exception exc)
             {
@@ -287,9 +284,7 @@ namespace show_msg
 
             // The buffer passed third receives the account name, e.g. "Administrators" or its
             // localized form.
-            sidSDKName = domainName.ToString();
-
-            return sidSDKName;
+            return domainName.ToString();
         }
 
         /// <summary>
@@ -331,10 +326,8 @@ namespace show_msg
         {
             // Due to limitations with VB.NET, the "GetSD" method currently returns an array of bytes instead of a string. A work-around is to use an API DLL call for
             // converting the SD from binary to string.
-            nint pszVal = IntPtr.Zero;
             nint s = IntPtr.Zero;
             var size = 0;
-            int dwSDLen;
             string objstring;
             ManagementScope wmiScope;
             ManagementBaseObject outParams = null;
@@ -387,9 +380,6 @@ namespace show_msg
         public static object GetUserSID(string username, string domain)
         {
             // To get the SID for a user, you need to use WMI to query the user and retrieve the SID:
-            object argretval = null;
-            ManagementObject oMO;
-            var connectionOptions = new ConnectionOptions();
             ObjectQuery qryResult;
             ManagementObjectCollection queryCollection;
             var scope = new ManagementScope(@"\\.\root\cimv2") { };
@@ -402,14 +392,12 @@ namespace show_msg
             searcher = new ManagementObjectSearcher(scope, qryResult);
             queryCollection = searcher.Get();
             retVal = string.Empty;
-            foreach (ManagementObject oMO2 in queryCollection)
+            foreach (ManagementObject oMO in queryCollection)
             {
-                oMO = oMO2;
                 retVal = oMO["SID"].ToString();
             }
 
-            argretval = retVal;
-            return argretval;
+            return retVal;
         }
 
         /// <summary>
