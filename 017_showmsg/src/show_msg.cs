@@ -253,27 +253,27 @@ namespace show_msg
         {
             // convert a string SID into the localized Windows account name (e.g convert S-1-5-32-544 into Administrators)
             nint sidPtr = IntPtr.Zero;
-            var accountName = new System.Text.StringBuilder();
-            int domainLen;
-            System.Text.StringBuilder domainName = new System.Text.StringBuilder();
-            var domainsz = 0;
-            domainLen = 0;
+            var domainName = new System.Text.StringBuilder();
+            int domainNameLen;
+            System.Text.StringBuilder accountName = new System.Text.StringBuilder();
+            var accountNameLen = 0;
+            domainNameLen = 0;
             win_apis.ConvertStringSidToSid(sid, ref sidPtr);
             int peUse = default;
 
             // call LookupAccountSid the first time to get the needed buffer sizes
-            win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
+            win_apis.LookupAccountSid(null, sidPtr, accountName, ref accountNameLen, domainName, ref domainNameLen, ref peUse);
 
             // adjust the string buffer size using the values returned from the first call to LookupACcountSid
-            domainName = new System.Text.StringBuilder(Strings.StrDup(domainsz - 1, " "));
+            accountName = new System.Text.StringBuilder(Strings.StrDup(accountNameLen - 1, " "));
             // Each reported size counts the terminating null, hence one space less; the marshaler
             // appends the terminator. If the first call reports 0, StrDup gets -1 and throws
             // ArgumentException, which is outside the try and reaches the caller.
-            accountName = new System.Text.StringBuilder(Strings.StrDup(domainLen - 1, " "));
+            domainName = new System.Text.StringBuilder(Strings.StrDup(domainNameLen - 1, " "));
 
             try
             {
-                win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
+                win_apis.LookupAccountSid(null, sidPtr, accountName, ref accountNameLen, domainName, ref domainNameLen, ref peUse);
             }
             catch (Exception exc)
             {
@@ -284,7 +284,7 @@ namespace show_msg
 
             // The buffer passed third receives the account name, e.g. "Administrators" or its
             // localized form.
-            return domainName.ToString();
+            return accountName.ToString();
         }
 
         /// <summary>
@@ -420,9 +420,9 @@ namespace show_msg
         {
             object varObject, objservice;
             object objWMiService = RuntimeHelpers.GetObjectValue(Interaction.GetObject("winmgmts:", null));
-            object service = "select * from Win32_Process where name='" + EscapeWql(szAppName) + "'";
-            object strAppName = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(objWMiService), null, "Execquery", new object[] { RuntimeHelpers.GetObjectValue(service) }, null, null, null));
-            objservice = RuntimeHelpers.GetObjectValue(strAppName);
+            object query = "select * from Win32_Process where name='" + EscapeWql(szAppName) + "'";
+            object queryResult = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(objWMiService), null, "Execquery", new object[] { RuntimeHelpers.GetObjectValue(query) }, null, null, null));
+            objservice = RuntimeHelpers.GetObjectValue(queryResult);
             System.Collections.IEnumerator enumerator = null;
             try
             {
