@@ -60,7 +60,7 @@ namespace Wave.EmbassySecuritySetup
             // This interop call throws on a failing HRESULT. If the container offers no point for
             // this ID, an exception is raised here and m_ConnectionPoint is never assigned.
             this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out pCP);
-            this.m_ConnectionPoint = ((System.Runtime.InteropServices.ComTypes.IConnectionPoint)(pCP));
+            this.m_ConnectionPoint = pCP;
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
