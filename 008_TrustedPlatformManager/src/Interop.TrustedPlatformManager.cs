@@ -76,7 +76,7 @@ namespace TrustedPlatformManager
 			// Looks up the source interface by its IID. The ref local exists because
 			// FindConnectionPoint takes the Guid by reference.
 			this.m_ConnectionPointContainer.FindConnectionPoint(ref tmp, out connectionPoint);
-			this.m_ConnectionPoint = (global::System.Runtime.InteropServices.ComTypes.IConnectionPoint)connectionPoint;
+			this.m_ConnectionPoint = connectionPoint;
 			// This starts a fresh sink list whenever the connection point is re-acquired.
 			this.m_aEventSinkHelpers = new global::System.Collections.ArrayList();
 		}
