@@ -17,10 +17,10 @@ namespace BraneFen
         /// </summary>
         private void Init()
         {
-            IConnectionPoint tmp = null;
+            IConnectionPoint connectionPoint = null;
             Guid _IVTApiWrapperEvents_Guid = new Guid(new Byte[16] { 0xF7, 0xD2, 0x5F, 0xC2, 0x08, 0x6D, 0xBF, 0x41, 0xA3, 0x7E, 0xF0, 0xB5, 0xA9, 0x1C, 0xFD, 0x95 });
-            m_ConnectionPointContainer.FindConnectionPoint(ref _IVTApiWrapperEvents_Guid, out tmp);
-            m_ConnectionPoint = tmp;
+            m_ConnectionPointContainer.FindConnectionPoint(ref _IVTApiWrapperEvents_Guid, out connectionPoint);
+            m_ConnectionPoint = connectionPoint;
             m_aEventSinkHelpers = new ArrayList();
         }
         public _IVTApiWrapperEvents_EventProvider(Object RCWObj)
