@@ -196,9 +196,7 @@ namespace Wave.CredentialsEnrollmentWizard
 
             byte[] newHash = Utils.CreateKeyByte_16(newPassphrase);
 			
-			bool bRet = bralazo.ReplacePassphrase(0, username, domain, newHash);
-
-            return bRet;
+			return bralazo.ReplacePassphrase(0, username, domain, newHash);
 		}
 
         /// <summary>
@@ -245,22 +243,22 @@ namespace Wave.CredentialsEnrollmentWizard
         {
             int numberOfTries = 0;
             bool bRet = true;
-            IVTApiWrapper tmp = null; 
+            IVTApiWrapper wrapper = null; 
             do
             {
                 try
                 {
                     bRet = true;
                     numberOfTries++;
-                    tmp = new CVTApiWrapperClass();
+                    wrapper = new CVTApiWrapperClass();
                 }
                 catch (COMException)
                 {
                     bRet = false;
-                    tmp = null;
+                    wrapper = null;
                 }
             } while (!bRet && numberOfTries <= 4); 
-            return (tmp != null);
+            return (wrapper != null);
         }
 
         #endregion

@@ -116,8 +116,7 @@ namespace show_msg
                 // The exception is logged, not rethrown, so Main still returns normally and the
                 // end marker below is written.
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -254,44 +253,38 @@ namespace show_msg
         {
             // convert a string SID into the localized Windows account name (e.g convert S-1-5-32-544 into Administrators)
             nint sidPtr = IntPtr.Zero;
-            var accountName = new System.Text.StringBuilder();
-            int domainLen;
-            System.Text.StringBuilder domainName = new System.Text.StringBuilder();
-            var domainsz = 0;
-            domainLen = 0;
+            var domainName = new System.Text.StringBuilder();
+            int domainNameLen;
+            System.Text.StringBuilder accountName = new System.Text.StringBuilder();
+            var accountNameLen = 0;
+            domainNameLen = 0;
             win_apis.ConvertStringSidToSid(sid, ref sidPtr);
-            bool bret;
-            object sidSDKName;
             int peUse = default;
 
             // call LookupAccountSid the first time to get the needed buffer sizes
-            bret = win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
+            win_apis.LookupAccountSid(null, sidPtr, accountName, ref accountNameLen, domainName, ref domainNameLen, ref peUse);
 
             // adjust the string buffer size using the values returned from the first call to LookupACcountSid
-            domainName = new System.Text.StringBuilder(Strings.StrDup(domainsz - 1, " "));
+            accountName = new System.Text.StringBuilder(Strings.StrDup(accountNameLen - 1, " "));
             // Each reported size counts the terminating null, hence one space less; the marshaler
             // appends the terminator. If the first call reports 0, StrDup gets -1 and throws
             // ArgumentException, which is outside the try and reaches the caller.
-            accountName = new System.Text.StringBuilder(Strings.StrDup(domainLen - 1, " "));
-            bret = false;
+            domainName = new System.Text.StringBuilder(Strings.StrDup(domainNameLen - 1, " "));
 
             try
             {
-                bret = win_apis.LookupAccountSid(null, sidPtr, domainName, ref domainsz, accountName, ref domainLen, ref peUse);
+                win_apis.LookupAccountSid(null, sidPtr, accountName, ref accountNameLen, domainName, ref domainNameLen, ref peUse);
             }
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
             // The buffer passed third receives the account name, e.g. "Administrators" or its
             // localized form.
-            sidSDKName = domainName.ToString();
-
-            return sidSDKName;
+            return accountName.ToString();
         }
 
         /// <summary>
@@ -314,9 +307,8 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
                 bHasError = true;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -334,10 +326,8 @@ namespace show_msg
         {
             // Due to limitations with VB.NET, the "GetSD" method currently returns an array of bytes instead of a string. A work-around is to use an API DLL call for
             // converting the SD from binary to string.
-            nint pszVal = IntPtr.Zero;
             nint s = IntPtr.Zero;
             var size = 0;
-            int dwSDLen;
             string objstring;
             ManagementScope wmiScope;
             ManagementBaseObject outParams = null;
@@ -355,8 +345,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt("Exception message: " + ex.ToString());
+                routines_system.LogIt("Exception message: " + exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -391,9 +380,6 @@ namespace show_msg
         public static object GetUserSID(string username, string domain)
         {
             // To get the SID for a user, you need to use WMI to query the user and retrieve the SID:
-            object argretval = null;
-            ManagementObject oMO;
-            var connectionOptions = new ConnectionOptions();
             ObjectQuery qryResult;
             ManagementObjectCollection queryCollection;
             var scope = new ManagementScope(@"\\.\root\cimv2") { };
@@ -406,14 +392,12 @@ namespace show_msg
             searcher = new ManagementObjectSearcher(scope, qryResult);
             queryCollection = searcher.Get();
             retVal = string.Empty;
-            foreach (ManagementObject oMO2 in queryCollection)
+            foreach (ManagementObject oMO in queryCollection)
             {
-                oMO = oMO2;
                 retVal = oMO["SID"].ToString();
             }
 
-            argretval = retVal;
-            return argretval;
+            return retVal;
         }
 
         /// <summary>
@@ -436,9 +420,9 @@ namespace show_msg
         {
             object varObject, objservice;
             object objWMiService = RuntimeHelpers.GetObjectValue(Interaction.GetObject("winmgmts:", null));
-            object service = "select * from Win32_Process where name='" + EscapeWql(szAppName) + "'";
-            object strAppName = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(objWMiService), null, "Execquery", new object[] { RuntimeHelpers.GetObjectValue(service) }, null, null, null));
-            objservice = RuntimeHelpers.GetObjectValue(strAppName);
+            object query = "select * from Win32_Process where name='" + EscapeWql(szAppName) + "'";
+            object queryResult = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(objWMiService), null, "Execquery", new object[] { RuntimeHelpers.GetObjectValue(query) }, null, null, null));
+            objservice = RuntimeHelpers.GetObjectValue(queryResult);
             System.Collections.IEnumerator enumerator = null;
             try
             {
@@ -515,11 +499,10 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
                 // -1 marks a failure to start or run the command.
                 ret = -1;
                 routines_system.LogIt("Fixed exit Code (-1) due to exception: " + ret.ToString());
-                routines_system.LogIt("Catched exception: " + ex.ToString());
+                routines_system.LogIt("Catched exception: " + exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -620,8 +603,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
 
@@ -644,8 +626,7 @@ namespace show_msg
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                routines_system.LogIt(ex.ToString());
+                routines_system.LogIt(exc.ToString());
                 ProjectData.ClearProjectError();
             }
         }
@@ -662,7 +643,7 @@ namespace show_msg
             {
                 logFileName = System.IO.Path.GetFileNameWithoutExtension(System.Windows.Forms.Application.ExecutablePath).ToString();
                 logBaseDir = System.Environment.GetEnvironmentVariable("TEMP");
-                logFullName = Operators.AddObject(Operators.AddObject(Operators.AddObject((object)logBaseDir, (object)"\\\\"), (object)logFileName), (object)".log");
+                logFullName = Operators.AddObject(Operators.AddObject(Operators.AddObject(logBaseDir, "\\\\"), logFileName), ".log");
             }
             else
             {
@@ -673,7 +654,7 @@ namespace show_msg
                 {
                     System.IO.Directory.CreateDirectory(Conversions.ToString(logBaseDir));
                 }
-                logFullName = Operators.AddObject(Operators.AddObject((object)logBaseDir, (object)"\\\\"), (object)logFileName);
+                logFullName = Operators.AddObject(Operators.AddObject(logBaseDir, "\\\\"), logFileName);
             }
             var s = new StreamWriter(Conversions.ToString(logFullName), true);
             s.WriteLine(Operators.AddObject(DateTime.Now.ToString("HH:mm:ss: "), str));
