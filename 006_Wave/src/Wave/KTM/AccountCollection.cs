@@ -46,12 +46,8 @@ namespace Wave.KTM
 				else
 					File.Move(tmpfilepath, newfilepath);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				string exceptionMessage = e.Message;
-				Exception Inner = e.InnerException ;
-				string InnerMessage = Inner != null ? Inner.Message : null;
-				string message3 = e.Message;
 				throw;
 			}
 		}

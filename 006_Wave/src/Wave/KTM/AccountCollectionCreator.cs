@@ -86,7 +86,7 @@ namespace Wave.KTM
 				}
 
 			} 
-			catch (System.IO.FileNotFoundException e)			
+			catch (System.IO.FileNotFoundException)			
 			{
 				// thrown when there is no stored savepoint collection. Create a new one
                 if (s != null)
@@ -94,10 +94,9 @@ namespace Wave.KTM
                     s.Close();
                 }
 				
-				string temp = e.Message;
 				c = new AccountCollection();
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
 				// thrown if there CLR detects that some of the soap objects have incompatible assembly versioning stuff.
 				// remove the assembly tags and load again
@@ -105,8 +104,6 @@ namespace Wave.KTM
                 {
                     s.Close();
                 }
-				string temp ;
-				temp = e.Message;
 
                 RemoveAssemblyVersionInfo(newfilepath);
 
@@ -116,14 +113,13 @@ namespace Wave.KTM
 					c = (AccountCollection)f.Deserialize(s);
                     s.Close();
 				}
-				catch (Exception ne)
+				catch (Exception)
 				{
                     if (s != null)
                     {
                         s.Close();
                     }
 					
-					temp = ne.Message;
 					c = new AccountCollection();
 				}
 			}
@@ -137,7 +133,6 @@ namespace Wave.KTM
 			long length = s1.Seek(0, SeekOrigin.End);
 			byte[] buffer = new byte [length];
 			int chr;
-			char[] chrarr = new char[1];
 			int track = -1;
 			String signature = "ArchiverLibrary";
 

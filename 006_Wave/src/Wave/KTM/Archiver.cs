@@ -1442,7 +1442,7 @@ namespace Wave.KTM
 
         private ITrustedKey FindAIK(X509Certificate2 inCert2)
         {
-            CManager mm = (CManager)MigrationManagerFactory.GetManager();
+            MigrationManagerFactory.GetManager();
 
             try
             {

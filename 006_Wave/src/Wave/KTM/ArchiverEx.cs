@@ -319,13 +319,11 @@ namespace Wave.KTM {
 
 		#region public members
 		public bool TPMMigrationTicketExists(string Location) {
-			bool b = false;
-			return b;
+			return false;
 		}
 
 		public bool TPMMigratableKeyExists() {
-			bool b = false;
-			return b;
+			return false;
 		}
 
 		#endregion
@@ -1040,7 +1038,7 @@ namespace Wave.KTM {
 		private ITrustedKey FindAIK ( X509Certificate2 inCert2) {
 			ITrustedKey AIK = null;
 			try {
-				CManager m_LocalMigrationManagerCache = MigrationManagerFactory.GetManager();
+				MigrationManagerFactory.GetManager();
 
                 foreach (ITrustedKey i in m_AllLocalKeys)
                 {

@@ -122,9 +122,7 @@ namespace Wave.KTM
                     throw new System.Security.Cryptography.CryptographicException(lastError);
                 }
 
-                TcgKeyParameters tkp = new TcgKeyParameters(rkp);
-
-                return tkp;
+                return new TcgKeyParameters(rkp);
             }
             else
             {
@@ -620,8 +618,7 @@ namespace Wave.KTM
 				throw new COMException(LocRM.GetString("resstrProcessCancelled"), REQUEST_IS_CANCELLED);
 			}
 			//Do the archive process now!
-			bool bexist = bKeysExist;
-			if (!bexist)
+			if (!bKeysExist)
 			{
 				if (newfile)
 				{
@@ -893,7 +890,6 @@ namespace Wave.KTM
 		/// </summary>
 		public int ArchiveTPMKeysEx(string uuid, string Location, string TPMOwnerPassword, string ArchivePassword)
 		{
-			string ticket = string.Empty;
 			bool newfile = false;
 			//Need to check a status of TPM platform owned/unowned.
 			IPlatformManager trustedPlatform = new TrustedPlatformManager.CPlatformManagerClass();
