@@ -196,7 +196,7 @@ namespace Wave.KTM
         {
             this.account = account;
 
-            mm = (CManager)MigrationManagerFactory.GetManager();
+            mm = MigrationManagerFactory.GetManager();
 
             localKeys = new ArrayList();
             remoteKeys = new ArrayList();
@@ -245,7 +245,7 @@ namespace Wave.KTM
             // Resource strings are looked up using the current culture, so the UI culture is
             // aligned with it. The same is done on each operation's thread.
             System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(CultureInfo.CurrentCulture.Name);
-            LocRM = new ResourceManager("Wave.KTM.Resource1", (System.Reflection.Assembly)this.GetType().Assembly);
+            LocRM = new ResourceManager("Wave.KTM.Resource1", this.GetType().Assembly);
 
             // remoteKeys is filled first because UpdateLocalKeyList binary-searches it to decide
             // whether archiving is needed.
@@ -632,20 +632,20 @@ namespace Wave.KTM
         private bool UploadKey(String uuid, String label)
         {
             // Find returns null when uuid is not among the filtered keys, and nothing is uploaded.
-            CTrustedKey export = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(((ITrustedKey)x).UUID, uuid, true) == 0; });
+            CTrustedKey export = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(x.UUID, uuid, true) == 0; });
             if (export == null)
             {
                 return false;
             }
             if (export.IsMigratable && export.UUID.CompareTo(usrUUID) != 0 && export.ParentUuid.CompareTo(Archiver.usrUUID) != 0 && !(Archiver.IsOtherVaultKey(export.UUID)))
             {
-                IMigrationTicketCollection tc = (IMigrationTicketCollection)mm.GetMigrationTicketCollection();
+                IMigrationTicketCollection tc = mm.GetMigrationTicketCollection();
                 IMigrationTicketEnum te = tc.Enum();
 
                 bool found_ticket = false;
                 for (int i = 0; i < tc.Count; i++)
                 {
-                    CMigrationTicket ct = (CMigrationTicket)te.Next();
+                    CMigrationTicket ct = te.Next();
                     String publickey = ct.PublicKey;
                     // The migration ticket must have the same public key as the configured
                     // account. Without a matching ticket, no export can be made for that
@@ -671,8 +671,8 @@ namespace Wave.KTM
                     // The export package is regenerated from the key in m_LocalMigratableKeys,
                     // matched by UUID ignoring case. If the uuid is not in that list,
                     // Find returns null.
-                    CTrustedKey temp = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(((ITrustedKey)x).UUID, uuid, true) == 0; });
-                    IMigrationPackage export_package = mm.ExportMigrationPackage2((ITrustedKey)temp, label, 0);
+                    CTrustedKey temp = m_LocalMigratableKeys.Find(delegate(CTrustedKey x) { return String.Compare(x.UUID, uuid, true) == 0; });
+                    IMigrationPackage export_package = mm.ExportMigrationPackage2(temp, label, 0);
                     String blob = export_package.XmlBlob;
                     int blob_len = blob.Length;
 
@@ -849,13 +849,13 @@ namespace Wave.KTM
         {
             if (m_LocalMigratableKeys.Count > 0)
             {
-                IMigrationTicketCollection tc = (IMigrationTicketCollection)mm.GetMigrationTicketCollection();
+                IMigrationTicketCollection tc = mm.GetMigrationTicketCollection();
                 IMigrationTicketEnum te = tc.Enum();
 
                 bool found_ticket = false;
                 for (int i = 0; i < tc.Count; i++)
                 {
-                    CMigrationTicket ct = (CMigrationTicket)te.Next();
+                    CMigrationTicket ct = te.Next();
                     String publickey = ct.PublicKey;
                     if (account.PubKey.Equals(publickey))
                     {
@@ -1012,13 +1012,13 @@ namespace Wave.KTM
             }
             if (newKeys.Count > 0)
             {
-                IMigrationTicketCollection tc = (IMigrationTicketCollection)mm.GetMigrationTicketCollection();
+                IMigrationTicketCollection tc = mm.GetMigrationTicketCollection();
                 IMigrationTicketEnum te = tc.Enum();
 
                 bool found_ticket = false;
                 for (int i = 0; i < tc.Count; i++)
                 {
-                    CMigrationTicket ct = (CMigrationTicket)te.Next();
+                    CMigrationTicket ct = te.Next();
                     String publickey = ct.PublicKey;
                     if (account.PubKey.Equals(publickey))
                     {
@@ -1099,7 +1099,7 @@ namespace Wave.KTM
 
             try
             {
-                key = ((ITrustedKey)parent).B64ASN1EncodedPublicKey;
+                key = parent.B64ASN1EncodedPublicKey;
             }
             catch (COMException e)
             {
@@ -1205,7 +1205,7 @@ namespace Wave.KTM
                 throw new Exception(LocRM.GetString("resstrNoKeyForCert"));
             }
 
-            String parent_public_key = ((ITrustedKey)parent).B64ASN1EncodedPublicKey;
+            String parent_public_key = parent.B64ASN1EncodedPublicKey;
             X509Certificate2Collection id_certs = CAcerts.Certificates;
             X509Certificate2Collection collection = id_certs.Find(X509FindType.FindByIssuerName, "ArbiTrust Enterprise CA", true);
 
@@ -1228,7 +1228,7 @@ namespace Wave.KTM
             }
 
 
-            mpr.CreateMigrationPackageRequest((ITrustedKey)pk, parent, out request_blob, out request_file1);
+            mpr.CreateMigrationPackageRequest(pk, parent, out request_blob, out request_file1);
             String b;
 
             try
@@ -1256,14 +1256,14 @@ namespace Wave.KTM
             String parent_uuid = KeyDesc.ParentUUID.ToString();
             CMigrationPackage mp = new CMigrationPackage();
 
-            CManager mm = (CManager)MigrationManagerFactory.GetManager();
+            CManager mm = MigrationManagerFactory.GetManager();
 
             try
             {
-                CTrustedKey parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(((ITrustedKey)tk).UUID, parent_uuid, true) == 0; });
+                CTrustedKey parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(tk.UUID, parent_uuid, true) == 0; });
                 if (Object.Equals(parent, null))
                 {
-                    parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(((ITrustedKey)tk).UUID, "00000000-0000-0000-0000-000000000001", true) == 0; });
+                    parent = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(tk.UUID, "00000000-0000-0000-0000-000000000001", true) == 0; });
                 }
 
                 String s = "";
@@ -1331,7 +1331,7 @@ namespace Wave.KTM
                 try
                 {
 
-                    mm.ImportMigrationPackage((ITrustedKey)parent, mp);
+                    mm.ImportMigrationPackage(parent, mp);
                 }
                 catch (COMException e)
                 {
@@ -1350,7 +1350,7 @@ namespace Wave.KTM
                     }
                     else if (e.ErrorCode == -2147220724)
                     {
-                        CTrustedKey td = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(((ITrustedKey)tk).UUID, mp.UUID, true) == 0; });
+                        CTrustedKey td = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(tk.UUID, mp.UUID, true) == 0; });
                         if (!Object.Equals(td, null))
                         {
                             if (Interactive)
@@ -1418,7 +1418,7 @@ namespace Wave.KTM
                         // surface again here.
                         try
                         {
-                            mm.ImportMigrationPackage((ITrustedKey)parent, mp);
+                            mm.ImportMigrationPackage(parent, mp);
                         }
                         catch (COMException)
                         {
@@ -1450,7 +1450,7 @@ namespace Wave.KTM
                 {
                     X509Certificate2 local_cert = new X509Certificate2();
 
-                    String cert = ((ITrustedKey)tk).Certificate;
+                    String cert = tk.Certificate;
                     if (cert != null)
                     {
 
@@ -1511,8 +1511,8 @@ namespace Wave.KTM
                     // This assumes the conflicting key is in m_AllLocalKeys, matched
                     // case-insensitively against the remote UUID. The remote list holds
                     // upper-cased UUIDs.
-                    CTrustedKey exist_key = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(((ITrustedKey)tk).UUID, key, true) == 0; });
-                    string friendlyName = ((ITrustedKey)exist_key).FriendlyName;
+                    CTrustedKey exist_key = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return String.Compare(tk.UUID, key, true) == 0; });
+                    string friendlyName = exist_key.FriendlyName;
                     sHandler.SetStatus(LocRM.GetString("resstrFailToRestore") + " " + LocRM.GetString("resstrKey") + " " + friendlyName + ": " + LocRM.GetString("resstrErrKeyExists"));
                     xkeyexists++;
                     errors++;

@@ -107,7 +107,7 @@ namespace Wave.KTM
 			try
 			{
 				MigrationManager.CManager manager = MigrationManagerFactory.GetManager();
-				MigrationManager.ITrustedKeyCollection keycollection = ((MigrationManager.IManager2)(object)manager).GetTrustedKeyCollection2();
+				MigrationManager.ITrustedKeyCollection keycollection = ((MigrationManager.IManager2)manager).GetTrustedKeyCollection2();
 				MigrationManager.ITrustedKeyEnum keys = keycollection.Enum();
 				if(keycollection.Count > 0)
 				{

@@ -455,7 +455,7 @@ namespace Wave.KTM
 				if (collection.Count > 0)
 				{
 					CTrustedKey temp;
-					for (int i = 0; i < (int)collection.Count; i++)
+					for (int i = 0; i < collection.Count; i++)
 					{
 						temp = (CTrustedKey)reader.Next();
 						// A key counts only if it is migratable, neither it nor its parent is the
@@ -529,7 +529,7 @@ namespace Wave.KTM
 			// "D:\Backup\<user>_keyarchive.xml".
 			if (Location.EndsWith("\\"))
 			{
-				int inLen = (int)Location.Length - 1;
+				int inLen = Location.Length - 1;
 				Location = Location.Remove(inLen);
 			}
 			path = Location + "\\" + curusername + "_keyarchive.xml";
@@ -835,7 +835,7 @@ namespace Wave.KTM
 
 			if (Location.EndsWith("\\"))
 			{
-				int inLen = (int)Location.Length - 1;
+				int inLen = Location.Length - 1;
 				Location = Location.Remove(inLen);
 			}
 			path = Location + "\\" + curusername + "_keyarchive.xml";
@@ -859,7 +859,7 @@ namespace Wave.KTM
 					manager.OwnerPassword = null; //We should do this because it will be prompted if OwnerPassword is NULL.
 					IMigrationTicketCollection collection = manager.GetMigrationTicketCollection();
 					IMigrationTicketEnum reader = collection.Enum();
-					for (int b = 0; b < (int)collection.Count; b++)
+					for (int b = 0; b < collection.Count; b++)
 					{
 						IMigrationTicket tik = reader.Next();
 						// A ticket matches when its public key equals the archive's modulus. The
@@ -908,7 +908,7 @@ namespace Wave.KTM
 
 			if (Location.EndsWith("\\"))
 			{
-				int inLen = (int)Location.Length - 1;
+				int inLen = Location.Length - 1;
 				Location = Location.Remove(inLen);
 			}
 			path = Location + "\\" + curusername + "_keyarchive.xml";
@@ -1040,7 +1040,7 @@ namespace Wave.KTM
 			{
 				// The flag picks the key pair: 1 fills the exchange parameters, 2 the signature
 				// ones.
-				exchangeTcgKeyParams = (TcgKeyParameters)icsp.GetProvParam(1);
+				exchangeTcgKeyParams = icsp.GetProvParam(1);
 
 				if ((exchangeTcgKeyParams.ProvParams.keyParams.keyFlags & 0x00000008) == 0x00000008) // _KEY_FLAG_MIGRATABLE
 				{
@@ -1066,7 +1066,7 @@ namespace Wave.KTM
 
 			try
 			{
-				signatureTcgKeyParams = (TcgKeyParameters)icsp.GetProvParam(2);
+				signatureTcgKeyParams = icsp.GetProvParam(2);
 
 				if ((signatureTcgKeyParams.ProvParams.keyParams.keyFlags & 0x00000008/*_KEY_FLAG_MIGRATABLE*/) == 0x00000008)
 				{
