@@ -85,7 +85,7 @@ namespace MigrationPackageGenerator
 
 				if (CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft)
 				{
-					MessageBoxRight = 0x00100000 /*MB_RTLREADING*/;
+					MessageBoxRight = (int)MessageBoxOptions.RtlReading;
 				}
 
 				MessageBox.Show(e.Message, "", MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, (MessageBoxOptions)MessageBoxRight);//OKOnly

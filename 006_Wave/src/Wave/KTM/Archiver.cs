@@ -1529,7 +1529,7 @@ namespace Wave.KTM
                 catch (COMException e)
                 {
                     errors++;
-                    if (e.ErrorCode == -2147188735)
+                    if (e.ErrorCode == E_PWDVAULT_USER_CANCELLED)
                     { 
                         sHandler.SetStatus(LocRM.GetString("resstrPswdCancelled"));
                         break;

@@ -200,7 +200,7 @@ namespace Wave.KTM
 				{
 					// This is the right-to-left reading flag for MessageBoxOptions, so the prompt
 					// is mirrored for RTL UI cultures; 0 leaves default layout.
-					i = 0x00100000;
+					i = (int)MessageBoxOptions.RtlReading;
 				}
 				else
 				{
@@ -356,7 +356,7 @@ namespace Wave.KTM
 					{
 						if((System.Globalization.CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft) == true)
 						{
-							i = 0x00100000;
+							i = (int)MessageBoxOptions.RtlReading;
 						}
 						else
 						{

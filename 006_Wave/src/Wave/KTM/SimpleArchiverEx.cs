@@ -1053,7 +1053,7 @@ namespace Wave.KTM
 			{
 				// Error -10050 is tolerated, so the signature key is still tried. Any other COM
 				// error releases the context and propagates.
-				if (e.ErrorCode != -10050)
+				if (e.ErrorCode != TcgErrorCodes.E_KEY_NOT_FOUND)
 				{
 					icsp.ReleaseContext();
 					throw e;
@@ -1075,7 +1075,7 @@ namespace Wave.KTM
 			}
 			catch (COMException e)
 			{
-				if (e.ErrorCode != -10050)
+				if (e.ErrorCode != TcgErrorCodes.E_KEY_NOT_FOUND)
 				{
 					icsp.ReleaseContext();
 					throw e;
