@@ -56,7 +56,7 @@ namespace Wave.KTM
 			SerializationInfo info, 
 			StreamingContext context)
 		{
-			string foo = null;
+			string newMember = null;
 			try
 			{
 
@@ -66,15 +66,15 @@ namespace Wave.KTM
 				this.name = info.GetString("name");
 				this.pubkey = info.GetString("pubkey");
 
-				foo = info.GetString("new_member");
-				this.new_member = foo;
+				newMember = info.GetString("new_member");
+				this.new_member = newMember;
 
 			}
 			catch(Exception)
 			{
 				// must be an old archive
 					
-				if (foo == null)
+				if (newMember == null)
 				{
 					// do something to modify the old archive to work in new way
 					this.new_member = "";
@@ -216,7 +216,7 @@ namespace Wave.KTM
 				MigrationManager.IMigrationTicket ticket = null;
 
 				bool found = false;
-				bool tool = true;
+				bool delegationExists = true;
 
 				for(int i = 0; i < signatures.Count; i++)
 				{
@@ -232,7 +232,7 @@ namespace Wave.KTM
                             delegation_id = ticket2.DelegationID;
 
                             if (delegation_id.Length > 0)
-                                tool = this.DoesDelegationExistForTicket(delegation_id);
+                                delegationExists = this.DoesDelegationExistForTicket(delegation_id);
                         }
                         catch(Exception)
                         {
@@ -243,7 +243,7 @@ namespace Wave.KTM
 					}
 				}
 
-				if ((found == true) && (tool == false))
+				if ((found == true) && (delegationExists == false))
 				{
 					if (ticket != null)
 						signatures.Remove(ticket as MigrationManager.CMigrationTicket);

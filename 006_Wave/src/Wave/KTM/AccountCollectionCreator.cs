@@ -7,7 +7,7 @@ namespace Wave.KTM
 {
 	public class AccountCollectionCreator
 	{
-		private static AccountCollection c ;
+		private static AccountCollection accounts ;
 
         /// <summary>
         /// This erases the account collectino before creating it. This is here for a very special
@@ -16,15 +16,15 @@ namespace Wave.KTM
         /// <returns></returns>
         public static AccountCollection Create1()
         {
-            c = null;
+            accounts = null;
             return Create();
         }
 
 		public static AccountCollection Create()
 		{
-			if( c != null )
+			if( accounts != null )
 			{
-				return c ;
+				return accounts ;
 			}
 
             Stream s = null;
@@ -64,10 +64,10 @@ namespace Wave.KTM
                 x.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
 
                 s = new FileStream(newfilepath, FileMode.Open, FileAccess.Read, FileShare.None);
-                c = (AccountCollection)f.Deserialize(s);
+                accounts = (AccountCollection)f.Deserialize(s);
 				s.Close();
 				bool modifiedCredentials = false;
-				foreach (Account a in c)
+				foreach (Account a in accounts)
 				{
 					DomainCredentialsRemoteAccount rcredAccount = a as DomainCredentialsRemoteAccount;
 					if (rcredAccount != null && rcredAccount.encrypted_password != null)
@@ -79,9 +79,9 @@ namespace Wave.KTM
 				if (modifiedCredentials)
 				{
 					// the domain password was written in earlier version, lets save it in new format
-					c.Serialize();
+					accounts.Serialize();
 					s = new FileStream(newfilepath, FileMode.Open, FileAccess.Read, FileShare.None);
-					c = (AccountCollection)f.Deserialize(s);
+					accounts = (AccountCollection)f.Deserialize(s);
 					s.Close();
 				}
 
@@ -94,7 +94,7 @@ namespace Wave.KTM
                     s.Close();
                 }
 				
-				c = new AccountCollection();
+				accounts = new AccountCollection();
 			}
 			catch(Exception)
 			{
@@ -110,7 +110,7 @@ namespace Wave.KTM
 				try
 				{
 					s = new FileStream(newfilepath, FileMode.Open, FileAccess.Read, FileShare.None);
-					c = (AccountCollection)f.Deserialize(s);
+					accounts = (AccountCollection)f.Deserialize(s);
                     s.Close();
 				}
 				catch (Exception)
@@ -120,11 +120,11 @@ namespace Wave.KTM
                         s.Close();
                     }
 					
-					c = new AccountCollection();
+					accounts = new AccountCollection();
 				}
 			}
 
-			return c;
+			return accounts;
 		}
 
 		private static void RemoveAssemblyVersionInfo(String path)

@@ -582,19 +582,19 @@ namespace Wave.KTM
         // NOTE: UpdateLocalKeyList and the RemoteKeyList  must use the same kind of strings
         private bool UpdateLocalKeyList()
         {
-            ITrustedKeyCollection tk = mm.GetTrustedKeyCollection();
+            ITrustedKeyCollection keycoll = mm.GetTrustedKeyCollection();
             try
             {
                 m_LocalMigratableKeys.Clear();
                 m_AllLocalKeys.Clear();
                 localKeys.Clear();
                 m_neededArchive = false;
-                ITrustedKeyEnum be = tk.Enum();
-                int max = tk.Count;
+                ITrustedKeyEnum keys = keycoll.Enum();
+                int max = keycoll.Count;
                 CaseInsensitiveComparer comparer = new CaseInsensitiveComparer();
                 for (int i = 0; i < max; i++)
                 {
-                    ITrustedKey export = be.Next();
+                    ITrustedKey export = keys.Next();
                     String id = export.UUID;
                     localKeys.Add(id);
                     m_AllLocalKeys.Add(export as CTrustedKey);
@@ -1117,11 +1117,11 @@ namespace Wave.KTM
                 }
             }
 
-            String b;
+            String packageXml;
             int rv;
             try
             {
-                rv = service.DownloadMP(package.PackageID.ToString(), key, out b);
+                rv = service.DownloadMP(package.PackageID.ToString(), key, out packageXml);
             }
             catch (COMException e)
             {
@@ -1165,7 +1165,7 @@ namespace Wave.KTM
                 }
                     throw new Exception(err);
                                 }
-                return b;
+                return packageXml;
             }
 
         /// <summary>
@@ -1229,11 +1229,11 @@ namespace Wave.KTM
 
 
             mpr.CreateMigrationPackageRequest(pk, parent, out request_blob, out request_file1);
-            String b;
+            String packageXml;
 
             try
             {
-                service.DownloadMP(package.PackageID.ToString(), b64cert1, request_blob, request_file1, parent_public_key, null, out b);
+                service.DownloadMP(package.PackageID.ToString(), b64cert1, request_blob, request_file1, parent_public_key, null, out packageXml);
             }
             catch (COMException)
             {
@@ -1243,7 +1243,7 @@ namespace Wave.KTM
             {
                 throw;
             }
-            return b;
+            return packageXml;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
 namespace Wave.KTM {
-	#region interface ISimpleArchiver
+	#region interface IArchiverEx
 
 	[ComVisible(true)]
 	[Guid("6F27C296-CCA1-49c2-8BF6-6CAE3A0374FD")]
@@ -204,12 +204,12 @@ namespace Wave.KTM {
 				} catch(ArchiverLibraryTrustedKeyExistedException) {
 					// Finds the friendly name of the conflicting local key by case-insensitive
 					// UUID.
-					CTrustedKey q = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return (String.Compare(tk.UUID, key, true) == 0); });
+					CTrustedKey existingKey = m_AllLocalKeys.Find(delegate(CTrustedKey tk) { return (String.Compare(tk.UUID, key, true) == 0); });
 					
-					string t = q.FriendlyName;
+					string friendlyName = existingKey.FriendlyName;
 
-					resMessage += "\t<result>"+LocRM.GetString("resstrFailToRestore")+" "+LocRM.GetString("resstrKey")+" "+t+": "+LocRM.GetString("resstrErrKeyExists")+"</result>";
-					sHandler.SetStatus(LocRM.GetString("resstrFailToRestore")+" "+LocRM.GetString("resstrKey")+" "+t+": "+LocRM.GetString("resstrErrKeyExists"));
+					resMessage += "\t<result>"+LocRM.GetString("resstrFailToRestore")+" "+LocRM.GetString("resstrKey")+" "+friendlyName+": "+LocRM.GetString("resstrErrKeyExists")+"</result>";
+					sHandler.SetStatus(LocRM.GetString("resstrFailToRestore")+" "+LocRM.GetString("resstrKey")+" "+friendlyName+": "+LocRM.GetString("resstrErrKeyExists"));
 					keyExists++;
 					failure++;
 				} catch(ArchiveCancelledException) {
@@ -442,10 +442,10 @@ namespace Wave.KTM {
 				IMigrationTicketEnum migrationTicketsEnum = mti.Enum();
 				bool isExist = false;
 				for (int i = 0; i < mti.Count; i++ ) {
-					CMigrationTicket tmpmt = migrationTicketsEnum.Next();
-					string pubKey = tmpmt.PublicKey;
+					CMigrationTicket ticket = migrationTicketsEnum.Next();
+					string pubKey = ticket.PublicKey;
 					if (account.PubKey.Equals(pubKey)) {		
-						mm.SetMigrationTicket(tmpmt);
+						mm.SetMigrationTicket(ticket);
 						isExist = true;
 						break;
 					}
@@ -648,10 +648,10 @@ namespace Wave.KTM {
 			    IMigrationTicketEnum migrationTicketsEnum = mti.Enum();
 			    bool isExist = false;
 			    for (int i = 0, count = mti.Count; i < count; i++ ) {
-				    CMigrationTicket tmpmt = migrationTicketsEnum.Next();
-				    string pubKey = tmpmt.PublicKey;
+				    CMigrationTicket ticket = migrationTicketsEnum.Next();
+				    string pubKey = ticket.PublicKey;
 				    if (account.PubKey.Equals(pubKey)) {		
-					    mm.SetMigrationTicket(tmpmt);
+					    mm.SetMigrationTicket(ticket);
 					    isExist = true;
 					    break;
 				    }
@@ -660,12 +660,12 @@ namespace Wave.KTM {
 				    throw new Exception(LocRM.GetString("resstrNoMigTicket"));		
 			    }
 				try {
-                    string arhiveKeymessage = LocRM.GetString("resstrArchivingKeyBubbleMsg") + label;
-					sHandler.SetStatus(arhiveKeymessage);
-					CTrustedKey tmpkMigr = m_LocalMigratableKeys.Find(x => x.UUID == uuid);
+                    string archiveKeyMessage = LocRM.GetString("resstrArchivingKeyBubbleMsg") + label;
+					sHandler.SetStatus(archiveKeyMessage);
+					CTrustedKey migratableKey = m_LocalMigratableKeys.Find(x => x.UUID == uuid);
 
                     //Export migration package
-                    IMigrationPackage mp = mm.ExportMigrationPackage2(tmpkMigr, label, 0);
+                    IMigrationPackage mp = mm.ExportMigrationPackage2(migratableKey, label, 0);
                     string packageXml = ((IMigrationPackage2)mp).get_XmlBlob2(masterPassword, promptToUnlockVault, fingerPrintData, out warnMess);
 
 					int packagelen = packageXml.Length;
@@ -674,19 +674,19 @@ namespace Wave.KTM {
                     DeleteRemotePackage(uuid);
 					Thread.Sleep( 1000 );
 
-					int cancelParam = service.UploadMP(packageXml);
+					int answer = service.UploadMP(packageXml);
 					Thread.Sleep( 1000 );
 					// UploadMP returns a positive value on cancel, a negative code on error and
 					// zero on success.
-					if (cancelParam>0)
+					if (answer>0)
 						throw new ArchiveCancelledException();
-					if (cancelParam<0) {
+					if (answer<0) {
 						string err;
-						if (cancelParam==unchecked((int)E_NOT_ENOUGH_PIVELEGE))
+						if (answer==unchecked((int)E_NOT_ENOUGH_PIVELEGE))
 							err = LocRM.GetString("resstrOpAccessDenied");
-						else if(cancelParam==unchecked((int)E_INVALID_MP))
+						else if(answer==unchecked((int)E_INVALID_MP))
 							err = LocRM.GetString("resstrInvalidMigrationPackage");
-						else if(cancelParam==unchecked((int)E_NOT_FOUND_MP))
+						else if(answer==unchecked((int)E_NOT_FOUND_MP))
 							err = LocRM.GetString("resstrMigrationPackageNotFound");
 						else
 							err = LocRM.GetString("resstrErrUploadingKey");
@@ -942,7 +942,7 @@ namespace Wave.KTM {
 
 			ITrustedKey AIK = null;
             
-			CMigrationPackageRequest mp = new CMigrationPackageRequestClass();
+			CMigrationPackageRequest request = new CMigrationPackageRequestClass();
 			string base64Random, base64EncryptedXorKey;
 
 			X509Store aiks = new X509Store ( StoreName.My, StoreLocation.CurrentUser );
@@ -987,11 +987,11 @@ namespace Wave.KTM {
 
 			// Поиск сертификата
 			X509Certificate2Collection certCollection = aiks.Certificates;
-			X509Certificate2Collection certEnumerator = certCollection.Find ( X509FindType.FindByIssuerName, "ArbiTrust Enterprise CA", true );
-			if ( certEnumerator.Count == 0 )
+			X509Certificate2Collection caCerts = certCollection.Find ( X509FindType.FindByIssuerName, "ArbiTrust Enterprise CA", true );
+			if ( caCerts.Count == 0 )
 				throw new Exception (LocRM.GetString("resstrNoIdCred"));
 
-			X509Certificate2 cert = certEnumerator[0];
+			X509Certificate2 cert = caCerts[0];
 
 			string certificate;
 			byte[] raw = cert.Export(X509ContentType.Cert);
@@ -1015,7 +1015,7 @@ namespace Wave.KTM {
             }
 
 			// Подготовка пакета запроса
-            mp.CreateMigrationPackageRequest( AIK, parent, out base64Random, out base64EncryptedXorKey );
+            request.CreateMigrationPackageRequest( AIK, parent, out base64Random, out base64EncryptedXorKey );
 
 			string xmlMP;
             try
@@ -1040,16 +1040,16 @@ namespace Wave.KTM {
 			try {
 				MigrationManagerFactory.GetManager();
 
-                foreach (ITrustedKey i in m_AllLocalKeys)
+                foreach (ITrustedKey localKey in m_AllLocalKeys)
                 {
                     X509Certificate2 cert2 = new X509Certificate2();
-                    string testAIKcert = i.Certificate;
+                    string testAIKcert = localKey.Certificate;
                     if (testAIKcert == null)
                         continue;
 					byte[] raw = Convert.FromBase64String(testAIKcert);
 					cert2.Import (raw);
 					if ( cert2.Thumbprint == inCert2.Thumbprint ) {
-						AIK = i;
+						AIK = localKey;
 						break;
 					}
 				}

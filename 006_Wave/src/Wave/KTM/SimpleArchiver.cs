@@ -328,11 +328,11 @@ namespace Wave.KTM
 			//should return an errorcode if this is not the case.
 			//In Common.GUI.dll they check for migrateable keys only
 
-			bool nokeys = CheckForMigKeys();
+			bool keysExist = CheckForMigKeys();
 
 			// The key check runs before the folder prompt so the user is not asked for a folder
 			// when nothing would be stored.
-			if(!nokeys)
+			if(!keysExist)
 			{
 				throw new COMException(LocRM.GetString("resstrNoKeysToArchive"), ERROR_NO_KEYS_ARCHIVABLE);
 			}
@@ -439,7 +439,7 @@ namespace Wave.KTM
 			//put this extra check to make sure if a smart card is involved and the above check 
 			//didnt catch a case of there being no keys archived
 			//we will simply delete the file and exit
-			if(!nokeys)
+			if(!keysExist)
 			{
 				if(created)
 				{

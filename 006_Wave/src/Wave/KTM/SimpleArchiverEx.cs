@@ -454,17 +454,17 @@ namespace Wave.KTM
 
 				if (collection.Count > 0)
 				{
-					CTrustedKey temp;
+					CTrustedKey key;
 					for (int i = 0; i < collection.Count; i++)
 					{
-						temp = (CTrustedKey)reader.Next();
+						key = (CTrustedKey)reader.Next();
 						// A key counts only if it is migratable, neither it nor its parent is the
 						// usrUUID key (compared case-insensitively), and it is not another vault's
 						// key. The first match ends the scan.
-						if ((temp.IsMigratable) &&
-							(string.Compare(temp.UUID, usrUUID, true) != 0) &&
-							(string.Compare(temp.ParentUuid, usrUUID, true) != 0) &&
-							!Archiver.IsOtherVaultKey(temp.UUID))
+						if ((key.IsMigratable) &&
+							(string.Compare(key.UUID, usrUUID, true) != 0) &&
+							(string.Compare(key.ParentUuid, usrUUID, true) != 0) &&
+							!Archiver.IsOtherVaultKey(key.UUID))
 						{
 							ret = true;
 							break;
@@ -859,12 +859,12 @@ namespace Wave.KTM
 					manager.OwnerPassword = null; //We should do this because it will be prompted if OwnerPassword is NULL.
 					IMigrationTicketCollection collection = manager.GetMigrationTicketCollection();
 					IMigrationTicketEnum reader = collection.Enum();
-					for (int b = 0; b < collection.Count; b++)
+					for (int i = 0; i < collection.Count; i++)
 					{
-						IMigrationTicket tik = reader.Next();
+						IMigrationTicket ticket = reader.Next();
 						// A ticket matches when its public key equals the archive's modulus. The
 						// loop still reads every ticket.
-						if (tik.PublicKey == ktm.PUBKEYMODULUS)
+						if (ticket.PublicKey == ktm.PUBKEYMODULUS)
 						{
 							bMigTicketPresent = true;
 						}
