@@ -7,7 +7,7 @@ namespace Wave.KTM
 {
 	public class AccountCollectionCreator
 	{
-		private static AccountCollection c ;
+		private static AccountCollection accounts ;
 
         /// <summary>
         /// This erases the account collectino before creating it. This is here for a very special
@@ -16,15 +16,15 @@ namespace Wave.KTM
         /// <returns></returns>
         public static AccountCollection Create1()
         {
-            c = null;
+            accounts = null;
             return Create();
         }
 
 		public static AccountCollection Create()
 		{
-			if( c != null )
+			if( accounts != null )
 			{
-				return c ;
+				return accounts ;
 			}
 
             Stream s = null;
@@ -64,10 +64,10 @@ namespace Wave.KTM
                 x.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
 
                 s = new FileStream(newfilepath, FileMode.Open, FileAccess.Read, FileShare.None);
-                c = (AccountCollection)f.Deserialize(s);
+                accounts = (AccountCollection)f.Deserialize(s);
 				s.Close();
 				bool modifiedCredentials = false;
-				foreach (Account a in c)
+				foreach (Account a in accounts)
 				{
 					DomainCredentialsRemoteAccount rcredAccount = a as DomainCredentialsRemoteAccount;
 					if (rcredAccount != null && rcredAccount.encrypted_password != null)
@@ -79,14 +79,14 @@ namespace Wave.KTM
 				if (modifiedCredentials)
 				{
 					// the domain password was written in earlier version, lets save it in new format
-					c.Serialize();
+					accounts.Serialize();
 					s = new FileStream(newfilepath, FileMode.Open, FileAccess.Read, FileShare.None);
-					c = (AccountCollection)f.Deserialize(s);
+					accounts = (AccountCollection)f.Deserialize(s);
 					s.Close();
 				}
 
 			} 
-			catch (System.IO.FileNotFoundException e)			
+			catch (System.IO.FileNotFoundException)			
 			{
 				// thrown when there is no stored savepoint collection. Create a new one
                 if (s != null)
@@ -94,10 +94,9 @@ namespace Wave.KTM
                     s.Close();
                 }
 				
-				string temp = e.Message;
-				c = new AccountCollection();
+				accounts = new AccountCollection();
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
 				// thrown if there CLR detects that some of the soap objects have incompatible assembly versioning stuff.
 				// remove the assembly tags and load again
@@ -105,30 +104,27 @@ namespace Wave.KTM
                 {
                     s.Close();
                 }
-				string temp ;
-				temp = e.Message;
 
                 RemoveAssemblyVersionInfo(newfilepath);
 
 				try
 				{
 					s = new FileStream(newfilepath, FileMode.Open, FileAccess.Read, FileShare.None);
-					c = (AccountCollection)f.Deserialize(s);
+					accounts = (AccountCollection)f.Deserialize(s);
                     s.Close();
 				}
-				catch (Exception ne)
+				catch (Exception)
 				{
                     if (s != null)
                     {
                         s.Close();
                     }
 					
-					temp = ne.Message;
-					c = new AccountCollection();
+					accounts = new AccountCollection();
 				}
 			}
 
-			return c;
+			return accounts;
 		}
 
 		private static void RemoveAssemblyVersionInfo(String path)
@@ -137,7 +133,6 @@ namespace Wave.KTM
 			long length = s1.Seek(0, SeekOrigin.End);
 			byte[] buffer = new byte [length];
 			int chr;
-			char[] chrarr = new char[1];
 			int track = -1;
 			String signature = "ArchiverLibrary";
 

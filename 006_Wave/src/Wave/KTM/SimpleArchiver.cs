@@ -107,7 +107,7 @@ namespace Wave.KTM
 			try
 			{
 				MigrationManager.CManager manager = MigrationManagerFactory.GetManager();
-				MigrationManager.ITrustedKeyCollection keycollection = ((MigrationManager.IManager2)(object)manager).GetTrustedKeyCollection2();
+				MigrationManager.ITrustedKeyCollection keycollection = ((MigrationManager.IManager2)manager).GetTrustedKeyCollection2();
 				MigrationManager.ITrustedKeyEnum keys = keycollection.Enum();
 				if(keycollection.Count > 0)
 				{
@@ -200,7 +200,7 @@ namespace Wave.KTM
 				{
 					// This is the right-to-left reading flag for MessageBoxOptions, so the prompt
 					// is mirrored for RTL UI cultures; 0 leaves default layout.
-					i = 0x00100000;
+					i = (int)MessageBoxOptions.RtlReading;
 				}
 				else
 				{
@@ -328,11 +328,11 @@ namespace Wave.KTM
 			//should return an errorcode if this is not the case.
 			//In Common.GUI.dll they check for migrateable keys only
 
-			bool nokeys = CheckForMigKeys();
+			bool keysExist = CheckForMigKeys();
 
 			// The key check runs before the folder prompt so the user is not asked for a folder
 			// when nothing would be stored.
-			if(!nokeys)
+			if(!keysExist)
 			{
 				throw new COMException(LocRM.GetString("resstrNoKeysToArchive"), ERROR_NO_KEYS_ARCHIVABLE);
 			}
@@ -356,7 +356,7 @@ namespace Wave.KTM
 					{
 						if((System.Globalization.CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft) == true)
 						{
-							i = 0x00100000;
+							i = (int)MessageBoxOptions.RtlReading;
 						}
 						else
 						{
@@ -439,7 +439,7 @@ namespace Wave.KTM
 			//put this extra check to make sure if a smart card is involved and the above check 
 			//didnt catch a case of there being no keys archived
 			//we will simply delete the file and exit
-			if(!nokeys)
+			if(!keysExist)
 			{
 				if(created)
 				{

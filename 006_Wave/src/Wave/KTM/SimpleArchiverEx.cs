@@ -122,9 +122,7 @@ namespace Wave.KTM
                     throw new System.Security.Cryptography.CryptographicException(lastError);
                 }
 
-                TcgKeyParameters tkp = new TcgKeyParameters(rkp);
-
-                return tkp;
+                return new TcgKeyParameters(rkp);
             }
             else
             {
@@ -456,17 +454,17 @@ namespace Wave.KTM
 
 				if (collection.Count > 0)
 				{
-					CTrustedKey temp;
-					for (int i = 0; i < (int)collection.Count; i++)
+					CTrustedKey key;
+					for (int i = 0; i < collection.Count; i++)
 					{
-						temp = (CTrustedKey)reader.Next();
+						key = (CTrustedKey)reader.Next();
 						// A key counts only if it is migratable, neither it nor its parent is the
 						// usrUUID key (compared case-insensitively), and it is not another vault's
 						// key. The first match ends the scan.
-						if ((temp.IsMigratable) &&
-							(string.Compare(temp.UUID, usrUUID, true) != 0) &&
-							(string.Compare(temp.ParentUuid, usrUUID, true) != 0) &&
-							!Archiver.IsOtherVaultKey(temp.UUID))
+						if ((key.IsMigratable) &&
+							(string.Compare(key.UUID, usrUUID, true) != 0) &&
+							(string.Compare(key.ParentUuid, usrUUID, true) != 0) &&
+							!Archiver.IsOtherVaultKey(key.UUID))
 						{
 							ret = true;
 							break;
@@ -531,7 +529,7 @@ namespace Wave.KTM
 			// "D:\Backup\<user>_keyarchive.xml".
 			if (Location.EndsWith("\\"))
 			{
-				int inLen = (int)Location.Length - 1;
+				int inLen = Location.Length - 1;
 				Location = Location.Remove(inLen);
 			}
 			path = Location + "\\" + curusername + "_keyarchive.xml";
@@ -620,8 +618,7 @@ namespace Wave.KTM
 				throw new COMException(LocRM.GetString("resstrProcessCancelled"), REQUEST_IS_CANCELLED);
 			}
 			//Do the archive process now!
-			bool bexist = bKeysExist;
-			if (!bexist)
+			if (!bKeysExist)
 			{
 				if (newfile)
 				{
@@ -838,7 +835,7 @@ namespace Wave.KTM
 
 			if (Location.EndsWith("\\"))
 			{
-				int inLen = (int)Location.Length - 1;
+				int inLen = Location.Length - 1;
 				Location = Location.Remove(inLen);
 			}
 			path = Location + "\\" + curusername + "_keyarchive.xml";
@@ -862,12 +859,12 @@ namespace Wave.KTM
 					manager.OwnerPassword = null; //We should do this because it will be prompted if OwnerPassword is NULL.
 					IMigrationTicketCollection collection = manager.GetMigrationTicketCollection();
 					IMigrationTicketEnum reader = collection.Enum();
-					for (int b = 0; b < (int)collection.Count; b++)
+					for (int i = 0; i < collection.Count; i++)
 					{
-						IMigrationTicket tik = reader.Next();
+						IMigrationTicket ticket = reader.Next();
 						// A ticket matches when its public key equals the archive's modulus. The
 						// loop still reads every ticket.
-						if (tik.PublicKey == ktm.PUBKEYMODULUS)
+						if (ticket.PublicKey == ktm.PUBKEYMODULUS)
 						{
 							bMigTicketPresent = true;
 						}
@@ -893,7 +890,6 @@ namespace Wave.KTM
 		/// </summary>
 		public int ArchiveTPMKeysEx(string uuid, string Location, string TPMOwnerPassword, string ArchivePassword)
 		{
-			string ticket = string.Empty;
 			bool newfile = false;
 			//Need to check a status of TPM platform owned/unowned.
 			IPlatformManager trustedPlatform = new TrustedPlatformManager.CPlatformManagerClass();
@@ -912,7 +908,7 @@ namespace Wave.KTM
 
 			if (Location.EndsWith("\\"))
 			{
-				int inLen = (int)Location.Length - 1;
+				int inLen = Location.Length - 1;
 				Location = Location.Remove(inLen);
 			}
 			path = Location + "\\" + curusername + "_keyarchive.xml";
@@ -1044,7 +1040,7 @@ namespace Wave.KTM
 			{
 				// The flag picks the key pair: 1 fills the exchange parameters, 2 the signature
 				// ones.
-				exchangeTcgKeyParams = (TcgKeyParameters)icsp.GetProvParam(1);
+				exchangeTcgKeyParams = icsp.GetProvParam(1);
 
 				if ((exchangeTcgKeyParams.ProvParams.keyParams.keyFlags & 0x00000008) == 0x00000008) // _KEY_FLAG_MIGRATABLE
 				{
@@ -1057,7 +1053,7 @@ namespace Wave.KTM
 			{
 				// Error -10050 is tolerated, so the signature key is still tried. Any other COM
 				// error releases the context and propagates.
-				if (e.ErrorCode != -10050)
+				if (e.ErrorCode != TcgErrorCodes.E_KEY_NOT_FOUND)
 				{
 					icsp.ReleaseContext();
 					throw e;
@@ -1070,7 +1066,7 @@ namespace Wave.KTM
 
 			try
 			{
-				signatureTcgKeyParams = (TcgKeyParameters)icsp.GetProvParam(2);
+				signatureTcgKeyParams = icsp.GetProvParam(2);
 
 				if ((signatureTcgKeyParams.ProvParams.keyParams.keyFlags & 0x00000008/*_KEY_FLAG_MIGRATABLE*/) == 0x00000008)
 				{
@@ -1079,7 +1075,7 @@ namespace Wave.KTM
 			}
 			catch (COMException e)
 			{
-				if (e.ErrorCode != -10050)
+				if (e.ErrorCode != TcgErrorCodes.E_KEY_NOT_FOUND)
 				{
 					icsp.ReleaseContext();
 					throw e;
