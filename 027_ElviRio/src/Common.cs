@@ -247,7 +247,7 @@ namespace ElviRio
                 tdm = new TrustedDriveManagerClass();
                 // The tab is hidden when there are no trusted drives, and also when the drive
                 // manager can't be created or read.
-                if (((TdmServiceLib.ITrustedDriveManager)tdm).TrustedDriveCollection.Count == 0)
+                if (tdm.TrustedDriveCollection.Count == 0)
                 {
                     bHideTDMPlugin = true;
                 }

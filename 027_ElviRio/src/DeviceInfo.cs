@@ -177,7 +177,7 @@ namespace ElviRio
                 int nOffsetOwnedByOS = 1;   // bit 0 = Owned, bit 1 = OwnedByOS
 
                 // Check the OwnedByOS bit
-                if ((ownership & (1 << nOffsetOwnedByOS)) != (int)0)
+                if ((ownership & (1 << nOffsetOwnedByOS)) != 0)
                 {
                     result = true;
                 }

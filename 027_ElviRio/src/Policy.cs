@@ -325,12 +325,12 @@ namespace ElviRio
                 int nRequired = ESCUserPolicy.GetRequiredCreds(true);
                 int nOptional = ESCUserPolicy.GetOptionalCreds(true);
 
-                int nTemp = (int)nOptional;
+                int nTemp = nOptional;
                 // The optional credential flags go in the high 16 bits and the required flags in
                 // the low 16 bits. For example, a required password (0x1) with an optional
                 // fingerprint (0x8) packs to 0x00080001.
                 nTemp <<= 16;
-                nTemp |= (int)nRequired;
+                nTemp |= nRequired;
 
                 // Every combination not listed below falls to PASSWORD_ONLY. That includes zero
                 // required flags, two optional flags together, or any three-flag set.
