@@ -357,9 +357,6 @@ namespace ElviRio
             int retenrval = -1;
             int nEnrolled;
             bool bEnroll = true;
-            // This buffer is zeroed but never used below.
-            byte[] temppassword = new byte[16];
-            Array.Clear(temppassword, 0, temppassword.Length);
             // Template.Count() throws outside the try when Template is null, so callers must pass
             // an array even for sensors that ignore it.
             int nTemplate = Template.Count();
