@@ -1960,7 +1960,7 @@ namespace ElviRio
                 NET_API_STATUS status = VerifyPasswordComplexity(password);
                 Trace.WriteLine("VerifyPasswordComplexity returned = " + status.ToString());
 
-                if (status == 0)
+                if (status == NET_API_STATUS.NERR_Success)
                 {
                     bRetVal = true;
                 }
