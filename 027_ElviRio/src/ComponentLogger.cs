@@ -88,13 +88,13 @@ namespace ElviRio
 
             try
             {                                 
-                RegistryKey licKey = Registry.LocalMachine;
+                RegistryKey regKey = Registry.LocalMachine;
 
                 switch (comp)
                 {
                     case Component.DSM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\NordaRel.");
-                        object logLevel_DSM = licKey.GetValue("logginglevel");
+                        regKey = regKey.OpenSubKey("SOFTWARE\\NordaRel.");
+                        object logLevel_DSM = regKey.GetValue("logginglevel");
                         if (logLevel_DSM != null)
                         {
                             ret = true;
@@ -105,24 +105,24 @@ namespace ElviRio
                         }
                         break;
                     case Component.PBM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\Policies\\NordaRel\\Authentication Manager");
-                        object logLevel_PBM = licKey.GetValue("MainLogLevel");
+                        regKey = regKey.OpenSubKey("SOFTWARE\\Policies\\NordaRel\\Authentication Manager");
+                        object logLevel_PBM = regKey.GetValue("MainLogLevel");
                         if (logLevel_PBM != null)
                         {
                             ret = true;
                         }
                         break;
                     case Component.AM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\Policies\\NordaRel\\Authentication Manager");
-                        object logLevel_AM = licKey.GetValue("MainLogLevel");
+                        regKey = regKey.OpenSubKey("SOFTWARE\\Policies\\NordaRel\\Authentication Manager");
+                        object logLevel_AM = regKey.GetValue("MainLogLevel");
                         if (logLevel_AM != null)
                         {
                             ret = true;
                         }
                         break;
                     case Component.TDM:
-                        licKey = licKey.OpenSubKey("SOFTWARE\\NordaRel\\Trusted Drive Manager");
-                        object logLevel_TDM = licKey.GetValue("logLevel");
+                        regKey = regKey.OpenSubKey("SOFTWARE\\NordaRel\\Trusted Drive Manager");
+                        object logLevel_TDM = regKey.GetValue("logLevel");
                         if (logLevel_TDM != null)
                         {
                             ret = true;
