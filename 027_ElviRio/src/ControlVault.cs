@@ -197,15 +197,15 @@ namespace ElviRio
                     // only for the first time
                     if (_firmwareversion.Trim().Length == 0)
                     {
-                        int mn = 0, protocol = 0, build = 0, release = 0;
-                        int ignoredRevision = 0;
-                        bool bSucceeded = CVManagementClass.FirmwareVersion(out mn, out protocol, out build, out release, out ignoredRevision);
+                        int major = 0, protocol = 0, build = 0, release = 0;
+                        int revision = 0;
+                        bool bSucceeded = CVManagementClass.FirmwareVersion(out major, out protocol, out build, out release, out revision);
                         if (bSucceeded)
                         {
                             // Each part is formatted in hex, and the first two parts are joined
-                            // with no separator. For example, mn=1, protocol=2, build=26,
+                            // with no separator. For example, major=1, protocol=2, build=26,
                             // release=3, revision=4 gives "12.1A.3.4".
-                            _firmwareversion = mn.ToString("X") + protocol.ToString("X") + "." + build.ToString("X") + "." + release.ToString("X") + "." + ignoredRevision.ToString("X");
+                            _firmwareversion = major.ToString("X") + protocol.ToString("X") + "." + build.ToString("X") + "." + release.ToString("X") + "." + revision.ToString("X");
                         }
                     }
                 }  catch (Exception E)
