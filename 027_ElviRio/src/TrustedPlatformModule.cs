@@ -1404,12 +1404,11 @@ namespace ElviRio
                                     uint convertRc = Convert.ToUInt32(ConvertToOwnerAuthResultObject["ReturnValue"]);
                                     if (convertRc == 0)
                                     {
-                                        // Despite the variable name, this holds the owner auth
-                                        // converted from the passphrase, and it is passed to
-                                        // Clear.
-                                        string Archivepassword = Convert.ToString(ConvertToOwnerAuthResultObject["OwnerAuth"]);
+                                        // This holds the owner auth converted from the
+                                        // passphrase, and it is passed to Clear.
+                                        string ownerAuth = Convert.ToString(ConvertToOwnerAuthResultObject["OwnerAuth"]);
 
-                                        object[] parms1 = new object[1] { Archivepassword };
+                                        object[] parms1 = new object[1] { ownerAuth };
                                         // InvokeMethod with an object array returns the method's
                                         // ReturnValue, which becomes the int result of this
                                         // method. 0 means the clear was carried out.
@@ -1894,11 +1893,11 @@ namespace ElviRio
             try
             {
                 Wave.Configuration.PolicyManager polMgr = new Wave.Configuration.PolicyManager();
-                Wave.Configuration.PolicyCollection polcolAutoPasscode = polMgr.GetPolicyCollection("Installer", Wave.Configuration.PolicyManager.Scope.BOTH);
+                Wave.Configuration.PolicyCollection polcolInstaller = polMgr.GetPolicyCollection("Installer", Wave.Configuration.PolicyManager.Scope.BOTH);
 
-                if (polcolAutoPasscode != null)
+                if (polcolInstaller != null)
                 {
-                    Wave.Configuration.Policy clientUIPolicy = polcolAutoPasscode["DisableClientUIForTPM"];
+                    Wave.Configuration.Policy clientUIPolicy = polcolInstaller["DisableClientUIForTPM"];
                     if (clientUIPolicy != null)
                     {
                         if (Int32.Parse(clientUIPolicy.Value.ToString()) != 0)
