@@ -499,11 +499,11 @@ namespace ElviRio
                 // card ID. Example: CardType 2 with a 6-byte ID gives a 10-byte buffer holding the
                 // CardType bytes in machine byte order (little-endian on x86), then the 6 ID
                 // bytes.
-                byte[] timeStampBytes = BitConverter.GetBytes(CardType);
-                byte[] psCardID = new byte[CardID.Length + timeStampBytes.Length];
+                byte[] cardTypeBytes = BitConverter.GetBytes(CardType);
+                byte[] psCardID = new byte[CardID.Length + cardTypeBytes.Length];
                 int i;
-                for (i = 0; i < timeStampBytes.Length; i++)
-                    psCardID[i] = timeStampBytes[i];
+                for (i = 0; i < cardTypeBytes.Length; i++)
+                    psCardID[i] = cardTypeBytes[i];
 
                 // Offset 4 is where the CardType bytes end, since BitConverter.GetBytes of an int
                 // always yields 4 bytes; the card ID is copied right after them.

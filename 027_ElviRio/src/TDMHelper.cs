@@ -54,9 +54,9 @@ namespace ElviRio
         private object COMCreateObject(string sProgID)
         {
             object oRet = null;
-            System.Type type0 = System.Type.GetType(sProgID + ", TdmUserInterface") ?? System.Type.GetTypeFromProgID(sProgID);
-            if (type0 != null)
-                oRet = System.Activator.CreateInstance(type0);
+            System.Type type = System.Type.GetType(sProgID + ", TdmUserInterface") ?? System.Type.GetTypeFromProgID(sProgID);
+            if (type != null)
+                oRet = System.Activator.CreateInstance(type);
             return oRet;
         }
     }
