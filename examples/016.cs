@@ -120,7 +120,8 @@ namespace Examples
                 case "reset":
                     return Report("reset password of " + args[5] + "\\" + args[6], Sed.ChangePassword(args.Length > 8 && args[8] == "reset", dev, args[2], args[3], args[4], args[5], args[6], args[7], out err), err);
                 case "change":
-                    Sed.ChangeUserPassword(dev, args[2], args[3], args[4], args[5]);
+                    if (Report("change password of " + args[2] + "\\" + args[3], Sed.ChangeUserPassword(dev, args[2], args[3], args[4], args[5]), Helper.ErrorHandler.EmptyReport) != 0)
+                        return 1;
                     return Report("new password of " + args[2] + "\\" + args[3] + " works", Sed.Validate(args[2], args[3], args[5], dev, out err), err);
                 case "admin":
                     Helper.DriveInfo info = new Helper.DriveInfo();
@@ -145,20 +146,20 @@ namespace Examples
                 return 0;
             }
             string dev = args[0], dom = args[1], admin = args[2], pwd = args[3];
-            bool on = args.Length > 5 && args[5] == "on";
+            bool on = args.Length > 5 && args[5] == "on", done;
             switch (args[4])
             {
-                case "security": if (on) Sed.EnableSecurity(dev, dom, admin, pwd); else Sed.DisableSecurity(dev, dom, admin, pwd); break;
-                case "wps": Sed.SetIsWPS(dev, dom, admin, pwd, on); break;
-                case "rlu": Sed.SetIsRLU(dev, dom, admin, pwd, on); break;
-                case "tabbing": Sed.SetIsUserTabbing(dev, dom, admin, pwd, on); break;
+                case "security": done = on ? Sed.EnableSecurity(dev, dom, admin, pwd) : Sed.DisableSecurity(dev, dom, admin, pwd); break;
+                case "wps": done = Sed.SetIsWPS(dev, dom, admin, pwd, on); break;
+                case "rlu": done = Sed.SetIsRLU(dev, dom, admin, pwd, on); break;
+                case "tabbing": done = Sed.SetIsUserTabbing(dev, dom, admin, pwd, on); break;
                 case "preboot": return Report("update pre-boot", Sed.UpdatePreboot(dev, dom, admin, pwd));
                 default: return 2;
             }
             Helper.DriveInfo info = new Helper.DriveInfo();
-            Sed.PopulateDriveInfo(dev, ref info);
-            PrintDrive(info);
-            return 0;
+            if (Sed.PopulateDriveInfo(dev, ref info))
+                PrintDrive(info);
+            return Report(args[4] + " " + (on ? "on" : "off"), done, Helper.ErrorHandler.EmptyReport);
         }
 
         /// <summary>

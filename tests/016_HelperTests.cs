@@ -64,6 +64,8 @@ namespace Security.Tests
             string found = "";
             Assert.True(sed.FindDrive("S2R5NX0J601234", ref found));
             Assert.True(sed.IsCurrentDrive(found, "c:"));
+            DriveInfo none = new DriveInfo();
+            Assert.False(sed.PopulateDriveInfo("9", ref none));
         }
 
         [Fact]
@@ -122,7 +124,8 @@ namespace Security.Tests
             AddAlice();
             Assert.True(sed.UserExists("ALICE", Dom, Dev, out err));
             Assert.Equal(SEDErrorCause.UserExists, err.Cause);
-            sed.ChangeUserPassword(Dev, Dom, "alice", "Alice-Pass1", "Alice-Pass2");
+            Assert.False(sed.ChangeUserPassword(Dev, Dom, "alice", "wrong", "Alice-Pass2"));
+            Assert.True(sed.ChangeUserPassword(Dev, Dom, "alice", "Alice-Pass1", "Alice-Pass2"));
             Assert.True(sed.Validate(Dom, "alice", "Alice-Pass2", Dev, out err));
             Assert.True(sed.RemoveChosenUser(Dev, Dom, Admin, Pwd, Dom, "alice", out err));
             Assert.False(sed.IsSEDUserPresent(Dev));
@@ -152,11 +155,13 @@ namespace Security.Tests
         public void ChangesSettingsOnlyWithTheAdminPassword()
         {
             SetUp();
-            sed.SetIsWPS(Dev, Dom, Admin, "wrong", true);
+            Assert.False(sed.SetIsWPS(Dev, Dom, Admin, "wrong", true));
             Assert.False(Info().IsWps);
-            sed.SetIsWPS(Dev, Dom, Admin, Pwd, true);
+            Assert.True(sed.SetIsWPS(Dev, Dom, Admin, Pwd, true));
             Assert.True(Info().IsWps);
-            sed.DisableSecurity(Dev, Dom, Admin, Pwd);
+            Assert.True(sed.DisableSecurity(Dev, Dom, Admin, Pwd));
+            Assert.False(Info().isSecurityEnabled);
+            Assert.False(sed.EnableSecurity(Dev, Dom, Admin, "wrong"));
             Assert.False(Info().isSecurityEnabled);
             Assert.Equal(SEDErrorCause.InjectMBRFailed, sed.UpdatePreboot(Dev, Dom, Admin, Pwd).Cause);
         }

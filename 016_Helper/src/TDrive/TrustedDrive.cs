@@ -391,7 +391,6 @@ namespace TDrive
                     oldAdminDomain + @"\" + oldAdminUsername + " to " + newAdminDomain + @"\" + newAdminUsername + ")");
 
                 ret = true;
-
             }
             catch (COMException exception)
             {
@@ -686,7 +685,7 @@ namespace TDrive
                 if (tdm != null && Marshal.IsComObject(tdm))
                     Marshal.ReleaseComObject(tdm);
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
 
             Trace.Write("TrustedDrive.PopulateDriveInfo() : DriveInfo:" + DriveInfo);
 
@@ -1236,10 +1235,11 @@ namespace TDrive
             return ret;
         }
 
-        public void ChangeUserPassword(string deviceid, string domainname, string username, string ExistingPassword, string NewPassword)
+        public bool ChangeUserPassword(string deviceid, string domainname, string username, string ExistingPassword, string NewPassword)
         {
             Trace.Write("TrustedDrive.ChangeUserPassword() : Devid " + deviceid + " domain " + domainname + " user " + username);
 
+            bool ret = false;
             TrustedDriveManager trusteddrivemanager = null;
             try
             {
@@ -1251,14 +1251,16 @@ namespace TDrive
                 IDriveUserCredential ucred = Helper.DriveHelper.CreateUserCredential(domainname, username, ExistingPassword);
                 IAuthenticationFactorCollection authcol = Helper.DriveHelper.CreatePasswordAuthenticationFactor(NewPassword);
                 trusteddrive.ChangeCredentials(ucred, authcol);
-                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
-                    Marshal.ReleaseComObject(trusteddrivemanager);
+                ret = true;
             }
             catch (Exception ex)
             {
                 Trace.Write("TrustedDrive.ChangeUserPassword() : Failure (Exception occurred while changing password): " + ex.Message + ex.StackTrace);
                 ElviRio.WLogger.TDMLogError("Failure (Exception occurred while changing password): " + ex.Message + ex.StackTrace);
             }
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
+                Marshal.ReleaseComObject(trusteddrivemanager);
+            return ret;
         }
 
 
@@ -1353,10 +1355,11 @@ namespace TDrive
         }
 
 
-        public void EnableSecurity(string deviceid, string winDomain, string winUserName, string driveAdminPwd)
+        public bool EnableSecurity(string deviceid, string winDomain, string winUserName, string driveAdminPwd)
         {
             Trace.Write("TrustedDrive.EnableSecurity() : Devid " + deviceid + " domain " + winDomain + " user " + winUserName);
 
+            bool ret = false;
             TrustedDriveManager trusteddrivemanager = null;
 
             try
@@ -1366,19 +1369,21 @@ namespace TDrive
                 IDriveUserCredential cred = Helper.DriveHelper.CreateUserCredential(winDomain, winUserName, driveAdminPwd);
 
                 trusteddrive.EnableSecurity(cred);
-
-                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
-                    Marshal.ReleaseComObject(trusteddrivemanager);
+                ret = true;
             }
             catch (Exception)
             {
             }
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
+                Marshal.ReleaseComObject(trusteddrivemanager);
+            return ret;
         }
 
-        public void DisableSecurity(string deviceid, string winDomain, string winUserName, string driveAdminPwd)
+        public bool DisableSecurity(string deviceid, string winDomain, string winUserName, string driveAdminPwd)
         {
             Trace.Write("TrustedDrive.DisableSecurity() : Devid " + deviceid + " domain " + winDomain + " user " + winUserName);
 
+            bool ret = false;
             TrustedDriveManager trusteddrivemanager = null;
 
             try
@@ -1388,19 +1393,20 @@ namespace TDrive
                 IDriveUserCredential cred = Helper.DriveHelper.CreateUserCredential(winDomain, winUserName, driveAdminPwd);
 
                 trusteddrive.DisableSecurity(cred);
-
-                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
-                    Marshal.ReleaseComObject(trusteddrivemanager);
-
+                ret = true;
             }
             catch (Exception)
             {
             }
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
+                Marshal.ReleaseComObject(trusteddrivemanager);
+            return ret;
         }
-        public void SetIsWPS(string deviceid, string winDomain, string winUserName, string driveAdminPwd, bool state)
+        public bool SetIsWPS(string deviceid, string winDomain, string winUserName, string driveAdminPwd, bool state)
         {
             Trace.Write("TrustedDrive.SetIsWPS() : Devid " + deviceid + " domain " + winDomain + " user " + winUserName);
 
+            bool ret = false;
             TrustedDriveManager trusteddrivemanager = null;
 
             try
@@ -1410,19 +1416,21 @@ namespace TDrive
                 IDriveUserCredential cred = Helper.DriveHelper.CreateUserCredential(winDomain, winUserName, driveAdminPwd);
 
                 trusteddrive.SetProperty(cred, "WPSEnabled", state);
-
-                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
-                    Marshal.ReleaseComObject(trusteddrivemanager);
+                ret = true;
             }
             catch (Exception)
             {
             }
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
+                Marshal.ReleaseComObject(trusteddrivemanager);
+            return ret;
         }
 
-        public void SetIsRLU(string deviceid, string winDomain, string winUserName, string driveAdminPwd, bool state)
+        public bool SetIsRLU(string deviceid, string winDomain, string winUserName, string driveAdminPwd, bool state)
         {
             Trace.Write("TrustedDrive.SetIsRLU() : Devid " + deviceid + " domain " + winDomain + " user " + winUserName);
 
+            bool ret = false;
             TrustedDriveManager trusteddrivemanager = null;
 
             try
@@ -1432,19 +1440,21 @@ namespace TDrive
                 IDriveUserCredential cred = Helper.DriveHelper.CreateUserCredential(winDomain, winUserName, driveAdminPwd);
 
                 trusteddrive.SetProperty(cred, "CacheLastUser", state);
-
-                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
-                    Marshal.ReleaseComObject(trusteddrivemanager);
+                ret = true;
             }
             catch (Exception)
             {
             }
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
+                Marshal.ReleaseComObject(trusteddrivemanager);
+            return ret;
         }
 
-        public void SetIsUserTabbing(string deviceid, string winDomain, string winUserName, string driveAdminPwd, bool state)
+        public bool SetIsUserTabbing(string deviceid, string winDomain, string winUserName, string driveAdminPwd, bool state)
         {
             Trace.Write("TrustedDrive.SetIsUserTabbing() : Devid " + deviceid + " domain " + winDomain + " user " + winUserName);
 
+            bool ret = false;
             TrustedDriveManager trusteddrivemanager = null;
 
             try
@@ -1454,14 +1464,16 @@ namespace TDrive
                 IDriveUserCredential cred = Helper.DriveHelper.CreateUserCredential(winDomain, winUserName, driveAdminPwd);
 
                 trusteddrive.SetProperty(cred, "PrebootTabbing", state);
-                if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
-                    Marshal.ReleaseComObject(trusteddrivemanager);
+                ret = true;
 
                 Trace.Write("TrustedDrive.SetIsUserTabbing() : done");
             }
             catch (Exception)
             {
             }
+            if (trusteddrivemanager != null && Marshal.IsComObject(trusteddrivemanager))
+                Marshal.ReleaseComObject(trusteddrivemanager);
+            return ret;
         }
 
         public Helper.ErrorHandler ShouldAllowEnrollment(string deviceID, ref bool allowEnrollment)
