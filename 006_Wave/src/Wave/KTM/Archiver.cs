@@ -676,10 +676,6 @@ namespace Wave.KTM
                     String blob = export_package.XmlBlob;
                     int blob_len = blob.Length;
 
-                    // Any existing archive for this UUID is deleted before the new package is
-                    // uploaded, so a failed upload can leave the key with no archive at all.
-                    DeleteRemotePackage(uuid);
-                    Thread.Sleep(1000);
                     int rv = service.UploadMP(blob);
                     Thread.Sleep(1000);
                     // A positive return code from UploadMP is treated as a user cancel. Negative
@@ -712,7 +708,15 @@ namespace Wave.KTM
                     else
                     {
                         remoteKeys.Add(uuid);
+                        // Any existing archive for this UUID is deleted only once the new package
+                        // is uploaded, so a failed upload leaves the old archive in place.
+                        DeleteRemotePackage(uuid);
+                        Thread.Sleep(1000);
                     }
+                }
+                catch (ArchiveCancelledException)
+                {
+                    throw new Exception(LocRM.GetString("resstrPswdCancelled"));
                 }
                 catch (COMException e)
                 {

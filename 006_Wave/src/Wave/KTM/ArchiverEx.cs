@@ -670,10 +670,6 @@ namespace Wave.KTM {
 
 					int packagelen = packageXml.Length;
 
-                    // delete old archive
-                    DeleteRemotePackage(uuid);
-					Thread.Sleep( 1000 );
-
 					int answer = service.UploadMP(packageXml);
 					Thread.Sleep( 1000 );
 					// UploadMP returns a positive value on cancel, a negative code on error and
@@ -693,6 +689,12 @@ namespace Wave.KTM {
 						throw new Exception(err);
 					}
 					remoteKeys.Add(uuid);
+
+                    // delete old archive, once the new one is uploaded
+                    DeleteRemotePackage(uuid);
+					Thread.Sleep( 1000 );
+				} catch(ArchiveCancelledException) {
+					throw new Exception(LocRM.GetString("resstrPswdCancelled"));
 				} catch(COMException e) {
 					string errorMess;
 					// These two messages must stay exact; UploadKeys2 compares e.Message with them
