@@ -750,7 +750,7 @@ namespace DataFilesUpdate
 
 		private void ExecuteCommands(ArrayList items)
 		{
-			// delete existing, copy to fresh directory
+			// overwrite existing, copy to fresh directory
 
 			for (int i = 0; i < items.Count; i++)
 			{
@@ -765,8 +765,8 @@ namespace DataFilesUpdate
 					this.AddLogMessage(string.Format("   from {0}", fsrc.DirectoryName));
 					this.AddLogMessage(string.Format("   to   {0}.", fdest.DirectoryName));
 
-					// If the source and destination are the same path, the delete below would
-					// remove the source before it could be copied.
+					// If the source and destination are the same path, the copy below would
+					// copy the file onto itself.
 					if (fdest.FullName.CompareTo(fsrc.FullName) == 0) //  if source and destination are the same file then skip!
 					{
 						this.AddLogMessage(string.Format("   Skipped the operation as {0} and {1} reference the same file.", fsrc.Name, fdest.Name));
@@ -802,18 +802,17 @@ namespace DataFilesUpdate
 							continue;
 						}
 					}
-					else // delete if destination file already exists
+					else // the copy below overwrites the destination file if it already exists
 					{
 						if (fdest.Exists)
 						{
 							try 
 							{ 
-								this.AddLogMessage("   deleting the old file in destination direcory :");
+								this.AddLogMessage("   replacing the old file in destination direcory :");
 								this.AddLogMessage(string.Format("     {0}", fdest.FullName));
 
-								// The old file is deleted first. If the delete fails, the copy is
-								// not attempted.
-								fdest.Delete();
+								// The old file is not deleted first: the copy overwrites it, so a
+								// failed copy leaves it in place.
 							}
 							catch (Exception e)
 							{
