@@ -165,7 +165,12 @@ namespace Security.Tests
             try
             {
                 File.WriteAllText(file, "<configuration><appSettings><add key=\"Port\" value=\"8443\" /></appSettings></configuration>");
-                Assert.Equal(8443, AppSettingsManager.GetManager().GetValue("Port", TypeCode.Int32));
+                AppSettingsManager m = AppSettingsManager.GetManager();
+                Assert.Equal(8443, m.GetValue("Port", TypeCode.Int32));
+                m.AddValue("Cache", true);
+                object cache = m.GetValue("Cache", TypeCode.Boolean);
+                m.AbandonChanges();
+                Assert.Equal(true, cache);
             }
             finally
             {

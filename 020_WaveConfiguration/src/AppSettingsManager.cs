@@ -133,10 +133,11 @@ namespace Wave.Configuration
 						// It is assumed that the value is a string with one of the "no|yes" values
 						bool oTrans = false;
 
-						// Any text other than "no" or "yes" (case-insensitive) yields false.
+						// "yes" or "True" (case-insensitive; AddValue writes a bool as "True")
+						// yields true, any other text false.
 						if (string.Compare(val, "no", true) == 0)
 						  oTrans = false;
-						if (string.Compare(val, "yes", true) == 0)
+						if (string.Compare(val, "yes", true) == 0 || string.Compare(val, "True", true) == 0)
 						  oTrans = true;
 
 						return oTrans;

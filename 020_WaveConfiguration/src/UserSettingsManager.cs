@@ -154,14 +154,14 @@ namespace Wave.Configuration
 					{
 						bool retValBool = false;
 
-						// Only "yes" or "no" in any case are recognised; any other text, including
-						// "true", reads as false rather than throwing.
+						// "yes" or "True" in any case (AddValue writes a bool as "True") read as
+						// true; any other text reads as false rather than throwing.
 						if (String.Compare(retVal, "no", true) == 0)
 						{
 							retValBool = false;
 						}
 
-						if (String.Compare(retVal, "yes", true) == 0)
+						if (String.Compare(retVal, "yes", true) == 0 || String.Compare(retVal, "True", true) == 0)
 						{
 							retValBool = true;
 						}
