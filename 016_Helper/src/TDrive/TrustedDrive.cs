@@ -391,6 +391,7 @@ namespace TDrive
                     oldAdminDomain + @"\" + oldAdminUsername + " to " + newAdminDomain + @"\" + newAdminUsername + ")");
 
                 ret = true;
+
             }
             catch (COMException exception)
             {
