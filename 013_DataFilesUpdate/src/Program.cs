@@ -806,21 +806,9 @@ namespace DataFilesUpdate
 					{
 						if (fdest.Exists)
 						{
-							try 
-							{ 
-								this.AddLogMessage("   replacing the old file in destination direcory :");
-								this.AddLogMessage(string.Format("     {0}", fdest.FullName));
-
-								// The old file is not deleted first: the copy overwrites it, so a
-								// failed copy leaves it in place.
-							}
-							catch (Exception e)
-							{
-								this.AddLogMessage("   failed to delete old file.");
-								this.AddLogMessage(string.Format("     {0}", e.Message));
-								this.AddLogMessage("     proceeding to the next command.");
-								continue;
-							}
+							// The old file is not deleted first, so a failed copy leaves it in place.
+							this.AddLogMessage("   replacing the old file in destination direcory :");
+							this.AddLogMessage(string.Format("     {0}", fdest.FullName));
 						}
 					}
 						
